@@ -116,7 +116,7 @@ namespace Components
             // closing edge.
             temp[count] = polygon[0];
 
-            double cx = 0, cy = 0;
+            double cx = 0, cy = 0, signedArea2 = 0;
 
             var A = GetPolygonArea(polygon);
 
@@ -125,6 +125,7 @@ namespace Components
                 var cp = (temp[i].X * temp[i + 1].Y - temp[i + 1].X * temp[i].Y);
                 cx += (temp[i].X + temp[i + 1].X) * cp;
                 cy += (temp[i].Y + temp[i + 1].Y) * cp;
+                signedArea2 += cp;
 
             }
             // A is the rounded absolute area. A degenerate polygon with zero area divides by zero,
@@ -132,7 +133,9 @@ namespace Components
             cx /= (6 * A);
             cy /= (6 * A);
 
-            if (cx < 0)
+            // A clockwise outline gives negative sums, while A is positive, so their signs are
+            // turned back.
+            if (signedArea2 < 0)
             {
                 cx = -cx; cy = -cy;
             }
