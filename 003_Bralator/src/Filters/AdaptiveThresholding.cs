@@ -108,7 +108,7 @@ namespace Bralator.Filters
         /// The weights sum to 1, so white stays 255 and the thresholding filters receive a
         /// full-range 8-bit grey image.
         /// </summary>
-        private Grayscale _grScale = new Grayscale(0.299, 0.587, 0.114);
+        private AForge.Imaging.Filters.Grayscale _grScale = new AForge.Imaging.Filters.Grayscale(0.299, 0.587, 0.114);
 
         /// <summary>
         /// These hold each method's last slider values. ParamChanged swaps them into the sliders

@@ -235,7 +235,7 @@ namespace Bralator.Filters
         /// Only in image mode; the count is reset to 0 before the rack is notified.
         /// </summary>
         protected override void ParamChanged(object sender, RoutedEventArgs e) {
-            if (FltRack.FltMode != FilterProcMode.Image) return;
+            if (FltRack.FltMode != FilterMode.Image) return;
             _countLbl.Content = "0";
             FltRack.OnParamChanged(this);
         }

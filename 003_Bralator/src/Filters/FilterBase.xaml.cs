@@ -68,9 +68,12 @@ namespace Bralator.Filters
             InitializeComponent();
         }
 
+        /// <summary>
+        /// Filters with no settings of their own save their name, which the rack's LoadRack reads.
+        /// </summary>
         public virtual FilterParams GetParams()
         {
-            return new FilterParams();
+            return new FilterParams { FilterName = filterTb.Text, State = FltState };
         }
 
         public virtual void SetParams(FilterParams pms)
@@ -85,6 +88,16 @@ namespace Bralator.Filters
         public virtual void AppyInPlace(System.Drawing.Bitmap bitmap)
         { }
 
+        /// <summary>
+        /// Loaded is raised again each time the rack re-adds the filter (reordering), so the filter
+        /// is set up on the first one only.
+        /// </summary>
+        private void FilterBaseLoaded(object sender, RoutedEventArgs e)
+        {
+            Loaded -= FilterBaseLoaded;
+            FilterLoaded(sender, e);
+        }
+
         protected virtual void FilterLoaded(object sender, RoutedEventArgs e)
         {
             Margin = new Thickness(5);
@@ -95,10 +108,12 @@ namespace Bralator.Filters
         }
 
         /// <summary>
-        /// The remove button and the bypass checkbox both route here.
+        /// The remove button and the bypass checkbox both route here. By default this only forwards
+        /// the change to the rack; subclasses override it to refresh their own labels first.
         /// </summary>
         protected virtual void ParamChanged(object sender, RoutedEventArgs e)
         {
+            FltRack.OnParamChanged(this);
         }
 
         private void HighlightBorder(bool focused)

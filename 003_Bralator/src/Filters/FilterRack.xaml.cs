@@ -286,6 +286,7 @@ namespace Bralator.Filters
                 // only come from a loaded preset.
                 case "Watershed":
                     fBase = new WatershedFilter();
+                    fBase.FltRack = this;
                     break;
                 case "Conservative Smoothing":
                     fBase = new ConservativeSmoothing(this);
@@ -624,7 +625,7 @@ namespace Bralator.Filters
             OnParamChanged(null);
             if (FltMode == FilterMode.Movie)
             {
-                ((Cameracon)_mcOwner).TakeSnapshots();
+                _mcOwner.TakeSnapshots();
                 return;
             }
 
@@ -762,7 +763,7 @@ namespace Bralator.Filters
                 FilterBase f = OnFilterAdd(frc.FilterName);
                 if (f != null)
                 {
-                    f.SetParams(frc);
+                    SetParamsOnLoad(f, frc);
                 }
             }
         }
@@ -794,9 +795,26 @@ namespace Bralator.Filters
                 FilterBase f = OnFilterAdd(frc.FilterName);
                 if (f != null)
                 {
-                    f.SetParams(frc);
+                    SetParamsOnLoad(f, frc);
                 }
             }
+        }
+
+        /// <summary>
+        /// A filter builds its controls, its AForge object and its defaults when it loads, so the
+        /// saved parameters are applied after that, on the dispatcher behind the filter's own
+        /// queued work.
+        /// </summary>
+        private void SetParamsOnLoad(FilterBase f, FilterParams pms)
+        {
+            RoutedEventHandler loaded = null;
+            loaded = (sender, e) =>
+            {
+                f.Loaded -= loaded;
+                Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background,
+                    new Action(() => f.SetParams(pms)));
+            };
+            f.Loaded += loaded;
         }
 
         /// <summary>

@@ -318,7 +318,6 @@ namespace Bralator.Filters
             {
                 HorizontalAlignment = HorizontalAlignment.Stretch,
                 VerticalAlignment = VerticalAlignment.Stretch,
-                Source = new BitmapImage(new Uri(@"C:\Users\jane.doe\Desktop\Samples\Fourier_Spectrum.jpg"))
             };
             overlayGrid.Children.Add(_fourierImage);
 

@@ -99,6 +99,13 @@ namespace Bralator.Filters
             histPlotter.AddLineGraph(bDS, Colors.Blue, 1, "Blue").FilteringEnabled = false;
         }
 
+        /// <summary>
+        /// The plot is built from each frame in Process, so loading has nothing to set up.
+        /// </summary>
+        void WindowLoaded(object sender, RoutedEventArgs e)
+        {
+        }
+
         void HistPlotterMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             this.DragMove();

@@ -15,7 +15,6 @@ using System.Windows.Shapes;
 using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Research.DynamicDataDisplay.DataSources;
-using Bralator.IO;
 using Point = System.Windows.Point;
 using Brushes = System.Windows.Media.Brushes;
 using Rectangle = System.Windows.Shapes.Rectangle;
@@ -524,7 +523,7 @@ namespace Bralator.Filters
             }
 
             if (FltRack == null) { return; }
-            if (FltRack.FltMode == FilterWindow.FilterMode.Manual)
+            if (FltRack.FltMode == FilterMode.Image)
             {
                 FltRack.OnParamChanged(this);
             }
@@ -562,7 +561,7 @@ namespace Bralator.Filters
                     break;
             }
             if (FltRack == null) { return; }
-            if (FltRack.FltMode == FilterWindow.FilterMode.Manual)
+            if (FltRack.FltMode == FilterMode.Image)
             {
                 FltRack.OnParamChanged(this);
             }
@@ -622,7 +621,7 @@ namespace Bralator.Filters
             _currentLUT = iCon.FileName;
 
             if (FltRack == null) { return; }
-            if (FltRack.FltMode == FilterWindow.FilterMode.Manual)
+            if (FltRack.FltMode == FilterMode.Image)
             {
                 FltRack.OnParamChanged(this);
             }
@@ -783,7 +782,7 @@ namespace Bralator.Filters
         
         protected override void ParamChanged(object sender, RoutedEventArgs e)
         {
-            if (FltRack.FltMode == FilterWindow.FilterMode.Manual)
+            if (FltRack.FltMode == FilterMode.Image)
             {
                 FltRack.OnParamChanged(this);
             }

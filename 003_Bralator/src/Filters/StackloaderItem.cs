@@ -27,5 +27,16 @@ namespace Bralator.Filters {
         public FilterMode FMode;
         public string FilterName;
         public List<SimpleParams> ParamList;
+        /// <summary>
+        /// The filter's settings as text, in the order its GetParams writes and SetParams reads.
+        /// </summary>
+        public List<string> Params;
+        public FilterState State;
+        public int PixelWidth;
+        public int PixelHeight;
+
+        public FilterParams() {
+            Params = new List<string>();
+        }
     }
 }

@@ -1,7 +1,7 @@
 using System.Drawing.Imaging;
 using System.Windows;
 using AForge.Imaging.Filters;
-using Message = Bralator.GUI.Message;
+using Message = Bralator.Message;
 
 namespace Bralator.Filters.GaussianSharpen {
     public sealed class GaussSharpen : FilterBase {
@@ -59,7 +59,7 @@ namespace Bralator.Filters.GaussianSharpen {
 
         protected override void InitGUI() {
             Height = 150;
-            filterTb.Text = "Gaussian SharpenFilter";
+            filterTb.Text = "Gaussian Sharpen";
 
             _gaussSharpenGUI = new GaussSharpenGUI();
             filterGrid.Children.Add(_gaussSharpenGUI);
