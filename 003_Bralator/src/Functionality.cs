@@ -1,10 +1,137 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Drawing.Imaging;
+using System.Windows.Controls;
 
 namespace Bralator
 {
     public class Functionality
     {
+        /// <summary>
+        /// Per-pixel mean of equally sized bitmaps. Returns null for an empty list or mixed sizes.
+        /// </summary>
+        public unsafe static Bitmap Average(List<Bitmap> bitmaps, ProgressBar pb)
+        {
+            return Stack(bitmaps, pb, delegate(byte*[] rows, int width, int height, int x, int y, byte* dst)
+            {
+                for (int c = 0; c < 4; ++c)
+                {
+                    int sum = 0;
+                    for (int k = 0; k < rows.Length; ++k)
+                    {
+                        sum += rows[k][c];
+                    }
+                    dst[c] = (byte)(sum / rows.Length);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Per-pixel mean weighted by each image's local gradient within radius, so the sharpest
+        /// image counts most. Where no image has a gradient, the plain mean is taken.
+        /// </summary>
+        public unsafe static Bitmap WAVG(List<Bitmap> bitmaps, int radius, ProgressBar pb)
+        {
+            double[] weights = new double[bitmaps == null ? 0 : bitmaps.Count];
+            return Stack(bitmaps, pb, delegate(byte*[] rows, int width, int height, int x, int y, byte* dst)
+            {
+                double total = 0;
+                for (int k = 0; k < rows.Length; ++k)
+                {
+                    weights[k] = GetNormalizedPixelGradient(rows[k], width, height, x, y, radius);
+                    total += weights[k];
+                }
+                for (int c = 0; c < 4; ++c)
+                {
+                    double sum = 0;
+                    for (int k = 0; k < rows.Length; ++k)
+                    {
+                        sum += total > 0 ? weights[k] * rows[k][c] : rows[k][c];
+                    }
+                    dst[c] = (byte)Math.Round(sum / (total > 0 ? total : rows.Length));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Per-pixel median of each channel. An even count takes the mean of the two middle values.
+        /// </summary>
+        public unsafe static Bitmap Median(List<Bitmap> bitmaps, ProgressBar pb)
+        {
+            byte[] values = new byte[bitmaps == null ? 0 : bitmaps.Count];
+            return Stack(bitmaps, pb, delegate(byte*[] rows, int width, int height, int x, int y, byte* dst)
+            {
+                int n = rows.Length;
+                for (int c = 0; c < 4; ++c)
+                {
+                    for (int k = 0; k < n; ++k)
+                    {
+                        values[k] = rows[k][c];
+                    }
+                    Array.Sort(values);
+                    dst[c] = (byte)((values[(n - 1) / 2] + values[n / 2]) / 2);
+                }
+            });
+        }
+
+        private unsafe delegate void PixelMerge(byte*[] ptrs, int width, int height, int x, int y, byte* dst);
+
+        /// <summary>
+        /// Locks every bitmap as 32 bits per pixel (rows exactly width*4 bytes, as the gradient
+        /// helper needs), merges them pixel by pixel into a new bitmap and moves the progress bar
+        /// from 0 to its maximum row by row.
+        /// </summary>
+        private unsafe static Bitmap Stack(List<Bitmap> bitmaps, ProgressBar pb, PixelMerge merge)
+        {
+            if (bitmaps == null || bitmaps.Count == 0)
+                return null;
+            int width = bitmaps[0].Width;
+            int height = bitmaps[0].Height;
+            foreach (Bitmap b in bitmaps)
+            {
+                if (b.Width != width || b.Height != height)
+                    return null;
+            }
+            Rectangle rect = new Rectangle(0, 0, width, height);
+            Bitmap res = new Bitmap(width, height, PixelFormat.Format32bppArgb);
+            BitmapData resData = res.LockBits(rect, ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+            BitmapData[] data = new BitmapData[bitmaps.Count];
+            byte*[] ptrs = new byte*[bitmaps.Count];
+            try
+            {
+                for (int k = 0; k < bitmaps.Count; ++k)
+                {
+                    data[k] = bitmaps[k].LockBits(rect, ImageLockMode.ReadOnly, PixelFormat.Format32bppArgb);
+                }
+                pb.Value = 0;
+                for (int y = 0; y < height; ++y)
+                {
+                    byte* dst = (byte*)resData.Scan0 + y * resData.Stride;
+                    for (int x = 0; x < width; ++x, dst += 4)
+                    {
+                        for (int k = 0; k < data.Length; ++k)
+                        {
+                            ptrs[k] = (byte*)data[k].Scan0 + y * data[k].Stride + x * 4;
+                        }
+                        merge(ptrs, width, height, x, y, dst);
+                    }
+                    pb.Value = pb.Maximum * (y + 1) / height;
+                    HelperClass.DoEvents();
+                }
+            }
+            finally
+            {
+                for (int k = 0; k < data.Length; ++k)
+                {
+                    if (data[k] != null)
+                        bitmaps[k].UnlockBits(data[k]);
+                }
+                res.UnlockBits(resData);
+            }
+            return res;
+        }
+
         /// <summary>
         /// Assumes 4 bytes per pixel, rows exactly width*4 bytes long, and ptr at pixel (x, y).
         /// Neighbours past an edge take the centre value and add nothing.

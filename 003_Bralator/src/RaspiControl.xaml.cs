@@ -63,6 +63,8 @@ namespace Bralator
 			Conns = new List<RaspiConnection>();
 			
 			_camProvider = new CameraInitProvider(this);
+			// The combos' starting selections were made before the provider existed.
+			OnParamsChanged();
 			_console = new Console(_camProvider, this);
 			// The console is owned by the main window, not by this panel.
 			_console.Owner = _mWnd;

@@ -42,6 +42,16 @@ namespace Bralator.Media
             _cameracon.OnCommand(CamCommand.Record);
         }
 
+        private void SnapOptionsBtnClick(object sender, RoutedEventArgs e)
+        {
+            _cameracon.SnapOpt.Visibility = Visibility.Visible;
+        }
+
+        private void RecOptionsBtnClick(object sender, RoutedEventArgs e)
+        {
+            _cameracon.RecOpt.Visibility = Visibility.Visible;
+        }
+
         private void VideoRecBtnMouseEnter(object sender, System.Windows.Input.MouseEventArgs e)
         {
             // In RecReady or RecActive the record icon is left untouched on hover.

@@ -1068,7 +1068,7 @@ namespace Bralator.Media
         /// <returns></returns>
         public bool Record()
         {
-            if (PixelWidth == 0 || PixelWidth == 0)
+            if (PixelWidth == 0 || PixelHeight == 0)
                 return false;
             //Calculate recording parameters
             int fps = 25;
@@ -1319,8 +1319,8 @@ namespace Bralator.Media
                         // Check the recorded file into media list
                         MWnd.MediaCtrl.OnVideoFileAdd(_recFilePath,MediaType.AdHoc);
                     }
-                    // Else delete it
-                    else if (!string.IsNullOrEmpty(_recFilePath))
+                    // A recording with no frame written is deleted
+                    else if (elapsed == TimeSpan.Zero && !string.IsNullOrEmpty(_recFilePath))
                     {
                         File.Delete(_recFilePath);
                         return;
@@ -1423,7 +1423,7 @@ namespace Bralator.Media
                     catch (FormatException)
                     {
                         if (Message.WarningQuestion("Weighted Average Radius value not set, 1 will be used.")
-                            != MessageBoxResult.No)
+                            != MessageBoxResult.Yes)
                         {
                             MWnd.ALog.WriteWarning("Weighted Average Radius value not set, 1 will be used.");
                             return;
@@ -1577,7 +1577,7 @@ namespace Bralator.Media
             if (_recBlinkTimer != null)
             {
                 _recBlinkTimer.Stop();
-                _recBlinkTimer.Tick -= RecordIntervalTimerTick;
+                _recBlinkTimer.Tick -= RecBlinkTimerTick;
                 _recBlinkTimer = null;
             }
             if (_recIntTimer != null)

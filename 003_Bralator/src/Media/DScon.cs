@@ -878,7 +878,7 @@ namespace Bralator.Media
                 if (IsFocused)
                     _bitmapProvider.SetBitmapSource(bitmap, _videoScreen, this, MWnd.Hist);
                 else
-                    _bitmapProvider.SetBitmapSource(bitmap, _videoScreen, this);
+                    _bitmapProvider.SetBitmapSource(bitmap, _videoScreen, this, null);
 
                 MWnd.WSpace.MainPlotter.Dispatcher.BeginInvoke(DispatcherPriority.Background,
                                                                new SendOrPostCallback(delegate

@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 using AForge.Video.DirectShow;
-using LogNamespace;
 using Bralator.Filters;
 
 namespace Bralator.Media
@@ -207,7 +206,7 @@ namespace Bralator.Media
                     case "tiff":
                         OnImageAdd(f);
                         break;
-                    case "vmw":
+                    case "wmv":
                     case "dvr-ms":
                     case "mpeg":
                     case "mpg":
@@ -377,9 +376,9 @@ namespace Bralator.Media
         public void SetSnap(System.Drawing.Bitmap bmp, string add, bool inStack, System.Drawing.Imaging.ImageFormat imf)
         {
             // The file name is the UTC time down to the millisecond, 17 digits from year to
-            // millisecond. Two snaps taken in the same millisecond get the same name.
+            // millisecond, then the add suffix. Two snaps taken in the same millisecond get the same name.
             DateTime n = DateTime.UtcNow;
-            string fn = n.ToString("yyyyMMddHHmmssfff");
+            string fn = n.ToString("yyyyMMddHHmmssfff") + add;
             OnImageAdd(fn, HelperClass.BitmapToBytes(bmp, imf), inStack, null);
             // The bitmap is disposed here once it has been converted, so the caller must not use
             // it afterwards.
@@ -607,6 +606,10 @@ namespace Bralator.Media
             fRack = cCon.FltRack;
             rOpt = cCon.RecOpt;
             sOpt = cCon.SnapOpt;
+            // Dispose below closes the option windows the container still holds, so they are
+            // detached first to move to the new container.
+            cCon.RecOpt = null;
+            cCon.SnapOpt = null;
 
             DeleteHighlightFrame();
 
@@ -1412,7 +1415,7 @@ namespace Bralator.Media
             bool b = true;
             if (single)
             {
-                Cameracon cc = (Cameracon)CurrentMedia;
+                Cameracon cc = CurrentMedia as Cameracon;
                 if (cc != null)
                 {
                     if (cc.CamState == CameraconState.RecIdleRunning)
@@ -1597,7 +1600,7 @@ namespace Bralator.Media
             if (mc.MedType == MediaType.DSVideo)
             {
                 DShowCollection.Remove((DScon)mc);
-                if (VideoCollection.Count == 0)
+                if (DShowCollection.Count == 0)
                 {
                     CurrentMedia = null;
                 }

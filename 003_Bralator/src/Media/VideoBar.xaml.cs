@@ -206,7 +206,7 @@ namespace Bralator.Media {
         /// <param name="sender">Button, which fired the event.</param>
         /// <param name="e">Event arguments.</param>
         private void VideoPrevBtnClick(object sender, RoutedEventArgs e) {
-            if (_mediacon.MedType == MediaType.AVVideo) {
+            if (_mediacon.MedType == MediaType.MFVideo) {
                 // Named frameRate but holds one frame's duration in whole milliseconds. For
                 // example, 25 fps gives 40 and 29.97 fps gives 33.
                 var frameRate = (int) Math.Round(1000/_mediacon.FrameRate);
@@ -217,7 +217,7 @@ namespace Bralator.Media {
                 _mediacon.Position = _mediacon.Position.Add(new TimeSpan(0, 0, 0, 0, -frameRate));
             }
             else {
-                // Any non-AVVideo source is cast to DScon. Another type would throw
+                // Any non-MFVideo source is cast to DScon. Another type would throw
                 // InvalidCastException.
                 _mediacon.WaitStop = false;
                 ((DScon) _mediacon).StepBackward();
@@ -233,7 +233,7 @@ namespace Bralator.Media {
         private void VideoNextBtnClick(object sender, RoutedEventArgs e) {
             Cursor = Cursors.Wait;
 
-            if (_mediacon.MedType == MediaType.AVVideo) {
+            if (_mediacon.MedType == MediaType.MFVideo) {
                 var frameRate = (int) Math.Round(1000/_mediacon.FrameRate);
 
                 _mediacon.Pause();
@@ -253,7 +253,7 @@ namespace Bralator.Media {
         /// <param name="e">Event arguments.</param>
         private void VideoSeekSldPreviewMouseDown(object sender, MouseButtonEventArgs e) {
             // Setting _scrub first keeps SliderTimeTick from overwriting the dragged value.
-            // DirectShow playback pauses for the whole drag. AVVideo instead pauses and seeks on
+            // DirectShow playback pauses for the whole drag. MFVideo instead pauses and seeks on
             // each value change.
             _scrub = true;
 
@@ -274,7 +274,7 @@ namespace Bralator.Media {
             _scrub = false;
             _mediacon.Position = TimeSpan.FromMilliseconds((long) videoSeekSld.Value);
 
-            if (_mediacon.MedType == MediaType.AVVideo)
+            if (_mediacon.MedType == MediaType.MFVideo)
                 _mediacon.Start();
             else
                 _mediacon.OnCommand(CamCommand.Play);
@@ -295,8 +295,8 @@ namespace Bralator.Media {
             if (!_scrub)
                 return;
 
-            // Only AVVideo seeks live while dragging. DirectShow seeks once, on mouse up.
-            if (_mediacon.MedType == MediaType.AVVideo) {
+            // Only MFVideo seeks live while dragging. DirectShow seeks once, on mouse up.
+            if (_mediacon.MedType == MediaType.MFVideo) {
                 _mediacon.Pause();
                 _mediacon.Position = TimeSpan.FromMilliseconds((long) videoSeekSld.Value);
             }
@@ -308,7 +308,7 @@ namespace Bralator.Media {
         /// <param name="sender">Button, which fired the event.</param>
         /// <param name="e">Event arguments.</param>
         private void VideoStopBtnClick(object sender, RoutedEventArgs e) {
-            if (_mediacon.MedType == MediaType.AVVideo)
+            if (_mediacon.MedType == MediaType.MFVideo)
                 _mediacon.Stop();
             else
                 _mediacon.OnCommand(CamCommand.Stop);
@@ -323,7 +323,7 @@ namespace Bralator.Media {
         /// <param name="sender">Button, which fired the event.</param>
         /// <param name="e">Event arguments.</param>
         private void VideoPlayBtnClick(object sender, RoutedEventArgs e) {
-            if (_mediacon.MedType == MediaType.AVVideo) {
+            if (_mediacon.MedType == MediaType.MFVideo) {
                 if (_mediacon.VideoState == VideoControlState.Running)
                     _mediacon.Pause();
                 else
@@ -344,7 +344,7 @@ namespace Bralator.Media {
         }
 
         public void Repeat() {
-            _mediacon.RepMode = _mediacon.RepMode == RepeatMode.Repeat ? RepeatMode.Stop : RepeatMode.Repeat;
+            _mediacon.RepMode = _mediacon.RepMode == RepeatMode.Repeat ? RepeatMode.Norepeat : RepeatMode.Repeat;
             // A white background marks repeat as on.
             repeatBtn.Background = _mediacon.RepMode == RepeatMode.Repeat ? System.Windows.Media.Brushes.White : System.Windows.Media.Brushes.Transparent;
         }
@@ -365,10 +365,10 @@ namespace Bralator.Media {
             if (_mediacon.PixelWidth == 0 || _mediacon.PixelHeight == 0) 
                 return;
 
-            if (_mediacon.MedType == MediaType.AVVideo) {
+            if (_mediacon.MedType == MediaType.MFVideo) {
                 var bmp = ((Videocon) _mediacon).GetFrame();
 
-                _mediacon.MWnd.MediaCtrl.OnImageAdd(imgName + (_mediacon.MWnd.MediaCtrl.ImageCollection.Count + 1), bmp);
+                _mediacon.MWnd.MediaCtrl.OnImageAdd(imgName + (_mediacon.MWnd.MediaCtrl.ImageCollection.Count + 1), bmp, false, null);
             }
             else {
                 _mediacon.TakeSnapshots();

@@ -425,8 +425,8 @@ namespace Bralator.Media
 
         private void MpMediaEnded(object sender, EventArgs e)
         {
-            // Only Norepeat rewinds here; the player's play or pause state is left as it is.
-            if (RepMode == RepeatMode.Norepeat)
+            // Only Repeat rewinds here; the player's play or pause state is left as it is.
+            if (RepMode == RepeatMode.Repeat)
             {
                 _mediaPlayer.Position = TimeSpan.Zero;
             }
