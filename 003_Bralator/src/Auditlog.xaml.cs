@@ -87,6 +87,12 @@ namespace Bralator
             }
         }
 
+        private void MailBtnClick(object sender, RoutedEventArgs e)
+        {
+            // The link inside the button raises the same Click, which bubbles up to here.
+            SendMail();
+        }
+
         private void ClipBtnClick(object sender, RoutedEventArgs e)
         {
             Clipboard.SetData(DataFormats.Text, auditTb.Text);

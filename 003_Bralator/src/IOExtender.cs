@@ -147,6 +147,13 @@ namespace Bralator
                     }
                     else
                     {
+                        // At start-up, before a saved layout replaces it, the layout that
+                        // MainWindow.xaml gives is kept once as the default.
+                        if (!File.Exists(LayoutDataPath + "\\defLayout.xml"))
+                        {
+                            if (!Directory.Exists(LayoutDataPath)) Directory.CreateDirectory(LayoutDataPath);
+                            dm.SaveLayout(LayoutDataPath + "\\defLayout.xml");
+                        }
                         dm.RestoreLayout(LayoutDataPath + "\\layout.xml");
                     }
                 }

@@ -43,7 +43,7 @@ namespace Bralator
         private bool _viewMC, _viewTools, _viewMediaNfo, _viewZoomCtrl;
         private readonly bool _longSplash;
         private bool _enviroLoaded;
-        private double _controlsOpacity;
+        private double _controlsOpacity = 1.0;
 
         #endregion
 
@@ -848,7 +848,7 @@ namespace Bralator
             {
                 // MediaCollection also holds other media kinds. Only video files, with or without
                 // DirectShow, count here.
-                if (media.MedType != MediaType.DSVideo && media.MedType != MediaType.Video) continue;
+                if (media.MedType != MediaType.DSVideo && media.MedType != MediaType.MFVideo) continue;
                 if (!media.IsFocused)
                 {
                     var inWsp = media.Thumbnail.MediaConTB.ibWspChB.IsChecked;
@@ -900,6 +900,14 @@ namespace Bralator
         private void ZoomSldPreviewMouseUp(object sender, MouseButtonEventArgs e)
         {
             WSpace.Zooming = false;
+        }
+
+        private void ZoomSldValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+        {
+            // The slider's Minimum moves its value while InitializeComponent runs, before
+            // InitClasses has made the workspace. It zooms only while dragged (WSpace.Zooming).
+            if (WSpace == null) return;
+            WSpace.OnZoomSldValueChanged(e.NewValue);
         }
 
         private void ZoomToFillBtnClick(object sender, RoutedEventArgs e)
@@ -1374,7 +1382,7 @@ namespace Bralator
             var safe = MediaCtrl.CheckBeforeCamRemove(ref info, false);
             foreach (var m in MediaCtrl.MediaCollection)
             {
-                if (m.MedType != MediaType.Video && m.MedType != MediaType.DSVideo) continue;
+                if (m.MedType != MediaType.MFVideo && m.MedType != MediaType.DSVideo) continue;
                 if (m.VideoState != VideoControlState.Running) continue;
                 videos++;
                 safe = false;

@@ -672,7 +672,7 @@ namespace Bralator
         //This event fires when the mouse is double clicked
         private void MainPlotter_MouseDoubleClick(object sender, MouseButtonEventArgs e)
         {
-            if (MWnd.ModeCtrl.Mode == PlotterMode.Normal)
+            if (MWnd.ModeCtrl.Mode == PlotterMode.Zoom)
             {
                 return;
             }
@@ -756,7 +756,7 @@ namespace Bralator
         //this event fires when mouse left button is pressed on the plotter
         private void MainPlotter_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            if (MWnd.ModeCtrl.Mode == PlotterMode.Normal)
+            if (MWnd.ModeCtrl.Mode == PlotterMode.Zoom)
             {
                 return;
             }
@@ -1134,6 +1134,13 @@ namespace Bralator
             MainPlotter.AxisGrid.SetColor(new SolidColorBrush(c));
             // Grid opacity follows the colour's alpha. For example, A = 128 gives about 0.502.
             MainPlotter.AxisGrid.Opacity = (double)c.A / 255;
+        }
+
+        //This function sets the plotter background and foreground (axes text and ticks)
+        public void SetPlotterBrush(Brush background, Brush foreground)
+        {
+            MainPlotter.Background = background;
+            MainPlotter.Foreground = foreground;
         }
 
         //This function sets the ZC opacity

@@ -62,6 +62,13 @@ namespace Bralator
             {
             _wsp.Zooming = false;
             }
+        private void ZoomSldValueChanged(object sender, RoutedPropertyChangedEventArgs<double> e)
+            {
+            // The slider's Minimum moves its value while InitializeComponent runs, before the
+            // workspace is set. It zooms only while dragged (Zooming).
+            if (_wsp == null) return;
+            _wsp.OnZoomSldValueChanged(e.NewValue);
+            }
         private void ZoomSldPreviewKeyDown(object sender, KeyEventArgs e)
             {
             // Swallowing keys stops the slider from changing zoom by keyboard. The window's
