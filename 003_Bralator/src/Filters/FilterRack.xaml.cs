@@ -840,7 +840,8 @@ namespace Bralator.Filters
                     {
                         ((PseudoGrayLevel)_filterList[i]).Dispose();
                     }
-                    _filterList[i].Dispose();
+                    else
+                        _filterList[i].Dispose();
                     _filterList[i] = null;
                 }
                 _filterList.Clear();

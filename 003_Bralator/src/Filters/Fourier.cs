@@ -195,7 +195,7 @@ namespace Bralator.Filters
                     srcPointer =(byte*)(void*)bmpData.Scan0;
                     for (int y = 0; y < bitmapData.Height; y++)
                     {
-                        for (int x = 0; x < bitmapData.Width; x++)
+                        for (int x = 0; x < newX; x++)
                         {
                             if (y < imageHeight && x < imageWidth)
                             {

@@ -103,6 +103,7 @@ namespace Bralator.Filters
                         src += pF;
                         }
                         src += xOffset;
+                        tempPointer += tempData.Stride - width * 3;
                     }
                  // Read at apply time, so a slider change takes effect on the next frame.
                  _gamma.Gamma = gammaSld.Value;
@@ -123,6 +124,7 @@ namespace Bralator.Filters
                                     src += pF;
                                     }
                                     src += xOffset;
+                                    tempPointer += tempData.Stride - width * 3;
                                 }
                 }
             }

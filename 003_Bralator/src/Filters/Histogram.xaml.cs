@@ -50,7 +50,8 @@ namespace Bralator.Filters
             if (bypassChB.IsChecked == true) return;
             rDS = gDS = bDS = null;
             var bytes = new byte[bmp.PixelWidth * bmp.PixelHeight * 4];
-            bmp.CopyPixels(bytes, bmp.PixelWidth * 4, 0);
+            // A decoded JPEG frame has 3 bytes per pixel, so it is converted to the 4 that Process reads.
+            new FormatConvertedBitmap(bmp, PixelFormats.Bgr32, null, 0).CopyPixels(bytes, bmp.PixelWidth * 4, 0);
             Process(bytes);
         }
 

@@ -118,6 +118,7 @@ namespace Bralator.Filters
                         p += pixelSize;
                     }
                     p += offset;
+                    itmp_p += tmp_bd.Stride - width * 3;
                 }
 
                 //--Perform op on internal bd
@@ -139,6 +140,7 @@ namespace Bralator.Filters
                         p += pixelSize;
                     }
                     p += offset;
+                    itmp_p += tmp_bd.Stride - width * 3;
                 }
 
             }

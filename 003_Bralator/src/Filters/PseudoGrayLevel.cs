@@ -792,7 +792,7 @@ namespace Bralator.Filters
         
         #region Disposable
 
-        public void Dispose()
+        public override void Dispose()
         {
             // Afterwards the curves, arrays and list are null, so no other method may be called on
             // this instance.

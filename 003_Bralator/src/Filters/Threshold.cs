@@ -78,6 +78,9 @@ namespace Bralator.Filters
         protected override void FilterLoaded(Object sender, RoutedEventArgs e)
         {
             base.FilterLoaded(sender, e);
+            // The rack gives the filter its ID only after construction, so the per-filter group
+            // name is set again here; otherwise two Threshold filters in one rack share "group0".
+            _redRB.GroupName = _greenRB.GroupName = _blueRB.GroupName = "group" + ID;
         }
 
         //---------------------------------------------------------------------

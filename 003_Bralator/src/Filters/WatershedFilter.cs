@@ -50,6 +50,8 @@ namespace Bralator.Filters
 
                     p += 4;
                     p2 += 1;
+                    // The 8-bit rows are padded to a multiple of 4 bytes, which p2 steps over.
+                    if ((p2 - (byte*)bmpPtr) % bmpData.Stride == bitmapData.Width) p2 += bmpData.Stride - bitmapData.Width;
                 }
                 // Set on every call, just before the filter runs.
                 _watershedGrayscale.LabelCount = 20;
@@ -65,6 +67,7 @@ namespace Bralator.Filters
                     *(p + 1) = *p2;
                     *(p + 2) = *p2;
                     p += 4; p2 += 1;
+                    if ((p2 - (byte*)bmpPtr) % bmpData.Stride == bitmapData.Width) p2 += bmpData.Stride - bitmapData.Width;
                 }
 
 

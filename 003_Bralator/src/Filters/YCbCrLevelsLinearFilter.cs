@@ -282,10 +282,10 @@ namespace Bralator.Filters
             yOutputSlider.rightThumb.MouseMove += RightThumbMouseMove;
             yOutputSlider.SetColor(Brushes.Black);
 
-            yOutLeftLbl = new Label { Content = "1.000", Margin = new Thickness(15, 168, 0, 0) };
+            yOutLeftLbl = new Label { Content = "0.000", Margin = new Thickness(15, 168, 0, 0) };
             filterGrid.Children.Add(yOutLeftLbl);
 
-            yOutRightLbl = new Label { Content = "0.000", Margin = new Thickness(320, 168, 0, 0) };
+            yOutRightLbl = new Label { Content = "1.000", Margin = new Thickness(320, 168, 0, 0) };
             filterGrid.Children.Add(yOutRightLbl);
 
             Label yOutLbl = new Label

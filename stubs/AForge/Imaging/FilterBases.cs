@@ -50,8 +50,10 @@ namespace AForge.Imaging.Filters
     {
         protected sealed override void ProcessFilter(BitmapData imageData)
         {
+            // A region locked inside a larger bitmap keeps the bitmap's stride, so its last row
+            // is copied only up to its own width; past that the bitmap may already end.
             var source = new byte[imageData.Stride * imageData.Height];
-            Marshal.Copy(imageData.Scan0, source, 0, source.Length);
+            Marshal.Copy(imageData.Scan0, source, 0, imageData.Stride * (imageData.Height - 1) + imageData.Width * Pixels.PixelSize(imageData.PixelFormat));
             ProcessFilter(source, imageData);
         }
 
