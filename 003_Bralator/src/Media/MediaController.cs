@@ -493,6 +493,7 @@ namespace Bralator.Media
             // The address is read back from the tooltip, which OnIPCameraAdd set to the connection
             // address.
             c.Address = cCon.Thumbnail.ToolTip.ToString();
+            c.StreamType = (int)cCon.CamType;
             List<FilterParams> p = cCon.FltRack.GetParams();
             OnIPCameraAdd(c, p);
         }
@@ -505,6 +506,11 @@ namespace Bralator.Media
             MediaID++;
             cCon.MediaID = MediaID;
             cCon.Create(conn.Address, (CameraType)conn.StreamType);
+            // A clone brings the filters of the camera it was cloned from.
+            if (fList != null && fList.Count > 0)
+            {
+                cCon.FltRack.LoadRack(string.Empty, fList);
+            }
             CameraCollection.Add(cCon);
             cCon.Thumbnail.cloneBtn.Visibility = Visibility.Visible;
             cCon.Thumbnail.image.Source = new BitmapImage(new Uri("Icons/video.png", UriKind.Relative));
@@ -551,6 +557,8 @@ namespace Bralator.Media
             if (rOpt != null)
             {
                 cCon.RecOpt = rOpt;
+                // The moved window keeps its time-stamp box, which the new camera follows.
+                cCon.TimestampToBmp = rOpt.timeStampChB.IsChecked == true;
             }
 
             if (sOpt != null)
