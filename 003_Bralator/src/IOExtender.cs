@@ -552,7 +552,11 @@ namespace Bralator
                         {
                             inw = ireader.ReadString();
                             connection.Address = inw;
-                            camera = MWnd.MediaCtrl.OnIPCameraAdd(connection, null);
+                            // A USB camera's address is its device moniker, so it is opened as a
+                            // USB device again.
+                            camera = connection.StreamType == (int)CameraType.USB
+                                ? MWnd.MediaCtrl.OnUSBCameraAdd(new AForge.Video.DirectShow.VideoCaptureDevice(inw), connection.Name, inw)
+                                : MWnd.MediaCtrl.OnIPCameraAdd(connection, null);
                         }
                         if (ireader.Name == "ipcaminwsp")
                         {
@@ -1752,6 +1756,9 @@ namespace Bralator
                                         break;
                                 }
                             }
+                            // With closeAfter, a saved image is removed; a JPEG is removed by
+                            // JpegDlg once it is saved there.
+                            if (closeAfter && !imgMedia.IsChanged) mw.MediaCtrl.RemoveMedia(imgMedia);
                         }
                         catch (OutOfMemoryException ex)
                         {

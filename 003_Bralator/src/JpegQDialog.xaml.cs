@@ -112,6 +112,8 @@ namespace Bralator
             _bmp.Dispose();
             Visibility = Visibility.Collapsed;
             Screen.Source = _currImage;
+            // Saved on the way to removal (IOExtender.Save with closeAfter): the image goes now.
+            if (CloseAfter) _mWnd.MediaCtrl.RemoveMedia(null);
             }
         private void JpegDiscardBtnClick(object sender, RoutedEventArgs e)
             {

@@ -539,6 +539,8 @@ namespace Bralator
             // When the camera removal reports false, the workspace and the title are left as they
             // are.
             if (!ClearMedia()) return;
+            // Nothing is left to be current, so no removed media stays current in the status bar.
+            MediaCtrl.CurrentMedia = null;
             WSpace.ClearWorkspace();
             WSpace.ResetToPixels();
             Title = "Bralator";

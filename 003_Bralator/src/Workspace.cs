@@ -641,6 +641,7 @@ namespace Bralator
 
             angle.FinalizeAngle();
             angle.ID = _angleID;
+            angle.ObjName = name;
             Angles.Add(angle);
             angle.NormalColor = color;
             _angleID++;
@@ -783,9 +784,10 @@ namespace Bralator
                     break;
 
                 // While a polygon is being drawn, every left press adds a vertex. The mouse move
-                // only updates the pending point.
+                // only updates the pending point. The second press of the finishing double-click
+                // (ClickCount 2) adds none, as its first press has added the last vertex.
                 case PlotterMode.Polygon:
-                    if (_currPolygon != null && _drawing)
+                    if (_currPolygon != null && _drawing && e.ClickCount == 1)
                     {
                         _currPolygon.AddPoint(_start);
                     }
