@@ -1,6 +1,7 @@
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media;
 
@@ -83,55 +84,15 @@ namespace Bralator
 
         #endregion
 
-        #region Own buttons: the same steps as the main window's mode buttons
-
-        private void ZoomPanBtnClick(object sender, RoutedEventArgs e)
+        /// <summary>
+        /// Each button runs the main window's button of the same mode, named in its Tag, so both
+        /// windows take the same steps and stay in step.
+        /// </summary>
+        private void ModeBtnClick(object sender, RoutedEventArgs e)
         {
-            OnZoomPanClick(zoomPanBtn);
-            MWnd.MediaCtrl.OnMoveModeChanged(false);
+            var mainBtn = (Button)MWnd.FindName((string)((Button)sender).Tag);
+            mainBtn.RaiseEvent(new RoutedEventArgs(ButtonBase.ClickEvent));
         }
-
-        private void ZoomMoveBtnClick(object sender, RoutedEventArgs e)
-        {
-            OnZoomMoveClick(zoomMoveBtn);
-            MWnd.MediaCtrl.OnMoveModeChanged(true);
-        }
-
-        private void SelectionBtnClick(object sender, RoutedEventArgs e)
-        {
-            OnSelectionClick(selectionBtn);
-            MWnd.MediaCtrl.OnMoveModeChanged(false);
-        }
-
-        private void MarkerBtnClick(object sender, RoutedEventArgs e)
-        {
-            OnMarkerClick(markerBtn);
-            MWnd.markerObjTi.IsSelected = true;
-            MWnd.MediaCtrl.OnMoveModeChanged(false);
-        }
-
-        private void LineBtnClick(object sender, RoutedEventArgs e)
-        {
-            OnLineClick(lineBtn);
-            MWnd.lineObjTi.IsSelected = true;
-            MWnd.MediaCtrl.OnMoveModeChanged(false);
-        }
-
-        private void AngleBtnClick(object sender, RoutedEventArgs e)
-        {
-            OnAngleClick(angleBtn);
-            MWnd.angleObjTi.IsSelected = true;
-            MWnd.MediaCtrl.OnMoveModeChanged(false);
-        }
-
-        private void PolygonBtnClick(object sender, RoutedEventArgs e)
-        {
-            OnPolygonClick(polygonBtn);
-            MWnd.polygonObjTi.IsSelected = true;
-            MWnd.MediaCtrl.OnMoveModeChanged(false);
-        }
-
-        #endregion
 
         private void HideBtnClick(object sender, RoutedEventArgs e)
         {
