@@ -36,7 +36,7 @@ namespace Bralator.Tests
             }
         }
 
-        // F9: the global thresholds split the two levels; 8 bpp pixels read back through the palette.
+        // The global thresholds split the two levels; 8 bpp pixels read back through the palette.
         [Theory]
         [InlineData(typeof(OtsuThreshold))]
         [InlineData(typeof(SISThreshold))]
@@ -52,7 +52,7 @@ namespace Bralator.Tests
             }
         }
 
-        // F13: separate regions are separate blobs, each with its bounding box.
+        // Separate regions are separate blobs, each with its bounding box.
         [Fact]
         public void BlobCounterBoundsEachRegion()
         {
@@ -72,7 +72,7 @@ namespace Bralator.Tests
             }
         }
 
-        // F10: pixels outside the range are filled, black or in their own grey; inside ones stay.
+        // Pixels outside the range are filled, black or in their own grey; inside ones stay.
         [Fact]
         public void ColorFilteringFillsOutsideTheRange()
         {
@@ -92,7 +92,7 @@ namespace Bralator.Tests
             }
         }
 
-        // F12: erosion removes a lone bright pixel, dilatation grows it to its 3 x 3 square.
+        // Erosion removes a lone bright pixel, dilatation grows it to its 3 x 3 square.
         [Fact]
         public void ErosionAndDilatationUseTheThreeByThreeSquare()
         {

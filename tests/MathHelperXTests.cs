@@ -6,7 +6,7 @@ namespace Bralator.Tests
 {
     public class MathHelperXTests
     {
-        // W10: the angle measurement is the turn from the second vector to the first.
+        // The angle measurement is the turn from the second vector to the first.
         [Fact]
         public void GetAngleMeasuresTheTurnBetweenTwoVectors()
         {

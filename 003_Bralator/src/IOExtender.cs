@@ -851,9 +851,9 @@ namespace Bralator
                     {
                         foreach (Mediacon m in MWnd.MediaCtrl.MediaCollection)
                         {
-                            // Media are matched by MediaID. The saved order is restored only when
-                            // the ids given to the media while loading are the same as the ids
-                            // that were written.
+                            // Media are matched by MediaID. SaveWorkspace writes the id each
+                            // media gets while loading, so the ids match as long as every media
+                            // before it in the file loads.
                             if (m.MediaID == id)
                             {
                                 MWnd.WSpace.MainPlotter.Children.Add(m.VPanel);
@@ -1166,7 +1166,11 @@ namespace Bralator
                         tw.WriteStartElement("mediaorder");
                             // Only ViewPanel children are recorded, in the plotter's child order,
                             // and other chart elements are skipped. MediaOrder restores exactly
-                            // this order.
+                            // this order. ReadWorkspace numbers the media again from 1 in the
+                            // order they are written above, so each is recorded under that number.
+                            List<Mediacon> written = new List<Mediacon>(mw.MediaCtrl.ImageCollection);
+                            written.AddRange(mw.MediaCtrl.MediaCollection.Where(v => v.MedType == MediaType.MFVideo || v.MedType == MediaType.DSVideo));
+                            written.AddRange(mw.MediaCtrl.CameraCollection);
                             foreach (var ipe in mw.WSpace.MainPlotter.Children)
                             {
                                 var fwe = ipe as System.Windows.FrameworkElement;
@@ -1175,7 +1179,7 @@ namespace Bralator
                                 var c = vp as ViewPanel;
                                 var m = c.MediaCon;
                                 tw.WriteStartElement("mediaid");
-                                tw.WriteString(m.MediaID.ToString());
+                                tw.WriteString((written.IndexOf(m) + 1).ToString());
                                 tw.WriteEndElement();
                             }
                         tw.WriteEndElement();

@@ -749,8 +749,7 @@ namespace Bralator
 
         private void RemoveImageBtnClick(object sender, RoutedEventArgs e)
         {
-            if (MediaCtrl.CurrentMedia == null) return;
-            // The cast expects the current media to be an image.
+            if (!(MediaCtrl.CurrentMedia is Imagecon)) return;
             switch (MediaCtrl.AskForSave((Imagecon)MediaCtrl.CurrentMedia))
             {
                 case MessageBoxResult.Cancel: return;
@@ -1029,9 +1028,9 @@ namespace Bralator
                     break;
 
                 case Key.F1:
-                    // The relative path resolves against the process working directory and opens
-                    // with the shell's default handler.
-                    System.Diagnostics.Process.Start(@"help\vmqstart.html");
+                    // The help file lies beside the exe and opens with the shell's default
+                    // handler.
+                    System.Diagnostics.Process.Start(System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, @"help\vmqstart.html"));
                     break;
                 default:
                     break;

@@ -17,24 +17,13 @@ namespace Bralator
             _mWnd = mw;
         }
 
-        /// <summary>
-        /// Lists the video input devices present now, the first one selected.
-        /// </summary>
-        private void FillList()
-        {
-            devicesLb.ItemsSource = new FilterInfoCollection(FilterCategory.VideoInputDevice);
-            if (devicesLb.Items.Count > 0) devicesLb.SelectedIndex = 0;
-        }
-
         private void WindowIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
         {
-            // Listed each time the window is shown, so devices plugged in meanwhile appear.
-            if (IsVisible) FillList();
-        }
-
-        private void RefreshBtnClick(object sender, RoutedEventArgs e)
-        {
-            FillList();
+            // The video input devices present now are listed each time the window is shown, so
+            // devices plugged in meanwhile appear; the first one is selected.
+            if (!IsVisible) return;
+            devicesLb.ItemsSource = new FilterInfoCollection(FilterCategory.VideoInputDevice);
+            if (devicesLb.Items.Count > 0) devicesLb.SelectedIndex = 0;
         }
 
         private void AddBtnClick(object sender, RoutedEventArgs e)

@@ -677,10 +677,13 @@ namespace Bralator
             {
                 return;
             }
-            // Each double-click flips the drawing state. For lines, angles and polygons, the first
-            // double-click starts a shape and the next one finishes it. Shapes get an ID and join
-            // their collection only when finished.
-            _drawing = !_drawing;
+            // In Line, Angle and Polygon mode each double-click flips the drawing state: the first
+            // starts a shape and the next one finishes it. Shapes get an ID and join their
+            // collection only when finished, and are then let go so they are not drawn on again.
+            if (MWnd.ModeCtrl.Mode == PlotterMode.Line || MWnd.ModeCtrl.Mode == PlotterMode.Angle || MWnd.ModeCtrl.Mode == PlotterMode.Polygon)
+            {
+                _drawing = !_drawing;
+            }
             Point pos = e.GetPosition(this.MainPlotter);
             // The mouse position is relative to the whole plotter, including the vertical axis on
             // the left, so the axis width is removed before converting to data coordinates. The
@@ -709,6 +712,7 @@ namespace Bralator
                         _currLine.ID = _lineID;
                         _currLine.ObjName = "Line " + _lineID;
                         _lineID++;
+                        _currLine = null;
                        
                     }
                     break;
@@ -730,6 +734,7 @@ namespace Bralator
                         _currAngle.ObjName = "Angle " + _angleID;
                         _currAngle.HighLight(false);
                         _angleID++;
+                        _currAngle = null;
                     }
                    
                     break;
@@ -749,6 +754,7 @@ namespace Bralator
                         _currPolygon.ID = _polyID;
                         _currPolygon.ObjName = "Polygon " + _polyID;
                         _polyID++;
+                        _currPolygon = null;
                     }
                     break;
             }

@@ -840,8 +840,7 @@ namespace Bralator.Filters
                     {
                         ((PseudoGrayLevel)_filterList[i]).Dispose();
                     }
-                    else
-                        _filterList[i].Dispose();
+                    _filterList[i].Dispose();
                     _filterList[i] = null;
                 }
                 _filterList.Clear();

@@ -792,7 +792,7 @@ namespace Bralator.Filters
         
         #region Disposable
 
-        public override void Dispose()
+        public void Dispose()
         {
             // Afterwards the curves, arrays and list are null, so no other method may be called on
             // this instance.

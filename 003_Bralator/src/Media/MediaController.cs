@@ -1247,8 +1247,9 @@ namespace Bralator.Media
 
         /// <summary>
         /// Counts only Thumb children, so the index matches a position in the typed collection as
-        /// long as panel order equals collection order. Swap rebuilds the panel from the collection
-        /// to keep that true. Returns -1 when nothing is focused or the type has no panel.
+        /// long as panel order equals collection order. Swap rebuilds the image and camera panels
+        /// from their collections to keep that true; the video panel holds both video types and
+        /// is reordered in place. Returns -1 when nothing is focused or the type has no panel.
         /// </summary>
         private int GetActiveContainerIndex(MediaFileType type)
         {
@@ -1303,16 +1304,11 @@ namespace Bralator.Media
                     ic.SetFocus(true, true);
                     break;
                 case MediaFileType.Video:
-                    Videocon vc = VideoCollection[source];
-                    VideoCollection[source] = VideoCollection[dest];
-                    VideoCollection[dest] = vc;
-                    _mWnd.fileSP.Children.Clear();
-                    foreach (Videocon vc1 in VideoCollection)
-                    {
-                        vc1.SetFocus(false, false);
-                        _mWnd.fileSP.Children.Add(vc1.Thumbnail);
-                    }
-                    vc.SetFocus(true, true);
+                    // Media Foundation and DirectShow videos share the panel, so the focused
+                    // thumbnail is moved there, one place towards dest.
+                    UIElement vt = _mWnd.fileSP.Children[source];
+                    _mWnd.fileSP.Children.RemoveAt(source);
+                    _mWnd.fileSP.Children.Insert(dest, vt);
                     break;
                 case MediaFileType.Camera:
                     Cameracon cc = CameraCollection[source];
@@ -1360,7 +1356,7 @@ namespace Bralator.Media
 
         public void ShiftVideoUp()
         {
-            if (VideoCollection == null || VideoCollection.Count == 0)
+            if (VideoCollection.Count + DShowCollection.Count == 0)
             {
                 return;
             }
@@ -1373,12 +1369,12 @@ namespace Bralator.Media
 
         public void ShiftVideoDown()
         {
-            if (VideoCollection == null || VideoCollection.Count == 0)
+            if (VideoCollection.Count + DShowCollection.Count == 0)
             {
                 return;
             }
             int i = GetActiveContainerIndex(MediaFileType.Video);
-            if (i < VideoCollection.Count - 1 && i >= 0)
+            if (i < VideoCollection.Count + DShowCollection.Count - 1 && i >= 0)
             {
                 Swap(i, i + 1, MediaFileType.Video);
             }
@@ -1412,9 +1408,8 @@ namespace Bralator.Media
         
         /// <summary>
         /// Returns true when removal may go on. With single set, only CurrentMedia is checked, and
-        /// it must be a Cameracon or null because the cast throws otherwise. Without single, every
-        /// camera is checked. info is assigned a warning for running cameras and gets a warning for
-        /// recording cameras appended.
+        /// only when it is a Cameracon. Without single, every camera is checked. info is assigned a
+        /// warning for running cameras and gets a warning for recording cameras appended.
         /// </summary>
         public bool CheckBeforeCamRemove(ref string info, bool single)
         {
@@ -1730,6 +1725,11 @@ namespace Bralator.Media
             }
             iToDel.Clear();
             iToDel = null;
+            // A removed media does not stay current.
+            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
+            {
+                CurrentMedia = null;
+            }
             _mWnd.allInStackChB.IsChecked = false;
             _mWnd.allImgInWspChB.IsChecked = false;
             _mWnd.MediaNfo.infoText.Text = string.Empty;
@@ -1775,6 +1775,11 @@ namespace Bralator.Media
             }
             vToDel.Clear();
             vToDel = null;
+            // A removed media does not stay current.
+            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
+            {
+                CurrentMedia = null;
+            }
             if (MediaCollection.Count == 0)
             {
                 DeleteHighlightFrame();
@@ -1810,7 +1815,8 @@ namespace Bralator.Media
                 {
                     if ((int)_tviCollection[j].Tag == cce.MediaID)
                     {
-                        _mWnd.ipTvi.Items.Remove(_tviCollection[j]);
+                        // IP and USB cameras sit under different branches.
+                        ((ItemsControl)_tviCollection[j].Parent).Items.Remove(_tviCollection[j]);
                         _tviCollection.RemoveAt(j);
                     }
 
@@ -1827,6 +1833,11 @@ namespace Bralator.Media
             }
             cToDel.Clear();
             cToDel = null;
+            // A removed media does not stay current.
+            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
+            {
+                CurrentMedia = null;
+            }
             if (MediaCollection.Count == 0)
             {
                 DeleteHighlightFrame();

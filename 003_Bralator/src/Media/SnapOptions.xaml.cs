@@ -10,14 +10,35 @@ namespace Bralator.Media
 	{
 		public Mediacon MedCon { get; set; }
 		
-		public StackingMethod Stacking { get; set; }
+		private StackingMethod _stacking;
+		
+		/// <summary>
+		/// The radio buttons follow the method as soon as it is set.
+		/// </summary>
+		public StackingMethod Stacking {
+			get { return _stacking; }
+			set {
+				_stacking = value;
+				switch (_stacking) {
+					case StackingMethod.Median:
+						medRb.IsChecked = true;
+						break;
+					case StackingMethod.Average:
+						avgRb.IsChecked = true;
+						break;
+					case StackingMethod.WeightedAverage:
+						wavgRb.IsChecked = true;
+						break;
+				}
+			}
+		}
 		
 		public bool ReadyToClose { get; set; }
 		
 		public SnapOptions(Mediacon mc)
 		{
-			Stacking = StackingMethod.Median;
 			InitializeComponent();
+			Stacking = StackingMethod.Median;
 			MedCon = mc;
 		}
 		
@@ -81,21 +102,6 @@ namespace Bralator.Media
 				deleteSource.IsEnabled = false;
 				deleteSource.IsChecked = false;
 				stackBtn.IsEnabled = true;
-			}
-		}
-		
-		void WindowLoaded(object sender, RoutedEventArgs e)
-		{
-			switch (Stacking) {
-				case StackingMethod.Median:
-					medRb.IsChecked = true;
-					break;
-				case StackingMethod.Average:
-					avgRb.IsChecked = true;
-					break;
-				case StackingMethod.WeightedAverage:
-					wavgRb.IsChecked = true;
-					break;
 			}
 		}
 		
