@@ -1725,11 +1725,7 @@ namespace Bralator.Media
             }
             iToDel.Clear();
             iToDel = null;
-            // A removed media does not stay current.
-            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
-            {
-                CurrentMedia = null;
-            }
+            ForgetRemovedCurrent();
             _mWnd.allInStackChB.IsChecked = false;
             _mWnd.allImgInWspChB.IsChecked = false;
             _mWnd.MediaNfo.infoText.Text = string.Empty;
@@ -1775,11 +1771,7 @@ namespace Bralator.Media
             }
             vToDel.Clear();
             vToDel = null;
-            // A removed media does not stay current.
-            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
-            {
-                CurrentMedia = null;
-            }
+            ForgetRemovedCurrent();
             if (MediaCollection.Count == 0)
             {
                 DeleteHighlightFrame();
@@ -1833,11 +1825,7 @@ namespace Bralator.Media
             }
             cToDel.Clear();
             cToDel = null;
-            // A removed media does not stay current.
-            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
-            {
-                CurrentMedia = null;
-            }
+            ForgetRemovedCurrent();
             if (MediaCollection.Count == 0)
             {
                 DeleteHighlightFrame();
@@ -1846,6 +1834,17 @@ namespace Bralator.Media
             _mWnd.MediaNfo.infoText.Text = string.Empty;
             PlayAllCameras = false;
             return true;
+        }
+
+        /// <summary>
+        /// Once media are removed in bulk, a removed media does not stay current.
+        /// </summary>
+        private void ForgetRemovedCurrent()
+        {
+            if (CurrentMedia != null && !MediaCollection.Contains(CurrentMedia))
+            {
+                CurrentMedia = null;
+            }
         }
 
         public void OnMoveModeChanged(bool move)
