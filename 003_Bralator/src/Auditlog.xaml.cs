@@ -82,8 +82,9 @@ namespace Bralator
                 message.BodyEncoding = Encoding.UTF8;
                 client.Send(message);
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                WriteError("Sending the log failed: " + ex.Message);
             }
         }
 

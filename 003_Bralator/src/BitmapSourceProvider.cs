@@ -114,8 +114,10 @@ namespace Bralator
         /// </summary>
         private void Reset()
         {
-            // Drops the mapped view and the bitmap wrapper, and zeroes the sizes, so the next
-            // frame rebuilds them and recomputes stride and length before using them.
+            // Closes the section, drops the mapped view and the bitmap wrapper, and zeroes the
+            // sizes, so the next frame rebuilds them and recomputes stride and length before
+            // using them.
+            CloseHandle(_section);
             _section = IntPtr.Zero;
             UnmapViewOfFile(_map);
             _map = IntPtr.Zero;
@@ -241,7 +243,7 @@ namespace Bralator
         {
             // Same copy path without panel resizing, histogram or empty-frame check. Section, view
             // and buffer are created only while their fields are empty, so later calls reuse the
-            // ones sized by the first frame until Reset runs.
+            // ones sized by the first frame until a bitmap of another size resets them.
             int width = bmp.Width;
             int height = bmp.Height;
 
@@ -256,6 +258,8 @@ namespace Bralator
 
             _mWnd.WSpace.MainPlotter.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new System.Threading.SendOrPostCallback(delegate
             {
+                // A bitmap of another size needs a new section, view and buffer.
+                if (_imgBuffer != null && (_imgBuffer.PixelWidth != width || _imgBuffer.PixelHeight != height)) Reset();
                 _stride = width * (PixelFormats.Bgr32.BitsPerPixel / 8); //number of bytes in a row
                 _length = height * _stride; //bytes of image (stride * rows)
 
@@ -435,6 +439,9 @@ namespace Bralator
 
                 if (_section == IntPtr.Zero)
                 {
+                    // As in the video overload, the first frame may already match the panel size.
+                    _stride = width * (PixelFormats.Gray8.BitsPerPixel / 8);
+                    _length = height * _stride;
                     _section = CreateFileMapping(new IntPtr(-1), IntPtr.Zero, 0x04, 0, (uint)_length, null);
                     if (_section == IntPtr.Zero) return;
                 }

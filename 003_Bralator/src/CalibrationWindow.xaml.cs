@@ -145,6 +145,7 @@ namespace Bralator
             }
             catch (Exception)
             {
+                reader.Close();
                 return;
             }
 

@@ -131,6 +131,11 @@ namespace Bralator
                     _raspiCtrl.cfxUTb.Text = "U";
                     u = -1;
                 }
+                catch (System.OverflowException)
+                {
+                    // Beyond the int range: clamped below if positive, dropped if negative.
+                    u = _raspiCtrl.cfxUTb.Text.Trim().StartsWith("-") ? -1 : 256;
+                }
                 try
                 {
                     v = int.Parse(_raspiCtrl.cfxVTb.Text);
@@ -139,6 +144,10 @@ namespace Bralator
                 {
                     _raspiCtrl.cfxVTb.Text = "V";
                     v = -1;
+                }
+                catch (System.OverflowException)
+                {
+                    v = _raspiCtrl.cfxVTb.Text.Trim().StartsWith("-") ? -1 : 256;
                 }
 
                 // Values above 255 are clamped, and the clamped value is written back to the box.

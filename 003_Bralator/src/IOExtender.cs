@@ -346,6 +346,7 @@ namespace Bralator
                             if (ireader.Name == "imgfilename")
                             {
                                 inw = ireader.ReadString();
+                                icon = null;
                                 try
                                 {
                                     icon = MWnd.MediaCtrl.OnImageAdd(inw);
@@ -370,6 +371,9 @@ namespace Bralator
                                     icon.OnMediaLoaded(icon);
                                     icon.Thumbnail.MediaConTB.ibWspChB.IsChecked = true;
                                 }
+                                // A visible image that failed to load comes off the count of the
+                                // first pass, which may then be reached.
+                                else if (vpVis && --_wspMediaToLoad == _wspMediaLoaded) OnAllMediaLoaded();
                             }
                             
                             // The x value is only stored here. It is parsed together with y when
@@ -416,7 +420,7 @@ namespace Bralator
                                 // imgfrypos is the last element written for an image that has a
                                 // filter rack, so the reference is dropped here. For an image
                                 // without a rack, icon keeps pointing at it until the next
-                                // imgfilename replaces it.
+                                // imgfilename drops it.
                                 icon = null;
                             }
                         #endregion
@@ -433,6 +437,7 @@ namespace Bralator
                             if (ireader.Name == "vidfilename")
                             {
                                 inw = ireader.ReadString();
+                                vicon = null;
                                 try
                                 {
                                     vicon = MWnd.MediaCtrl.OnVideoFileAdd(inw, mtype);
@@ -446,13 +451,14 @@ namespace Bralator
                             }
                             if (ireader.Name == "vidinwsp")
                             {
-                                if (vicon == null) continue;
                                 inw = ireader.ReadString();
                                 var vpVis = bool.Parse(inw);
                                 // Only subscribes here. The checkbox is ticked and the count
                                 // raised in MediaLoaded, once the video reports that it has
-                                // loaded.
-                                if (vpVis) vicon.MediaLoaded += MediaLoaded;
+                                // loaded. A visible video that failed to load comes off the count
+                                // of the first pass, as an image does.
+                                if (vpVis && vicon != null) vicon.MediaLoaded += MediaLoaded;
+                                else if (vpVis && --_wspMediaToLoad == _wspMediaLoaded) OnAllMediaLoaded();
                             }
 
                             if (ireader.Name == "vidxpos")
@@ -589,10 +595,13 @@ namespace Bralator
                                     System.Threading.Thread.Sleep(100);
                                     count++;
                                 }
+                                // A removed camera comes off the count of the first pass, and the
+                                // rest of the file is still read.
                                 if (ta)
                                 {
                                     camera = null;
-                                    break;
+                                    if (--_wspMediaToLoad == _wspMediaLoaded) OnAllMediaLoaded();
+                                    continue;
                                 }
                                 // Unlike a video, the camera is subscribed only after its stream
                                 // has produced a size, and its workspace checkbox is set here at
@@ -635,7 +644,7 @@ namespace Bralator
                         if (ireader.Name == "ipfrypos")
                         {
                             inw = ireader.ReadString();
-                            camera.FltRack.Top = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
+                            if (camera != null) camera.FltRack.Top = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
                         }
                         if (ireader.Name == "ipfilepath")
                         {
@@ -711,7 +720,7 @@ namespace Bralator
                         if (ireader.Name == "iproypos")
                         {
                             inw = ireader.ReadString();
-                            camera.RecOpt.Top = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
+                            if (camera != null) camera.RecOpt.Top = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
                         }
 
                         if (ireader.Name == "ipsoframesleft")
@@ -772,7 +781,7 @@ namespace Bralator
                         if (ireader.Name == "ipsoypos")
                         {
                             inw = ireader.ReadString();
-                            camera.SnapOpt.Top = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
+                            if (camera != null) camera.SnapOpt.Top = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
                         }
                         #endregion
 
@@ -833,9 +842,10 @@ namespace Bralator
                     // MediaLoaded again later.
                     media.MediaLoaded -= MediaLoaded;
                     _wspMediaLoaded++;
-                    // Fires on exact equality with the count from the first pass, for example on
-                    // the third of three visible media. A workspace with no visible media
-                    // subscribes nothing, so the event is not raised and MediaOrder does not run.
+                    // Fires on exact equality with the count from the first pass, less the media
+                    // that failed to load, for example on the third of three visible media. A
+                    // workspace with no visible media subscribes nothing, so the event is not
+                    // raised and MediaOrder does not run.
                     if (_wspMediaLoaded == _wspMediaToLoad) OnAllMediaLoaded();
                 }
 
@@ -1454,6 +1464,7 @@ namespace Bralator
                             clst.Clear();
                         }
                     }
+                    reader.Close();
 
                     // The points above go in exactly as stored, and these calls then receive the
                     // current ratio and units.

@@ -21,6 +21,8 @@ namespace Bralator
         public System.Windows.Controls.Image Screen;
         private BitmapImage _currImage;
         private MainWindow _mWnd;
+        // The image being saved; the user may pick other media while the dialog is open.
+        private Imagecon _media;
         #endregion
 
         #region Properties
@@ -52,6 +54,7 @@ namespace Bralator
             // discard.
             _currImage = (BitmapImage) Screen.Source;
             _mWnd = mw;
+            _media = (Imagecon) mw.MediaCtrl.CurrentMedia;
             }
         public void SaveAll()
             {
@@ -61,9 +64,11 @@ namespace Bralator
                 {
                 if (i.IsFocused)
                     {
-                    _bmp = new Bitmap((System.Drawing.Image) HelperClass.BytesToBitmap(i.ByteImage));
+                    if (_bmp != null) _bmp.Dispose();
+                    using (var decoded = HelperClass.BytesToBitmap(i.ByteImage)) _bmp = new Bitmap(decoded);
                     _fileName = i.MediaName + ".jpg";
                     PreviewAndSave((long) jpegQSld.Value, true);
+                    i.IsChanged = false;
                     Visibility = Visibility.Collapsed;
                     Screen.Source = _currImage;
                     }
@@ -84,7 +89,8 @@ namespace Bralator
                 // ones from Init or SaveAll.
                 _bmp.Dispose();
                 _fileName = string.Empty;
-                ((Imagecon) _mWnd.MediaCtrl.CurrentMedia).IsChanged = false;
+                // SaveAll marks each snapshot it saves; a single save is of the image given to Init.
+                if (!SaveAllImg) _media.IsChanged = false;
 	            }
             else
 	            {
@@ -113,7 +119,7 @@ namespace Bralator
             Visibility = Visibility.Collapsed;
             Screen.Source = _currImage;
             // Saved on the way to removal (IOExtender.Save with closeAfter): the image goes now.
-            if (CloseAfter) _mWnd.MediaCtrl.RemoveMedia(null);
+            if (CloseAfter) _mWnd.MediaCtrl.RemoveMedia(_media);
             }
         private void JpegDiscardBtnClick(object sender, RoutedEventArgs e)
             {

@@ -1409,6 +1409,14 @@ namespace Bralator
             // Closing is refused until WindowLoaded has finished, which also covers the splash
             // fades.
             if (!_enviroLoaded) { e.Cancel = true; return; }
+            // This is checked before the media prompts, so a refused close removes no images.
+            // While the Filter2Video module runs, closing is refused with an error.
+            if (FltVid.Processing)
+            {
+                Message.Error("Filter2Video module in process, stop it first or wait for processing finished.");
+                e.Cancel = true;
+                return;
+            }
             var info = string.Empty;
             // The question appears only when something is still running. Answering No cancels
             // closing.
@@ -1418,14 +1426,6 @@ namespace Bralator
             }
             // A false result from removing the images cancels closing.
             if (!MediaCtrl.OnSnapsDelete(false)) { e.Cancel = true; return; }
-            // This is checked after the media prompts. While the Filter2Video module runs, closing
-            // is refused with an error.
-            if (FltVid.Processing)
-            {
-                Message.Error("Filter2Video module in process, stop it first or wait for processing finished.");
-                e.Cancel = true;
-                return;
-            }
             try
             {
                 // Layout, positions and view settings are written here and read back at start-up

@@ -537,8 +537,9 @@ namespace Bralator
         public void ResetPlotter()
         {
             DataRect dr = GetWorkspaceRect();
+            if (dr == DataRect.Empty) return;
             MainPlotter.Visible = dr.ZoomInToCenter(1.0f);
-            UpdateZoomControl(this.GetWorkspaceRect().Height);
+            UpdateZoomControl(dr.Height / MWnd.CalWnd.Ratio);
         }
         #endregion
 

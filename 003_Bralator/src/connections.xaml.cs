@@ -139,10 +139,10 @@ namespace Bralator
         {
             if (connectionsCb.SelectedItem == null) return;
 
-            // Matches by name, so with duplicate names the last match wins.
+            // Matches by index, as Connect does, so duplicate names cannot pick another entry.
             foreach (var connection in _connections)
             {
-                if (connection.Name == connectionsCb.SelectedItem.ToString())
+                if (_connections.IndexOf(connection) == connectionsCb.SelectedIndex)
                 {
                     connAddressLbl.Text = connection.Address;
                     streamTypeCb2.SelectedIndex = connection.StreamType;

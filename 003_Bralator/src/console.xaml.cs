@@ -90,8 +90,10 @@ namespace Bralator
                 var asyncRes = cmd.BeginExecute(ar =>
                 {
                     WriteLine(cmd.CommandText);
-                    if (!string.IsNullOrEmpty(cmd.Result))
-                        WriteLine(cmd.Result);
+                    // Locked so the Dispose below cannot free the output while it is read here.
+                    lock (cmd)
+                        if (!string.IsNullOrEmpty(cmd.Result))
+                            WriteLine(cmd.Result);
 
                     if (bw != null)
                     {
@@ -121,6 +123,11 @@ namespace Bralator
             catch (Exception exc)
             {
                 WriteLine(exc.ToString());
+            }
+            finally
+            {
+                // Every command ends here; the callback above may still run on its own thread.
+                lock (cmd) cmd.Dispose();
             }
         }
 

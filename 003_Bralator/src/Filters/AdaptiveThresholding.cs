@@ -216,6 +216,7 @@ namespace Bralator.Filters
                     destination += offset;
                     source += srcOffset;
                 }
+                image.UnlockBits(srcData);
             }finally
             {
                 // The grey copy is a new bitmap created here, and it is released even if

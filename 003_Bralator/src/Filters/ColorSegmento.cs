@@ -283,13 +283,16 @@ namespace Bralator.Filters
 
 			// Works on a clone, so later changes to the caller's bitmap leave the sampled pixels
 			// untouched.
+			Bitmap old = _bitmap;
 			_bitmap = (Bitmap)bmp.Clone();
 
 			// GetColor updates WPF elements, so it runs through the plotter's dispatcher. Invoke
-			// waits until it has run.
+			// waits until it has run. The previous clone is disposed there too, on the thread
+			// where SetColor and GetColor read it.
 			FltRack.MWnd.WSpace.MainPlotter.Dispatcher.Invoke(DispatcherPriority.Background,
 				new System.Threading.SendOrPostCallback(delegate
 				{
+					if (old != null) old.Dispose();
                     GetColor();
 				})
 			, null);

@@ -49,6 +49,7 @@ namespace Bralator.Filters
         public FilterRack FltRack { get; set; }
 
         public FilterBase(FilterRack fr)
+            : this()
         {
             FltRack = fr;
         }

@@ -754,7 +754,9 @@ namespace Bralator.Filters
 
             foreach (FilterBase filter in _filterList)
             {
+                filter.Unload();
                 filterSp.Children.Remove(filter);
+                filter.Dispose();
             }
             _filterList.Clear();
 
@@ -783,7 +785,9 @@ namespace Bralator.Filters
 
             foreach (FilterBase filter in _filterList)
             {
+                filter.Unload();
                 filterSp.Children.Remove(filter);
+                filter.Dispose();
             }
 
             _filterList.Clear();

@@ -174,16 +174,23 @@ namespace Bralator.Filters
                         }
                         dstPointer++;
                     }
+                    // Each row skips its padding: the frame's past its width, the 8-bit one past newX.
+                    srcPointer += bitmapData.Stride - imageWidth * 4;
+                    dstPointer += gbitmapData.Stride - newX;
                 }
 
                 ComplexImage cImage = ComplexImage.FromBitmap(gbitmapData);
+                image.UnlockBits(gbitmapData);
                 cImage.ForwardFourierTransform();
                 // The spectrum is shown before filtering, so the display always has the unfiltered
                 // frequencies.
                 using (Bitmap fi = cImage.ToBitmap()) _bmpProvider.SetBitmapSource(fi, _fourierImage);
 
-                // apply filter
-                FrequencyFilter filter = new FrequencyFilter(new IntRange((int)_redLoPassSld.Value, 128));
+                // apply filter: the sliders are ring diameters on the overlay, across which the
+                // longer side of the spectrum is shown, and the filter keeps radii in spectrum
+                // pixels from the high-pass up to the low-pass one.
+                int side = Math.Max(newX, newY);
+                FrequencyFilter filter = new FrequencyFilter(new IntRange((int)(RedHiPassFactor * side / 2), (int)(RedLoPassFactor * side / 2)));
                 filter.Apply(cImage);
 
                 // get filtered image
@@ -199,12 +206,14 @@ namespace Bralator.Filters
                         {
                             if (y < imageHeight && x < imageWidth)
                             {
-                                *(dstPointer + 1) = *(srcPointer + 1);
+                                *(dstPointer + 1) = *srcPointer;
 
                                 dstPointer += 4;
                             }
                             srcPointer++;
                         }
+                        srcPointer += bmpData.Stride - newX;
+                        dstPointer += bitmapData.Stride - imageWidth * 4;
                     }
                     finalImage.UnlockBits(bmpData);
                 }

@@ -126,6 +126,7 @@ namespace Bralator.Filters
                                     src += xOffset;
                                     tempPointer += tempData.Stride - width * 3;
                                 }
+                c.UnlockBits(tempData);
                 }
             }
         protected override void InitGUI()

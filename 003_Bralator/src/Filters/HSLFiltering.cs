@@ -326,11 +326,11 @@ namespace Bralator.Filters
             // refreshed whichever slider moved.
             if (hueSlider.Sliding || satSlider.Sliding || lumSlider.Sliding)
             {
-                // Values come from _hsl, which AppyInPlace updates from the sliders, so the labels
-                // show the ranges last used on a frame.
-                hueRightLbl.Content = Math.Round((double) _hsl.Hue.Max, 2);
-                satRightLbl.Content = Math.Round(_hsl.Saturation.Max, 2);
-                lumRightLbl.Content = Math.Round(_hsl.Luminance.Max, 2);
+                // Values are scaled from the slider positions as AppyInPlace scales them, so the
+                // labels follow the thumbs even while bypass is checked.
+                hueRightLbl.Content = Hue(hueSlider.RightPosition);
+                satRightLbl.Content = Math.Round(satSlider.RightPosition / 255.0f, 2);
+                lumRightLbl.Content = Math.Round(lumSlider.RightPosition / 255.0f, 2);
                 ParamChanged();
             }
         }
@@ -339,9 +339,9 @@ namespace Bralator.Filters
         {
             if (hueSlider.Sliding || satSlider.Sliding || lumSlider.Sliding)
             {
-                hueLeftLbl.Content = Math.Round((double) _hsl.Hue.Min, 2);
-                satLeftLbl.Content = Math.Round(_hsl.Saturation.Min, 2);
-                lumLeftLbl.Content = Math.Round(_hsl.Luminance.Min, 2);
+                hueLeftLbl.Content = Hue(hueSlider.LeftPosition);
+                satLeftLbl.Content = Math.Round(satSlider.LeftPosition / 255.0f, 2);
+                lumLeftLbl.Content = Math.Round(lumSlider.LeftPosition / 255.0f, 2);
                 ParamChanged();
             }
         }

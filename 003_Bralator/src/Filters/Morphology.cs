@@ -142,7 +142,7 @@ namespace Bralator.Filters
                     p += offset;
                     itmp_p += tmp_bd.Stride - width * 3;
                 }
-
+                tmp_bitmap.UnlockBits(tmp_bd);
             }
             finally
             {

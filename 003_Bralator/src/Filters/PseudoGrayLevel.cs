@@ -336,6 +336,8 @@ namespace Bralator.Filters
                 case Key.Down:
                     LutNext();
                     break;
+                default:
+                    return;
             }
             e.Handled = true;
         }
@@ -412,13 +414,13 @@ namespace Bralator.Filters
                 this.Cursor = Cursors.Wait;
                 try
                 {
-                    // An exception stops the loop at the failing file. Files before it stay
-                    // loaded, and the cursor is reset either way.
+                    // An exception stops the loop at the failing file and is shown. Files before it
+                    // stay loaded, and the cursor is reset either way.
                     foreach (String fs in ofd.FileNames) { AddLUT(fs); }
                 }
                 catch (Exception ex)
                 {
-                    ex.ToString();
+                    Message.Error(ex.Message);
                 }
                 this.Cursor = Cursors.Arrow;
             }
@@ -433,6 +435,12 @@ namespace Bralator.Filters
                 Message.Error("Error loading table "+HelperClass.GetFileName(fn)+", unknown file format!");
                 return;
             }
+            // A saved rack can name a table file that has since been moved or deleted.
+            if (!File.Exists(fn))
+            {
+                Message.Error("Error loading table "+HelperClass.GetFileName(fn)+", file not found!");
+                return;
+            }
 
             Bralator.LUTContainer del = new Bralator.LUTContainer();
 
@@ -443,6 +451,8 @@ namespace Bralator.Filters
             if (ext == ".lut")
             {
                 bmpLut = LUTFromImageJ(fn);
+                // An unreadable text table has been reported already and is not added.
+                if (bmpLut == null) { return; }
             }
             else
             {
@@ -507,19 +517,21 @@ namespace Bralator.Filters
                 OnLutSelection(selectIc);
             }
 
-            // Removing the last table restores the identity curves, the initial name and the
-            // preview strip.
+            // Removing the last table restores the identity tables and curves, the initial name
+            // and the preview strip.
             if (_lutList.Count == 0)
             {
                 _redDataSource.Collection.Clear();
                 _greenDataSource.Collection.Clear();
                 _blueDataSource.Collection.Clear();
                 FillDataSources();
+                InitColorArrays();
 
                 lutNameTb.Text = "Initial Grayscale";
                 _currentLUT = string.Empty;
                 
-                CreateLUT();
+                // Queued behind the points FillDataSources appends, so the curves are full by then.
+                FltRack.Dispatcher.BeginInvoke(new Action(CreateLUT));
             }
 
             if (FltRack == null) { return; }
@@ -598,9 +610,9 @@ namespace Bralator.Filters
                                          {
                                              // Column i of the table picture becomes entry i, read
                                              // from row 5. The picture must be at least 6 pixels
-                                             // high and at most 256 wide, and entries past its
-                                             // width keep their earlier values.
-                                             for (int i = 0; i < bmp.Width; i++)
+                                             // high; columns past 256 are not used, and entries
+                                             // past its width keep their earlier values.
+                                             for (int i = 0; i < bmp.Width && i < 256; i++)
                                              {
                                                  System.Drawing.Color c = bmp.GetPixel(i, 5);
 
@@ -672,7 +684,7 @@ namespace Bralator.Filters
                 int i = 0;
                 while ((tempLut = sr.ReadLine()) != null)
                 {
-                    if (tempLut == String.Empty) { continue; }
+                    if (String.IsNullOrWhiteSpace(tempLut)) { continue; }
                     // Only the first 256 data lines are read.
                     if (i > 255) { break; }
                     // Tabs and spaces both separate columns, and runs of them count once.
@@ -686,6 +698,8 @@ namespace Bralator.Filters
                         if (l < 3)
                         {
                             Message.Error("Unable to read " + HelperClass.GetFileNameOnly(fn) + " unknown format or corrupted file");
+                            ret.Dispose();
+                            return null;
                         }
                         for (int j = 0; j < ret.Height; j++)
                         {

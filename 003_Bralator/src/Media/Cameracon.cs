@@ -519,12 +519,13 @@ namespace Bralator.Media
                 return;
             }
             // Without a running timer, each call toggles snapping. Turning it off restores the
-            // frames-left box from _snapAux.
+            // frames-left box from _snapAux and ends here, so no timer starts again.
             _snapping = !_snapping;
             if (!_snapping)
             {
                 SnapOpt.framesLeftTb.Text = _snapAux.ToString();
                 _snapTimer.Stop();
+                return;
             }
             try
             {
@@ -577,20 +578,21 @@ namespace Bralator.Media
 
         void StopBwDoWork(object sender, DoWorkEventArgs e)
         {
-            if (VPlayer == null)
+            // Dispose may clear VPlayer and _timer on the UI thread meanwhile, so each is read once.
+            VideoSourcePlayer player = VPlayer;
+            if (player == null)
                 return;
             // USB devices are polled until they report stopped. Other sources get no extra wait
             // before the result is logged.
-            VPlayer.SignalToStop();
-            VPlayer.Stop();
+            player.SignalToStop();
+            player.Stop();
             if (CamType == CameraType.USB)
-                WaitForStop();
-            if (VPlayer != null && !VPlayer.IsRunning)
+                WaitForStop(player);
+            if (!player.IsRunning)
                 MWnd.ALog.WriteInfo(MediaName + " Stopped.");
             else
                 MWnd.ALog.WriteInfo(MediaName + " Stop Failed.");
-            if (_timer != null)
-                _timer.Stop();
+            _timer?.Stop();
         }
 
         /// <summary>
@@ -607,13 +609,13 @@ namespace Bralator.Media
             VPlayer.SignalToStop();  
         }
 
-        void WaitForStop()
+        void WaitForStop(VideoSourcePlayer player)
         {
             // Polls at most 5 times, 800 ms apart (about 4 s), and returns even if the source is
             // still running.
             for (int i = 0; i < 5; i++)
             {
-                if (!VPlayer.IsRunning)
+                if (!player.IsRunning)
                     break;
                 else
                     System.Threading.Thread.Sleep(800);
@@ -1163,7 +1165,7 @@ namespace Bralator.Media
                     {
                         File.Delete(_recFilePath);
                     }
-                    catch (UnauthorizedAccessException e)
+                    catch (Exception e) when (e is UnauthorizedAccessException || e is IOException)
                     {
                         Message.Error("File " + _recFilePath + " currently in use.");
                         MWnd.ALog.WriteError(e.StackTrace);
@@ -1499,7 +1501,7 @@ namespace Bralator.Media
             WaitStop = true;
             VPlayer.SignalToStop();
             VPlayer.NewFrame -= VideoSourcePlayerNewFrame;
-            WaitForStop();
+            WaitForStop(VPlayer);
             if (!VPlayer.IsRunning)
                 MWnd.ALog.WriteInfo(MediaName + " Destroyed.");
             VPlayer = null;

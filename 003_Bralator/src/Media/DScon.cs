@@ -397,12 +397,13 @@ namespace Bralator.Media
                 return;
             }
             // Each call flips snapping on or off. Turning it off restores the requested count in
-            // the text box and stops the timer.
+            // the text box, stops the timer and ends here, so the timer is not started again.
             _snapping = !_snapping;
             if (!_snapping)
             {
                 SnapOpt.framesLeftTb.Text = _snapAux.ToString();
                 _snapTimer.Stop();
+                return;
             }
             try
             {
@@ -1137,7 +1138,8 @@ namespace Bralator.Media
         public override void Dispose()
         {
             // Playback is signalled to stop before the handlers and controls it uses are released.
-            _fileVideoSource.SignalToStop();
+            // A failed Create leaves no source.
+            _fileVideoSource?.SignalToStop();
             if (VBox != null)
             {
                 VBox.Child = null;

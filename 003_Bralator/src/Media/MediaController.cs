@@ -603,13 +603,13 @@ namespace Bralator.Media
                 // stay null.
                 return true;
             }
-            cCon.Destroy();
             string s = string.Empty;
-            if (!CheckBeforeCamRemove(ref s, true))
+            if (!CheckBeforeCamRemove(ref s, true, cCon))
             {
                 Message.Warning(s);
                 return false;
             }
+            cCon.Destroy();
 
             fRack = cCon.FltRack;
             rOpt = cCon.RecOpt;
@@ -909,6 +909,8 @@ namespace Bralator.Media
 
         public void OnRecordAllCameras()
         {
+            // Each call toggles recording of all cameras: on sends PlayPause, off sends Stop.
+            _recordAllCameras = !_recordAllCameras;
             foreach (Cameracon c in CameraCollection)
             {
                 if (_recordAllCameras)
@@ -1407,18 +1409,18 @@ namespace Bralator.Media
         }
         
         /// <summary>
-        /// Returns true when removal may go on. With single set, only CurrentMedia is checked, and
-        /// only when it is a Cameracon. Without single, every camera is checked. info is assigned a
-        /// warning for running cameras and gets a warning for recording cameras appended.
+        /// Returns true when removal may go on. With single set, only cam is checked, or without cam
+        /// CurrentMedia when it is a Cameracon. Without single, every camera is checked. info is
+        /// assigned a warning for running cameras and gets a warning for recording cameras appended.
         /// </summary>
-        public bool CheckBeforeCamRemove(ref string info, bool single)
+        public bool CheckBeforeCamRemove(ref string info, bool single, Cameracon cam = null)
         {
             List<string> idle = new List<string>();
             List<string> rec = new List<string>();
             bool b = true;
             if (single)
             {
-                Cameracon cc = CurrentMedia as Cameracon;
+                Cameracon cc = cam ?? CurrentMedia as Cameracon;
                 if (cc != null)
                 {
                     if (cc.CamState == CameraconState.RecIdleRunning)
@@ -1595,7 +1597,8 @@ namespace Bralator.Media
             if (mc.MedType == MediaType.MFVideo)
             {
                 VideoCollection.Remove((Videocon)mc);
-                if (VideoCollection.Count == 0)
+                // Both video types share the panel, so current is cleared only with no video left.
+                if (VideoCollection.Count + DShowCollection.Count == 0)
                 {
                     CurrentMedia = null;
                 }
@@ -1603,7 +1606,7 @@ namespace Bralator.Media
             if (mc.MedType == MediaType.DSVideo)
             {
                 DShowCollection.Remove((DScon)mc);
-                if (DShowCollection.Count == 0)
+                if (VideoCollection.Count + DShowCollection.Count == 0)
                 {
                     CurrentMedia = null;
                 }
@@ -1873,7 +1876,8 @@ namespace Bralator.Media
                     CurrentMedia = ImageCollection[0];
                 }
             }
-            else
+            // With no images there is nothing to show next.
+            else if (ImageCollection.Count > 0)
             {
                 int i = 0;
                 foreach (Imagecon ic in ImageCollection)

@@ -382,9 +382,9 @@ namespace Bralator.Media {
         }
 
         private void VideoBarIsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e) {
-            // The floating window hides with the bar. When the bar is shown, it returns to the
-            // last chosen state.
-            _playTime.Visibility = Visibility == Visibility.Visible ? PlayTimeVisible : Visibility.Hidden;
+            // The floating window hides with the bar, also when a parent or the window hides it.
+            // When the bar is shown, it returns to the last chosen state.
+            _playTime.Visibility = (bool) e.NewValue ? PlayTimeVisible : Visibility.Hidden;
         }
 
         public void SwitchPlayTimeOwner(Window owner) {

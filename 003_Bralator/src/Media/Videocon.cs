@@ -162,9 +162,10 @@ namespace Bralator.Media
                 enc.Frames.Add(BitmapFrame.Create(src));
                 enc.Save(stream);
 
-                System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(stream);
-
-                return bitmap;
+                // GDI+ needs a bitmap's stream for its whole life, so a copy that owns its pixels
+                // is returned before the stream is closed.
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(stream))
+                    return new System.Drawing.Bitmap(bitmap);
 
             }
         }
@@ -487,14 +488,13 @@ namespace Bralator.Media
                 //Wait for video def. 10sec
                 int j = 0;
                 // Runs on the worker thread. Waits up to about ten seconds (101 sleeps of 100 ms)
-                // for the video size. On timeout it returns silently with an empty strip, and the
-                // completion handler still runs.
+                // for the video size. On timeout loading fails like an unknown duration below.
                 while (tMp.NaturalVideoWidth == 0 || tMp.NaturalVideoHeight == 0)
                 {
                     System.Threading.Thread.Sleep(100);
                     j++;
                     if (j > 100)
-                        return;
+                        throw new Exception("Loading media failed, unknown size");
                 }
 
                 int duration = 0;                
@@ -602,9 +602,10 @@ namespace Bralator.Media
             }
             catch (Exception exc)
             {
-                // Any failure while building the strip removes this media from the workspace.
+                // Any failure while building the strip removes this media from the workspace. The
+                // removal touches the panels, so it runs on the UI thread.
                 Message.Error(exc.StackTrace);
-                MWnd.MediaCtrl.RemoveMedia(this);
+                MWnd.Dispatcher.Invoke(new Action(() => MWnd.MediaCtrl.RemoveMedia(this)));
             }
             finally
             {

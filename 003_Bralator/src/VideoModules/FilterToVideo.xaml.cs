@@ -338,9 +338,10 @@ namespace Bralator.VideoModules
             _mWnd.ALog.WriteInfo("Processing started: " + FileName);
 
             FramesProcessed = 0;
-            // Milliseconds between written frames, rounded. For example, 25 fps gives 40 ms, and
+            // Milliseconds between written frames at the writer's frame rate, which
+            // PrepareProcessing has left in fpsTb, rounded. For example, 25 fps gives 40 ms, and
             // 30 fps gives 33 ms.
-            int step = (int)Math.Round(1000d/_framerate);
+            int step = (int)Math.Round(1000d/int.Parse(fpsTb.Text));
             byte[] ctrPoints = new byte[100];
             // The cast applies before the division, so this is integer division. For example,
             // 60000 ms / 40 = 1500 frames. The estimate for time left is based on this total.
@@ -627,7 +628,7 @@ namespace Bralator.VideoModules
                 {
                     File.Delete(_outputFileName);
                 }
-                catch(UnauthorizedAccessException e)
+                catch(Exception e) when (e is UnauthorizedAccessException || e is IOException)
                 {
                     Message.Error("File " + _outputFileName + " currently in use.");
                     _mWnd.ALog.WriteError(e.StackTrace);
@@ -645,9 +646,9 @@ namespace Bralator.VideoModules
                 }
 
                 _videoFileWriter = new VideoFileWriter();
-                // The bitrate is entered in kbps and multiplied by 1000 here. For example, 4000
-                // kbps becomes 4000000.
-                _videoFileWriter.Open(_outputFileName, _videoWidth, _videoHeight, framerate, HelperClass.GetCodec(((System.Windows.Controls.ComboBoxItem)codecCb.SelectedValue).Content.ToString()), bitrate > 100000 ? 100000 : bitrate * 1000);
+                // The bitrate is entered in kbps, capped at 100000 kbps, and multiplied by 1000
+                // here. For example, 4000 kbps becomes 4000000.
+                _videoFileWriter.Open(_outputFileName, _videoWidth, _videoHeight, framerate, HelperClass.GetCodec(((System.Windows.Controls.ComboBoxItem)codecCb.SelectedValue).Content.ToString()), (bitrate > 100000 ? 100000 : bitrate) * 1000);
             }
             catch(IOException e)
             {
@@ -665,6 +666,7 @@ namespace Bralator.VideoModules
             {
                 Message.Error("Codec error occured, try decrease bitrate! " + e.Message);
                 _mWnd.ALog.WriteError(e.StackTrace);
+                DestroyWriter();
                 return false;
             }
 

@@ -385,7 +385,7 @@ namespace Bralator.VideoModules
                 if (Message.WarningQuestion(String.Format("File {0} already exists and will be overwritten. Continue anyway?", _fileName))
                     == MessageBoxResult.No) return;
                 try { File.Delete(_fileName); }
-                catch (UnauthorizedAccessException ex)
+                catch (Exception ex) when (ex is UnauthorizedAccessException || ex is IOException)
                 {
                     Message.Warning(String.Format("File {0} currently in use.", _fileName));
                     _mWnd.ALog.WriteError(ex.StackTrace); return;
@@ -403,11 +403,14 @@ namespace Bralator.VideoModules
             catch (Exception ex)
             {
                 Message.Error("Codec error occured, try decrease bitrate! " + ex.Message);
-                _mWnd.ALog.WriteError(ex.StackTrace); return;
+                _mWnd.ALog.WriteError(ex.StackTrace); writer.Dispose(); return;
             }
             
             var index = 1;
             _mWnd.ALog.WriteInfo(String.Format("Video Creator started with {0} images.", ImageList.Count));
+            // The Invoke below lets clicks through, so the window takes none until the video is
+            // written and the list cannot change under the loop.
+            IsEnabled = false;
 
             // apply filters
             foreach (var vct in ImageList)
@@ -440,6 +443,7 @@ namespace Bralator.VideoModules
             
             writer.Close();
             writer.Dispose();
+            IsEnabled = true;
             _mWnd.ALog.WriteInfo("Video Creator finished....OK");
             createBtn.Content = "Create";
             

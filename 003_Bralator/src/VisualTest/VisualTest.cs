@@ -33,8 +33,8 @@ namespace Bralator.VisualTest
         {
             // 15 seconds per tick (days, hours, minutes, seconds).
             _mainTimer.Interval = new TimeSpan(0,0,0,15);
-            // Tick handlers are only ever added. Calling a run again, or calling a second run,
-            // makes several handlers fire on the one timer at the last interval set.
+            // Calling a run again, or calling a second run, without StopTest in between makes
+            // several handlers fire on the one timer at the last interval set.
             _mainTimer.Tick += MainTimerTick1;
             _mainTimer.Start();
         }
@@ -180,8 +180,12 @@ namespace Bralator.VisualTest
         {
             if(_mainTimer == null) return;
             
-            // Stop leaves the Tick handlers attached, so a later run adds to them.
+            // The Tick handlers are removed too, so a later run does not add to them.
             _mainTimer.Stop();
+            _mainTimer.Tick -= MainTimerTick1;
+            _mainTimer.Tick -= MainTimerTick2;
+            _mainTimer.Tick -= MainTimerTick3;
+            _mainTimer.Tick -= MainTimerTick4;
         }
 
     }

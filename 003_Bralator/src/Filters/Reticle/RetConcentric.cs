@@ -138,7 +138,7 @@ namespace Bralator.Filters.Reticle
                     dpi = g.DpiY;
                     // Some graphics report a DPI of 0, so fall back to 96.
                     if (Math.Abs(dpi) < 0.01) { dpi = 96; }
-                    fontHeight = (int)(fontHeight * dpi / 100);
+                    fontHeight = (int)(fontHeight * dpi / 72);
                     fontHeight += (int)(heightOffset * hPrc);
                 }
                 #endregion
@@ -155,6 +155,7 @@ namespace Bralator.Filters.Reticle
                 o = s;
 
                 Pen pen = new Pen(clr, thickness);
+                SolidBrush brush = new SolidBrush(clr);
                 double position = s.X;
                 int shift = 0;
                 double divisor = GetDivisor(calRatio);
@@ -196,9 +197,9 @@ namespace Bralator.Filters.Reticle
                                 // centered 15 px right of o and the right box 15 px left of s, so
                                 // both labels sit inside the ring.
                                 Rectangle rect1 = new Rectangle(new Point(o.X - 10, o.Y - fontHeight / 2), new Size(50, fontHeight + 2));
-                                g.DrawString(number.ToString(), fnt, new SolidBrush(clr), rect1, sf);
+                                g.DrawString(number.ToString(), fnt, brush, rect1, sf);
                                 Rectangle rect2 = new Rectangle(new Point(s.X - 40, s.Y - fontHeight / 2), new Size(50, fontHeight + 2));
-                                g.DrawString(number.ToString(), fnt, new SolidBrush(clr), rect2, sf);
+                                g.DrawString(number.ToString(), fnt, brush, rect2, sf);
                             }
                         }
                     }
@@ -212,6 +213,8 @@ namespace Bralator.Filters.Reticle
 
                     i++;
                 }
+                pen.Dispose();
+                brush.Dispose();
             }
             finally
             {
@@ -219,6 +222,8 @@ namespace Bralator.Filters.Reticle
                 {
                     g.Dispose();
                 }
+                fnt.Dispose();
+                sf.Dispose();
             }
         }
 

@@ -100,6 +100,8 @@ namespace Bralator.Filters.Reticle
             var spointPerInch = 0f;
 
             var rec = RectangleF.Empty;
+            var pen = new Pen(color, apt);
+            var brush = new SolidBrush(color);
 
             var g = Graphics.FromImage(bmp);
             try
@@ -113,9 +115,9 @@ namespace Bralator.Filters.Reticle
                         fpointPerInch = g.DpiY;
                         // A zero DPI report falls back to 96.
                         if (Math.Abs(fpointPerInch) < 0.01) fpointPerInch = 96.0f;
-                        // Font height is scaled by DPI / 100 and padded by 2% of the image height.
+                        // Font height is scaled by DPI / 72 and padded by 2% of the image height.
                         // A 600 px tall image adds 12 px.
-                        fontHeight = (int)((fontHeight * fpointPerInch) / 100.0f);
+                        fontHeight = (int)((fontHeight * fpointPerInch) / 72.0f);
                         fontHeight = fontHeight + (int)(added * yFactor);
                         // dp.Y counts up from the bottom edge.
                         pointOne = new Point((int)(dp.X - (units * xFactor)), height - dp.Y);
@@ -141,14 +143,14 @@ namespace Bralator.Filters.Reticle
 
                         // End ticks reach apt + 5 px past each side of the line. They are shifted
                         // inward by half the pen width to stay within the line's ends.
-                        g.DrawLine(new Pen(color, apt), new Point(pointOne.X + apt / 2, pointOne.Y + apt + 5), new Point(pointOne.X + apt / 2, pointOne.Y - apt - 5));
-                        g.DrawLine(new Pen(color, apt), new Point(pointTwo.X - apt / 2, pointTwo.Y + apt + 5), new Point(pointTwo.X - apt / 2, pointTwo.Y - apt - 5));
+                        g.DrawLine(pen, new Point(pointOne.X + apt / 2, pointOne.Y + apt + 5), new Point(pointOne.X + apt / 2, pointOne.Y - apt - 5));
+                        g.DrawLine(pen, new Point(pointTwo.X - apt / 2, pointTwo.Y + apt + 5), new Point(pointTwo.X - apt / 2, pointTwo.Y - apt - 5));
                         break;
                     case ReticleOrientation.Vertical:
 
                         spointPerInch = g.DpiX;
                         if (Math.Abs(spointPerInch) < 0.01) spointPerInch = 96.0f;
-                        fontHeight = (int)((fontHeight * spointPerInch) / 100.0f);
+                        fontHeight = (int)((fontHeight * spointPerInch) / 72.0f);
 
 
                         fontHeight = fontHeight + (int)(added * xFactor);
@@ -174,8 +176,8 @@ namespace Bralator.Filters.Reticle
                         // The rotation must precede all remaining drawing, including the shared
                         // line and label below.
                         g.RotateTransform(90.0f);
-                        g.DrawLine(new Pen(color, apt), new Point(pointOne.X - apt / 2, pointOne.Y + 5 + apt), new Point(pointOne.X - apt / 2, pointOne.Y - apt - 5));
-                        g.DrawLine(new Pen(color, apt), new Point(pointTwo.X + apt / 2, pointTwo.Y + 5 + apt), new Point(pointTwo.X + apt / 2, pointTwo.Y - apt - 5));
+                        g.DrawLine(pen, new Point(pointOne.X - apt / 2, pointOne.Y + 5 + apt), new Point(pointOne.X - apt / 2, pointOne.Y - apt - 5));
+                        g.DrawLine(pen, new Point(pointTwo.X + apt / 2, pointTwo.Y + 5 + apt), new Point(pointTwo.X + apt / 2, pointTwo.Y - apt - 5));
 
                         rec = new RectangleF(labelPt.X, labelPt.Y, (int)((dimension * yFactor)), fontHeight);
                         break;
@@ -189,8 +191,9 @@ namespace Bralator.Filters.Reticle
 
 
                 // Drawn under whatever rotation the branch set.
-                g.DrawLine(new Pen(color, apt), pointOne, pointTwo);
-                g.DrawString(text, usedFont, new SolidBrush(color), rec, textFormat);
+                g.DrawLine(pen, pointOne, pointTwo);
+                g.DrawString(text, usedFont, brush, rec, textFormat);
+                textFormat.Dispose();
 
 
             }
@@ -198,6 +201,9 @@ namespace Bralator.Filters.Reticle
             {
                 if (g != null)
                     g.Dispose();
+                pen.Dispose();
+                brush.Dispose();
+                usedFont.Dispose();
             }
         }
 

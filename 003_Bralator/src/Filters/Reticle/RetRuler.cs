@@ -156,7 +156,7 @@ namespace Bralator.Filters.Reticle {
                     if (Math.Abs(dpi) < 0.01)
                         dpi = 96;
 
-                    lineSize = (int) (lineSize*dpi/100.0);
+                    lineSize = (int) (lineSize*dpi/72.0);
                     lineSize += (int) (strOffs*h001);
                 }
 
@@ -173,6 +173,7 @@ namespace Bralator.Filters.Reticle {
                 tickLftBegin = tickRghBegin;
 
                 var pen = new Pen(drawingColor, 1.0f);
+                var brush = new SolidBrush(drawingColor);
 
                 // i keeps the exact fractional tick position. Pixel ticks follow it by rounding,
                 // so rounding errors do not accumulate along the ruler.
@@ -239,14 +240,14 @@ namespace Bralator.Filters.Reticle {
                                            new Point(tickLftBegin.X - 25, tickLftBegin.Y - thickness * 3 - lineSize - 5),
                                            new Size(50, lineSize + 2));
 
-                                gr.DrawString((-nVal).ToString(), drawFont, new SolidBrush(drawingColor),
+                                gr.DrawString((-nVal).ToString(), drawFont, brush,
                                                  lbl, stringFormat);
                             }
                                 var p = new Point(tickRghBegin.X - 25, tickRghBegin.Y - thickness*3 - lineSize - 5);
                                 var s = new Size(50, lineSize + 2);
                                 lbl = new Rectangle(p, s);
 
-                                gr.DrawString(nVal.ToString(), drawFont, new SolidBrush(drawingColor),
+                                gr.DrawString(nVal.ToString(), drawFont, brush,
                                                  lbl, stringFormat);
                         }
                     }
@@ -303,9 +304,13 @@ namespace Bralator.Filters.Reticle {
                     if (!ltrArg)
                         tickLftBegin.X -= j;
                     }
+                pen.Dispose();
+                brush.Dispose();
             }
             finally {
                 gr.Dispose();
+                drawFont.Dispose();
+                stringFormat.Dispose();
             }
         }
 

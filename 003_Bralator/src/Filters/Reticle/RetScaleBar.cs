@@ -131,7 +131,7 @@ namespace Bralator.Filters.Reticle
 				// evita NaN que acontece quando o device context ainda não foi inicializado (dpiY ==0)
 				if (Math.Abs(dpiY) < 0.01) dpiY = 96;
 
-				lineSpacePx = (int)(lineSpacePx * dpiY / 100f);
+				lineSpacePx = (int)(lineSpacePx * dpiY / 72f);
 				lineSpacePx += (int)(fontMargin * rectifyY);
 
 				// start and end points of bar
@@ -289,12 +289,14 @@ namespace Bralator.Filters.Reticle
 
 						// draws rectangle border
 						gfx.DrawRectangle(pen, rect);
+						fillBrush.Dispose();
 
 						currStart.X += scaleRectWidth;
 						drawCount++;
 					}
 
 				}
+				pen.Dispose();
 
 				#region distance mark
 				// The label shows borderMeasureValue from the last closed segment, which is the
@@ -307,11 +309,16 @@ namespace Bralator.Filters.Reticle
 						new Point(start.X, start.Y - lineSpacePx - 3) : new Point(start.X, start.Y + (thickness * 2) + 3);
 
 					var borderMarkStringRectFool = new Rectangle(borderMarkStringPos, new Size(measuredWidth, lineSpacePx));
-					gfx.DrawString(borderMeasureValue + " " + measureUnitString, font, new SolidBrush(drawingColor), borderMarkStringRectFool, stringFormat);
+					using (var labelBrush = new SolidBrush(drawingColor))
+					{
+						gfx.DrawString(borderMeasureValue + " " + measureUnitString, font, labelBrush, borderMarkStringRectFool, stringFormat);
+					}
 				}
 				#endregion
 				#endregion
 			}
+			font.Dispose();
+			stringFormat.Dispose();
 		}
 
 		public override void Load()

@@ -263,15 +263,9 @@ namespace Bralator.Filters.Reticle
                     return;
             }
 
-            if (bmp.Width != PixelWidth)//In the event a new image is played the dimensions are changed
+            if (bmp.Width != PixelWidth || bmp.Height != PixelHeight)//In the event a new image is played the dimensions are changed
             {
                 PixelWidth = bmp.Width;
-            }
-
-            // Shapes are resized only when the height differs. The width stored above is passed
-            // along with it.
-            if (bmp.Height != PixelHeight)
-            {
                 PixelHeight = bmp.Height;
                 foreach (ReticleShape retShape in _shapeList)
                 {

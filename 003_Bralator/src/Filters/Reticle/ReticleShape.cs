@@ -81,6 +81,7 @@ namespace Bralator.Filters.Reticle
             double yPixelUnit = height / 100d;
             double dimenHalf = dim / 2;
             using (var g = Graphics.FromImage(bmp))
+            using (var pen = new Pen(color, thick))
             {
                 g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
 
@@ -89,14 +90,14 @@ namespace Bralator.Filters.Reticle
                 pta = new Point((int)(pt.X - (dimenHalf * xPixelUnit)), height - pt.Y);
                 ptb = new Point((int)(pt.X + (dimenHalf * xPixelUnit)), height - pt.Y);
 
-                g.DrawLine(new Pen(color, thick), pta, ptb);
+                g.DrawLine(pen, pta, ptb);
 
                 // The vertical arm uses frame height for its scale, so arms differ in pixel length
                 // on non-square frames.
                 pta = new Point(pt.X, height - (int)((pt.Y - (dimenHalf * yPixelUnit))));
                 ptb = new Point(pt.X, height - (int)((pt.Y + (dimenHalf * yPixelUnit))));
 
-                g.DrawLine(new Pen(color, thick), pta, ptb);
+                g.DrawLine(pen, pta, ptb);
             }
 
         }
