@@ -139,15 +139,10 @@ namespace Bralator
         {
             if (connectionsCb.SelectedItem == null) return;
 
-            // Matches by index, as Connect does, so duplicate names cannot pick another entry.
-            foreach (var connection in _connections)
-            {
-                if (_connections.IndexOf(connection) == connectionsCb.SelectedIndex)
-                {
-                    connAddressLbl.Text = connection.Address;
-                    streamTypeCb2.SelectedIndex = connection.StreamType;
-                }
-            }
+            // Taken by index, as Connect does, so duplicate names cannot pick another entry.
+            var connection = _connections[connectionsCb.SelectedIndex];
+            connAddressLbl.Text = connection.Address;
+            streamTypeCb2.SelectedIndex = connection.StreamType;
         }
     }
 }
