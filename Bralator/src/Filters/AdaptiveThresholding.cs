@@ -131,7 +131,7 @@ namespace Bralator.Filters
             base.FilterLoaded(sender, e);
         }
 
-        public override unsafe void AppyInPlace(BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(BitmapData bitmapData)
         {            
             // Bypass leaves the frame untouched.
             if ((bool)bypassChB.IsChecked)
@@ -369,7 +369,7 @@ namespace Bralator.Filters
         protected override void ParamChanged(object sender, RoutedEventArgs e)
         {
             // The limit shows two decimals, e.g. 0.1534 as 0.15. The window size is truncated the
-            // same way as the cast in AppyInPlace.
+            // same way as the cast in ApplyInPlace.
             diffLbl.Content = Math.Round(diffSld.Value, 2);
             wndSizeLbl.Content = (int)wndSizeSld.Value;
             if ((bool)bradleyRb.IsChecked)

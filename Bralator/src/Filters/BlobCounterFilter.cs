@@ -92,7 +92,7 @@ namespace Bralator.Filters
 
         protected override void FilterLoaded(object sender, RoutedEventArgs e) { base.FilterLoaded(sender, e); }
 
-        public override void AppyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
+        public override void ApplyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
         {
             // A null checkbox state counts as not bypassed, so the filter runs.
             if (bypassChB.IsChecked == true && bypassChB.IsChecked != null) return;

@@ -58,7 +58,7 @@ namespace Bralator.Filters
         protected override void FilterLoaded(object sender, RoutedEventArgs e)
         {
             base.FilterLoaded(sender, e);
-            // AppyInPlace uses _blur, so frames must not be applied before this handler has run.
+            // ApplyInPlace uses _blur, so frames must not be applied before this handler has run.
             _blur = new Blur();
             // The GUI is built on load rather than in the constructor.
             InitGUI();
@@ -67,7 +67,7 @@ namespace Bralator.Filters
         /// Applys the blur to the image
         /// </summary>
         /// <param name="bitmapData"></param>
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             bool? b = bypassChB.IsChecked;
             // Bypass applies only when checked, and null counts as not bypassed.

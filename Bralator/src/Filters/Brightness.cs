@@ -61,7 +61,7 @@ namespace Bralator.Filters
             _contrast = new ContrastCorrection();
         }
 
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
 

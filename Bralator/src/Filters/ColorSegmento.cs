@@ -387,7 +387,7 @@ namespace Bralator.Filters
 		/// <summary>
 		/// Leaves the image untouched while bypassed or before a color is locked.
 		/// </summary>
-		public override unsafe void AppyInPlace(BitmapData bitmapData)
+		public override unsafe void ApplyInPlace(BitmapData bitmapData)
 		{
 			if ((bypassChB.IsChecked == true) || (!_set))
 				return;

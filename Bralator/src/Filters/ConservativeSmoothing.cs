@@ -51,7 +51,7 @@ namespace Bralator.Filters
         protected override void FilterLoaded(object sender, RoutedEventArgs e)
         {
             base.FilterLoaded(sender, e);
-            // The AForge filter exists only once the control has loaded, and AppyInPlace relies on
+            // The AForge filter exists only once the control has loaded, and ApplyInPlace relies on
             // it.
             _smoothing = new AForge.Imaging.Filters.ConservativeSmoothing();
         }
@@ -63,7 +63,7 @@ namespace Bralator.Filters
         /* ***********************************************************/
         //  PROCESSING
         /* ***********************************************************/
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // With Bypass checked, the frame passes through untouched.
             if (bypassChB.IsChecked == true) return;

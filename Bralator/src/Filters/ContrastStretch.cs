@@ -17,7 +17,7 @@ namespace Bralator.Filters
     {
         #region Globals
         /// <summary>
-        /// Created in FilterLoaded, not in the constructor, so AppyInPlace assumes the control has
+        /// Created in FilterLoaded, not in the constructor, so ApplyInPlace assumes the control has
         /// already raised Loaded.
         /// </summary>
         private AForge.Imaging.Filters.ContrastStretch _stretch;
@@ -76,7 +76,7 @@ namespace Bralator.Filters
             Height = 60;
             filterTb.Text = "Contrast Stretch";
         }
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // Bypass applies only when explicitly checked; null or unchecked runs the stretch.
             if (bypassChB.IsChecked.GetValueOrDefault() && bypassChB.IsChecked.HasValue)

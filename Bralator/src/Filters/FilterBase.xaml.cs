@@ -83,10 +83,10 @@ namespace Bralator.Filters
         protected virtual void InitGUI()
         { }
 
-        public virtual void AppyInPlace(BitmapData bitmapData)
+        public virtual void ApplyInPlace(BitmapData bitmapData)
         { }
 
-        public virtual void AppyInPlace(System.Drawing.Bitmap bitmap)
+        public virtual void ApplyInPlace(System.Drawing.Bitmap bitmap)
         { }
 
         /// <summary>

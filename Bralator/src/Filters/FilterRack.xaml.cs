@@ -522,7 +522,7 @@ namespace Bralator.Filters
             {
                 if (!(fb is Reticle.ReticleFilter))
                 {
-                    fb.AppyInPlace(bmpDataS);
+                    fb.ApplyInPlace(bmpDataS);
                 }
             }
 
@@ -532,7 +532,7 @@ namespace Bralator.Filters
             {
                 if (fb is Reticle.ReticleFilter)
                 {
-                    fb.AppyInPlace(bmp);
+                    fb.ApplyInPlace(bmp);
                 }
             }
         }

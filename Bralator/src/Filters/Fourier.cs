@@ -133,7 +133,7 @@ namespace Bralator.Filters
         /// <summary>
         /// Controls are built only once the filter has loaded, so this must not run before that.
         /// </summary>
-        unsafe public override void AppyInPlace(BitmapData bitmapData)
+        unsafe public override void ApplyInPlace(BitmapData bitmapData)
         {
             // IsChecked is a nullable bool, so an indeterminate box does not bypass.
             if (true == bypassChB.IsChecked) { return; }

@@ -75,7 +75,7 @@ namespace Bralator.Filters
             }
         #endregion
 
-        public override unsafe void AppyInPlace(BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(BitmapData bitmapData)
             {
             // Bypass leaves the frame untouched.
             if (bypassChB.IsChecked == true) return;

@@ -56,7 +56,7 @@ namespace Bralator.Filters
             InitGUI();
         }
 
-        public override unsafe void AppyInPlace(BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
 

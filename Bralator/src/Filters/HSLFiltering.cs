@@ -123,7 +123,7 @@ namespace Bralator.Filters
             base.FilterLoaded(sender, e);
         }
 
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // Skips filtering only when bypass is explicitly checked; unchecked or indeterminate
             // (null) still filters the frame.
@@ -326,7 +326,7 @@ namespace Bralator.Filters
             // refreshed whichever slider moved.
             if (hueSlider.Sliding || satSlider.Sliding || lumSlider.Sliding)
             {
-                // Values are scaled from the slider positions as AppyInPlace scales them, so the
+                // Values are scaled from the slider positions as ApplyInPlace scales them, so the
                 // labels follow the thumbs even while bypass is checked.
                 hueRightLbl.Content = Hue(hueSlider.RightPosition);
                 satRightLbl.Content = Math.Round(satSlider.RightPosition / 255.0f, 2);

@@ -112,7 +112,7 @@ namespace Bralator.Filters
         {
             base.FilterLoaded(sender, e);
         }
-        public override void AppyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
+        public override void ApplyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
         {
             // IsChecked is nullable, so only an explicit true bypasses. A null state still applies
             // the filter.

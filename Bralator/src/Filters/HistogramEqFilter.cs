@@ -73,7 +73,7 @@ namespace Bralator.Filters
         /// When not bypassed, the equalization is applied to the frame in place, so the caller's
         /// bitmap is modified.
         /// </summary>
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // Return if no processing is needed
             if (bypassChB.IsChecked == true)

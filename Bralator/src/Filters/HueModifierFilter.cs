@@ -69,7 +69,7 @@ namespace Bralator.Filters
 		/// Filter method that apply filter to raw data.
 		/// </summary>
 		/// <param name="bitmapData">Raw bitmap data</param>
-		public override void AppyInPlace(BitmapData bitmapData)
+		public override void ApplyInPlace(BitmapData bitmapData)
 		{
 			if (bypassChB.IsChecked == true) {
 				return;
@@ -109,7 +109,7 @@ namespace Bralator.Filters
 		}
 		
 		protected override void ParamChanged(object sender, RoutedEventArgs e) {
-			// Shows the same truncated angle that AppyInPlace applies.
+			// Shows the same truncated angle that ApplyInPlace applies.
 			angleLbl.Content = (int)hueSld.Value + " degrees";
 			FltRack.OnParamChanged(this);
 		}

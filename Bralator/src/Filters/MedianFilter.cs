@@ -73,7 +73,7 @@ namespace Bralator.Filters
         /// Applies the filter to the input given.
         /// </summary>
         /// <param name="bitmapData">Input bitmap data.</param>
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // Returns without touching the pixels only when bypass is checked. An unchecked or
             // indeterminate box applies the filter.

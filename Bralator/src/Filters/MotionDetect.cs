@@ -78,7 +78,7 @@ namespace Bralator.Filters
             _previous = null;
         }
 
-        public override unsafe void AppyInPlace(BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
 

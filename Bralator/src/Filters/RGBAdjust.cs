@@ -94,7 +94,7 @@ namespace Bralator.Filters
         /// Applies the filter to the input given.
         /// </summary>
         /// <param name="bitmapData">Input bitmap data.</param>
-        public override unsafe void AppyInPlace(BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(BitmapData bitmapData)
         {
             if (bypassChB.IsChecked.GetValueOrDefault() && bypassChB.IsChecked != null)
                 return;
@@ -182,7 +182,7 @@ namespace Bralator.Filters
             redSld = new Slider();
             redSld.Margin = new Thickness(50, 30, 0, 0);
             redSld.Width = 295;
-            // The range -1 to 1 is the fraction used in AppyInPlace, and 0 means no change.
+            // The range -1 to 1 is the fraction used in ApplyInPlace, and 0 means no change.
             redSld.Minimum = -1;
             redSld.Maximum = 1;
             redSld.Value = 0;

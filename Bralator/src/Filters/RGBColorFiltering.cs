@@ -115,7 +115,7 @@ namespace Bralator.Filters
 		/// Filter method that apply filter to raw data.
 		/// </summary>
 		/// <param name="bitmapData">Raw bitmap data</param>
-		public override void AppyInPlace(BitmapData bitmapData)
+		public override void ApplyInPlace(BitmapData bitmapData)
 		{
 			// Bypass is read from the checkbox, not FltState, and the frame passes through
 			// unchanged.

@@ -69,7 +69,7 @@ namespace Bralator.Filters
         }
 
         //---------------------------------------------------------------------
-        public override void AppyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
+        public override void ApplyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
             

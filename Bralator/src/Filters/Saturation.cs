@@ -54,7 +54,7 @@ namespace Bralator.Filters
             _saturation = new SaturationCorrection();
         }
 
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
 

@@ -51,7 +51,7 @@ namespace Bralator.Filters
         {
             base.FilterLoaded(sender, e);
 
-            // The AForge filter is created only once the control has loaded, and AppyInPlace uses
+            // The AForge filter is created only once the control has loaded, and ApplyInPlace uses
             // it.
             _sepia = new AForge.Imaging.Filters.Sepia();
         }
@@ -61,7 +61,7 @@ namespace Bralator.Filters
             filterTb.Text = "Sepia";
         }
 
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {      
             // Only an explicit true bypasses, and the frame is then left unchanged.
             if(bypassChB.IsChecked == true) return;

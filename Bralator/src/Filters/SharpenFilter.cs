@@ -73,7 +73,7 @@ namespace Bralator.Filters
         {
             base.FilterLoaded(sender, e);
 
-            // The filter is created on load, not in the constructor, so AppyInPlace called before
+            // The filter is created on load, not in the constructor, so ApplyInPlace called before
             // the control loads finds it null.
             _sharpen = new Sharpen();
             InitGUI();
@@ -87,7 +87,7 @@ namespace Bralator.Filters
         /// Applies the Sharpen filter to the given BitmapData object
         /// </summary>
         /// <param name="bitmapData">BitmapData object containing the bits of a given image to apply the filter to</param>
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             //if the bypass check box is checked then ignore this filter
             if(this.bypassChB.IsChecked == true)

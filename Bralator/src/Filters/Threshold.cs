@@ -84,7 +84,7 @@ namespace Bralator.Filters
         }
 
         //---------------------------------------------------------------------
-        public override unsafe void AppyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
 

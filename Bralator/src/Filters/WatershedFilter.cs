@@ -25,7 +25,7 @@ namespace Bralator.Filters
         /// and processed there. The result is then written back to the first three bytes, leaving
         /// the fourth as it was, so the output is gray.
         /// </summary>
-        public override unsafe void AppyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
+        public override unsafe void ApplyInPlace(System.Drawing.Imaging.BitmapData bitmapData)
         {
             if (bypassChB.IsChecked == true) return;
 

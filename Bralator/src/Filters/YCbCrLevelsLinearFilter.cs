@@ -140,7 +140,7 @@ namespace Bralator.Filters
         // Constructor
         public YCbCrLevelsLinearFilter(FilterRack fr)
         {
-            // InitGUI creates every slider and label that GetParams, SetParams and AppyInPlace
+            // InitGUI creates every slider and label that GetParams, SetParams and ApplyInPlace
             // dereference, so it must run before any of them can be called.
             FltRack = fr;
             InitGUI();
@@ -156,7 +156,7 @@ namespace Bralator.Filters
         /// Rebuilds all six ranges from the sliders on every call, so a frame always uses the
         /// current slider state. The YCbCrLinear instance is reused across frames.
         /// </summary>
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // Return if no processing is needed
             if (bypassChB.IsChecked == true)
@@ -466,7 +466,7 @@ namespace Bralator.Filters
         }
 
         /// <summary>
-        /// Formats a slider position as the colour-difference value that AppyInPlace applies. For
+        /// Formats a slider position as the colour-difference value that ApplyInPlace applies. For
         /// example, 0 gives "-0.500" and 255 gives "0.500". The invariant culture keeps the decimal
         /// point as "." in labels and in saved parameters regardless of the system locale.
         /// </summary>
@@ -476,7 +476,7 @@ namespace Bralator.Filters
         }
 
         /// <summary>
-        /// Formats a slider position as the luma value that AppyInPlace applies. For example, 51
+        /// Formats a slider position as the luma value that ApplyInPlace applies. For example, 51
         /// gives "0.200" and 255 gives "1.000", always with "." as the decimal point.
         /// </summary>
         private static string RangeToStringY(int r)

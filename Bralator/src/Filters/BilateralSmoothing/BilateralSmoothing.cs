@@ -138,7 +138,7 @@ namespace Bralator.Filters.BilateralSmoothing
             ParamChanged(null, null);
         }
 
-        public override void AppyInPlace(BitmapData bitmapData)
+        public override void ApplyInPlace(BitmapData bitmapData)
         {
             // When bypassed, the bitmap is left unchanged.
             if (bypassChB.IsChecked == true) return;

@@ -49,7 +49,7 @@ namespace Bralator.Filters.GaussianSharpen {
         }
 
 
-        public override void AppyInPlace(BitmapData bitmapData) {
+        public override void ApplyInPlace(BitmapData bitmapData) {
             // A null IsChecked counts as not bypassed. When bypassed, the frame is left unchanged.
             if (bypassChB.IsChecked.GetValueOrDefault() && bypassChB.IsChecked != null) 
                 return;

@@ -254,7 +254,7 @@ namespace Bralator.Filters.Reticle
         /// Applys changes the Bitmap in that filter stack
         /// </summary>
         /// <param name="bmp"></param>
-        public override void AppyInPlace(Bitmap bmp)
+        public override void ApplyInPlace(Bitmap bmp)
         {
             // Bypass applies only when checked, and an indeterminate (null) state still draws.
             // Nothing is drawn until a shape has been loaded.
