@@ -1,4 +1,3 @@
-using Components;
 using Microsoft.Research.DynamicDataDisplay;
 using Microsoft.Research.DynamicDataDisplay.Charts.Shapes;
 using System;
@@ -18,10 +17,9 @@ namespace Components
         {
             double a = Math.Pow(end.Position.X - start.Position.X, 2.0);
             double b = Math.Pow(end.Position.Y - start.Position.Y, 2.0);
-            double c = a + b;
             // The result is rounded to 4 decimals, so repeated sums can differ slightly from an
             // exact total.
-            return Math.Round(Math.Sqrt(c), 4);
+            return Math.Round(Math.Sqrt(a + b), 4);
 
         }
 
@@ -34,8 +32,7 @@ namespace Components
         {
             double a = Math.Pow(end.X - start.X, 2.0);
             double b = Math.Pow(end.Y - start.Y, 2.0);
-            double c = a + b;
-            return Math.Round(Math.Sqrt(c), 4);
+            return Math.Round(Math.Sqrt(a + b), 4);
 
         }
 
@@ -96,9 +93,7 @@ namespace Components
             double perimeter = 0;
             for (int i = 1; i < polygon.Count; i++)
             {
-                Point temp1 = polygon[i];
-                Point temp2 = polygon[i - 1];
-                perimeter += GetDistance(temp1, temp2);
+                perimeter += GetDistance(polygon[i], polygon[i - 1]);
 
             }
             // This adds the closing edge from the last vertex back to the first. An empty
@@ -171,7 +166,7 @@ namespace Components
             // The rotation is applied in screen space, between the two conversions, so the turn is
             // measured in pixels rather than in data units, whose X and Y scales can differ.
             pt = cp.Transform.DataToScreen(pt);
-            pt=t.Transform(new Point(pt.X,pt.Y));
+            pt=t.Transform(pt);
             return  cp.Transform.ScreenToData(pt); 
         } 
 
