@@ -132,9 +132,9 @@ namespace Bralator.Media
             // kept while the decoded bitmap is disposed.
             if (FltRack != null && FltRack.Visibility == Visibility.Visible && FltRack.Bmp == null)
             {
-                using (var clone = HelperClass.BytesToBitmap(ByteImage))
+                using (var decoded = HelperClass.BytesToBitmap(ByteImage))
                 {
-                    FltRack.Bmp = (Bitmap)clone.Clone();
+                    FltRack.Bmp = (Bitmap)decoded.Clone();
                 }
             }
         }

@@ -994,7 +994,7 @@ namespace Bralator.Media
         {
             _mWnd.WSpace.SetPlotterActive(PlotterActive.True);
             _mWnd.WSpace.ClearOverlay();
-            bool inWsp = false;
+            bool notInWsp = false;
             SelectTreeViewItem(id);
             foreach (Mediacon m in MediaCollection)
             {
@@ -1008,17 +1008,17 @@ namespace Bralator.Media
                         CurrentMedia = m;
                     }
 
-                    // Despite its name, inWsp is true when the panel is not yet in the workspace.
+                    // notInWsp is true when the panel is not yet in the workspace.
                     // In that case the container is focused with SetFocus(true, true) and the plot
                     // zooms to fill further down. Otherwise the panel is only brought to the
                     // front, and only in Move mode.
-                    inWsp = !m.VPanel.InWorkspace;
+                    notInWsp = !m.VPanel.InWorkspace;
                     switch (m.MedType)
                     {
                         default:
                             break;
                         case MediaType.Image:
-                            if (inWsp)
+                            if (notInWsp)
                             {
                                 m.SetFocus(true, true);
                             }
@@ -1032,7 +1032,7 @@ namespace Bralator.Media
                             }
                             break;
                         case MediaType.MFVideo:
-                            if (inWsp)
+                            if (notInWsp)
                             {
                                 m.SetFocus(true, true);
                             }
@@ -1048,7 +1048,7 @@ namespace Bralator.Media
                             m.StartHistogram();
                             break;
                         case MediaType.DSVideo:
-                            if (inWsp)
+                            if (notInWsp)
                             {
                                 m.SetFocus(true, true);
                             }
@@ -1061,7 +1061,7 @@ namespace Bralator.Media
                             }
                             break;
                         case MediaType.Camera:
-                            if (inWsp)
+                            if (notInWsp)
                             {
                                 m.SetFocus(true, true);
                             }
@@ -1086,7 +1086,7 @@ namespace Bralator.Media
             {
                 _mWnd.MediaNfo.infoText.Text = CurrentMedia.InfoString;
             }
-            if (inWsp)
+            if (notInWsp)
             {
                 _mWnd.WSpace.ZoomToFill();
             }
@@ -1179,7 +1179,6 @@ namespace Bralator.Media
             if (_mWnd.ModeCtrl.Mode == PlotterMode.Move)
             {
                 ViewPanel vp = (ViewPanel)sender;
-                Point ePt = e.GetPosition(_mWnd.WSpace.MainPlotter);
                 vp.ReleaseMouseCapture();
             }
         }
@@ -1548,14 +1547,12 @@ namespace Bralator.Media
             if (i < sp.Children.Count - 1)
             {
                 Thumb t = (Thumb)sp.Children[i + 1];
-                Mediacon mcNext = t.MCon;
-                CurrentMedia = mcNext;
+                CurrentMedia = t.MCon;
             }
             else if (sp.Children.Count > 1)
             {
                 Thumb t = (Thumb)sp.Children[i - 1];
-                Mediacon mcPrev = t.MCon;
-                CurrentMedia = mcPrev;
+                CurrentMedia = t.MCon;
             }
             
             // This handler is detached again in RemoveMediaConEvents; removing a handler that is

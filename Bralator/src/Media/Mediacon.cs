@@ -69,7 +69,7 @@ namespace Bralator.Media
             mediaLoaded.MedType = mc.MedType;
             mediaLoaded.MediaName = mc.MediaName;
             if (MediaLoaded != null)
-                MediaLoaded((object)mc, mediaLoaded);
+                MediaLoaded(mc, mediaLoaded);
         }
         public string MediaName
         {
