@@ -168,35 +168,35 @@ namespace Bralator.Filters
 			filterGrid.Children.Add(blueRightLbl);
 
 
-			Button hueResetBtn = new Button();
-			hueResetBtn.Width = 40;
-			hueResetBtn.Height = 20;
-			hueResetBtn.HorizontalAlignment = HorizontalAlignment.Left;
-			hueResetBtn.VerticalAlignment = VerticalAlignment.Top;
-			hueResetBtn.Margin = new Thickness(350, 117, 0, 0);
-			hueResetBtn.Content = "Reset";
-			hueResetBtn.Click += new RoutedEventHandler(HueResetClick);
-			filterGrid.Children.Add(hueResetBtn);
+			Button redResetBtn = new Button();
+			redResetBtn.Width = 40;
+			redResetBtn.Height = 20;
+			redResetBtn.HorizontalAlignment = HorizontalAlignment.Left;
+			redResetBtn.VerticalAlignment = VerticalAlignment.Top;
+			redResetBtn.Margin = new Thickness(350, 117, 0, 0);
+			redResetBtn.Content = "Reset";
+			redResetBtn.Click += new RoutedEventHandler(RedResetClick);
+			filterGrid.Children.Add(redResetBtn);
 
-			Button satResetBtn = new Button();
-			satResetBtn.Width = 40;
-			satResetBtn.Height = 20;
-			satResetBtn.HorizontalAlignment = HorizontalAlignment.Left;
-			satResetBtn.VerticalAlignment = VerticalAlignment.Top;
-			satResetBtn.Margin = new Thickness(350, 147, 0, 0);
-			satResetBtn.Content = "Reset";
-			satResetBtn.Click += new RoutedEventHandler(SatResetClick);
-			filterGrid.Children.Add(satResetBtn);
+			Button greenResetBtn = new Button();
+			greenResetBtn.Width = 40;
+			greenResetBtn.Height = 20;
+			greenResetBtn.HorizontalAlignment = HorizontalAlignment.Left;
+			greenResetBtn.VerticalAlignment = VerticalAlignment.Top;
+			greenResetBtn.Margin = new Thickness(350, 147, 0, 0);
+			greenResetBtn.Content = "Reset";
+			greenResetBtn.Click += new RoutedEventHandler(GreenResetClick);
+			filterGrid.Children.Add(greenResetBtn);
 
-			Button lumResetBtn = new Button();
-			lumResetBtn.Width = 40;
-			lumResetBtn.Height = 20;
-			lumResetBtn.HorizontalAlignment = HorizontalAlignment.Left;
-			lumResetBtn.VerticalAlignment = VerticalAlignment.Top;
-			lumResetBtn.Margin = new Thickness(350, 177, 0, 0);
-			lumResetBtn.Content = "Reset";
-			lumResetBtn.Click += new RoutedEventHandler(LumResetClick);
-			filterGrid.Children.Add(lumResetBtn);
+			Button blueResetBtn = new Button();
+			blueResetBtn.Width = 40;
+			blueResetBtn.Height = 20;
+			blueResetBtn.HorizontalAlignment = HorizontalAlignment.Left;
+			blueResetBtn.VerticalAlignment = VerticalAlignment.Top;
+			blueResetBtn.Margin = new Thickness(350, 177, 0, 0);
+			blueResetBtn.Content = "Reset";
+			blueResetBtn.Click += new RoutedEventHandler(BlueResetClick);
+			filterGrid.Children.Add(blueResetBtn);
 		}
 
 		/// <summary>
@@ -233,7 +233,7 @@ namespace Bralator.Filters
 		/// Resets the red range to the full 0..255 span. The two handlers below do the same for
 		/// green and blue.
 		/// </summary>
-		void HueResetClick(object sender, RoutedEventArgs e)
+		void RedResetClick(object sender, RoutedEventArgs e)
 		{
 			redSlider.Reset();
 			redLeftLbl.Content = "0";
@@ -241,7 +241,7 @@ namespace Bralator.Filters
 			ParamChanged();
 		}
 
-		void SatResetClick(object sender, RoutedEventArgs e)
+		void GreenResetClick(object sender, RoutedEventArgs e)
 		{
 			greenSlider.Reset();
 			greenLeftLbl.Content = "0";
@@ -249,7 +249,7 @@ namespace Bralator.Filters
 			ParamChanged();
 		}
 
-		void LumResetClick(object sender, RoutedEventArgs e)
+		void BlueResetClick(object sender, RoutedEventArgs e)
 		{
 			blueSlider.Reset();
 			blueLeftLbl.Content = "0";
@@ -401,14 +401,14 @@ namespace Bralator.Filters
          {
             // 32-bit System.Drawing pixels are stored blue, green, red, alpha, so the first byte
             // is blue.
-            byte c1 = *ptr;
-            bool inBlue = c1 >= blueSlider.LeftPosition && c1 <= blueSlider.RightPosition;
+            byte blue = *ptr;
+            bool inBlue = blue >= blueSlider.LeftPosition && blue <= blueSlider.RightPosition;
 
-            byte c2 = *(ptr + 1);
-            bool inGreen = c2 >= greenSlider.LeftPosition && c2 <= greenSlider.RightPosition;
+            byte green = *(ptr + 1);
+            bool inGreen = green >= greenSlider.LeftPosition && green <= greenSlider.RightPosition;
 
-            byte c3 = *(ptr + 2);
-            bool inRed = c3 >= redSlider.LeftPosition && c3 <= redSlider.RightPosition;
+            byte red = *(ptr + 2);
+            bool inRed = red >= redSlider.LeftPosition && red <= redSlider.RightPosition;
 			
             // Both bounds are inclusive. The fourth (alpha) byte keeps its value.
             byte value = (inRed && inGreen && inBlue) ? (byte)255 : (byte)0;

@@ -544,9 +544,8 @@ namespace Bralator.Filters
         /// </summary>
         private Rectangle GetTransformedRect()
         {
-            var pos = _mcOwner.VPanel.Position;
-            double appMtop = pos.X;
-            double appMLeft = _mcOwner.VPanel.Position.Y;
+            double appMLeft = _mcOwner.VPanel.Position.X;
+            double appMTop = _mcOwner.VPanel.Position.Y;
             int bitH = _mcOwner.PixelHeight;
             int bitW = _mcOwner.PixelWidth;
             double x = MWnd.WSpace.RectSelection.X;
@@ -556,8 +555,8 @@ namespace Bralator.Filters
             double ratio = MWnd.CalWnd.Ratio;
             var rect = new Rectangle
             {
-                X = (int)Math.Round((x - appMtop) / ratio),
-                Y = (int)(bitH - y / ratio + appMLeft / ratio),
+                X = (int)Math.Round((x - appMLeft) / ratio),
+                Y = (int)(bitH - y / ratio + appMTop / ratio),
                 Width = (int)Math.Round(w / ratio),
                 Height = (int)Math.Round(h / ratio)
             };
@@ -646,8 +645,7 @@ namespace Bralator.Filters
                 return;
             }
             Controls.Item item = (Controls.Item)addFilterCb.Combo.SelectedItem;
-            string name = item.Name;
-            OnFilterAdd(name);
+            OnFilterAdd(item.Name);
         }
 
         private void WindowMouseEnter(object sender, MouseEventArgs e)

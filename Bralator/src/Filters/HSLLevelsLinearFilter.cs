@@ -71,8 +71,8 @@ namespace Bralator.Filters
             try
             {
 				this.filterTb.Text = pms.FilterName;
-				// A saved "False" (or an empty string from a null IsChecked) fails bool.Parse, but
-				// "False" passes. The catch below handles such failures.
+				// An empty string saved from a null IsChecked fails bool.Parse, while "True" and
+				// "False" pass. The catch below handles such failures.
 				this.bypassChB.IsChecked = bool.Parse(pms.Params[0]);
 				this.lumInputSlider.LeftPosition=int.Parse(pms.Params[1]);
 				this.lumInputSlider.RightPosition=int.Parse(pms.Params[2]);

@@ -12,7 +12,7 @@ using System.Windows.Media.Imaging;
 namespace Bralator.Filters
 {
     /// <summary>
-    /// Interaction logic for HistogramWindow
+    /// Interaction logic for Histogram.xaml
     /// </summary>
     public partial class Histogram
     {
@@ -107,7 +107,7 @@ namespace Bralator.Filters
         {
         }
 
-        void HistPlotterMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
+        void WindowMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
         {
             this.DragMove();
         }

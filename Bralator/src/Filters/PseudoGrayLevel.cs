@@ -113,13 +113,13 @@ namespace Bralator.Filters
             if (bypassChB.IsChecked == true) { return; }
             
             // get source image size
-            int w = bitmapData.PixelFormat == PixelFormat.Format24bppRgb ? 3 : 4;
+            int pixelSize = bitmapData.PixelFormat == PixelFormat.Format24bppRgb ? 3 : 4;
             int width = bitmapData.Width;
             int height = bitmapData.Height;
             // Stride includes row padding, and offset is the padding skipped at each row end.
             // Example: 10 pixels at 3 bytes with a stride of 32 gives offset 2. With 4 bytes per
             // pixel the fourth byte is stepped over untouched.
-            int offset = bitmapData.Stride - width * w;
+            int offset = bitmapData.Stride - width * pixelSize;
 
             byte * src = (byte *)bitmapData.Scan0.ToPointer();	// pointer to source pixel
 
@@ -142,7 +142,7 @@ namespace Bralator.Filters
 			        src[1] = _greenArray[gray];//green
 			        src[2] = _redArray[gray];//red
 
-                    src += w;
+                    src += pixelSize;
                 }
                 src += offset;
             }
@@ -400,13 +400,13 @@ namespace Bralator.Filters
         {
             OpenFileDialog ofd = new OpenFileDialog();
             ofd.Multiselect = true;
-            string llPath = FltRack.MWnd.IOExt.AppDataPath;
+            string appDataPath = FltRack.MWnd.IOExt.AppDataPath;
             // The folder is created first so the dialog opens in an existing directory.
-            if (!Directory.Exists(llPath + @"\Filters\LUT"))
+            if (!Directory.Exists(appDataPath + @"\Filters\LUT"))
             {
-                Directory.CreateDirectory(llPath + @"\Filters\LUT");
+                Directory.CreateDirectory(appDataPath + @"\Filters\LUT");
             }
-            ofd.InitialDirectory = llPath + @"\Filters\LUT";
+            ofd.InitialDirectory = appDataPath + @"\Filters\LUT";
             ofd.Filter = "LUT Files (*.lut)|*.lut|Image Files (*.bmp;*.jpg;*.jpeg;*.png;*.gif;*.tiff)|*.bmp;*.jpg;*.jpeg;*.png;*.gif;*tiff|All Files (*)|*";
             if (ofd.ShowDialog(FltRack) == true)
             {
@@ -442,9 +442,9 @@ namespace Bralator.Filters
                 return;
             }
 
-            Bralator.LUTContainer del = new Bralator.LUTContainer();
+            Bralator.LUTContainer container = new Bralator.LUTContainer();
 
-            del.Height = 50;
+            container.Height = 50;
 
             Bitmap bmpLut = null;
 
@@ -460,19 +460,18 @@ namespace Bralator.Filters
             }
             // The copy lets bmpLut be disposed below; an image from Bitmap.FromFile keeps its file
             // locked until it is disposed.
-            Bitmap dp = new Bitmap(bmpLut);
-            del.Create(dp, fn);
+            container.Create(new Bitmap(bmpLut), fn);
 
             // IDs only grow and are never reused after a removal.
-            del.ID = _lutID;
+            container.ID = _lutID;
             _lutID++;
 
             bmpLut.Dispose();
             
-            del.MouseLeftButtonDown += new MouseButtonEventHandler(LutMouseLeftButtonDown);
+            container.MouseLeftButtonDown += new MouseButtonEventHandler(LutMouseLeftButtonDown);
 
-            _lutSp.Children.Add(del);
-            _lutList.Add(del);
+            _lutSp.Children.Add(container);
+            _lutList.Add(container);
 
             HelperClass.DoEvents();
         }

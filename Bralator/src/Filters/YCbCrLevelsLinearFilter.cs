@@ -15,7 +15,7 @@ namespace Bralator.Filters
     /// </summary>
     public sealed class YCbCrLevelsLinearFilter : FilterBase
     {
-        private YCbCrLinear _ycbcrlLin;
+        private YCbCrLinear _ycbcrLin;
 
         private RangeSlider yInputSlider;
         private RangeSlider crInputSlider;
@@ -144,7 +144,7 @@ namespace Bralator.Filters
             // dereference, so it must run before any of them can be called.
             FltRack = fr;
             InitGUI();
-            _ycbcrlLin = new YCbCrLinear();
+            _ycbcrLin = new YCbCrLinear();
         }
 
         protected override void FilterLoaded(object sender, RoutedEventArgs e)
@@ -164,19 +164,19 @@ namespace Bralator.Filters
 
             // Y is mapped to the 0 to 1 luma range by dividing by 255. For example, position 0
             // gives 0, 128 gives about 0.502 and 255 gives 1.
-            _ycbcrlLin.InY = new Range(yInputSlider.LeftPosition / 255f, yInputSlider.RightPosition / 255f);
+            _ycbcrLin.InY = new Range(yInputSlider.LeftPosition / 255f, yInputSlider.RightPosition / 255f);
             // Cb and Cr are shifted by 0.5 into the -0.5 to 0.5 range that AForge uses for colour
             // difference. For example, 0 gives -0.5, 128 gives about 0.002 and 255 gives 0.5. Cr
             // must come from the Cr slider and Cb from the Cb slider.
-            _ycbcrlLin.InCr = new Range(crInputSlider.LeftPosition / 255f - 0.5f, crInputSlider.RightPosition / 255f - 0.5f);
-            _ycbcrlLin.InCb = new Range(cbInputSlider.LeftPosition / 255f - 0.5f, cbInputSlider.RightPosition / 255f - 0.5f);
+            _ycbcrLin.InCr = new Range(crInputSlider.LeftPosition / 255f - 0.5f, crInputSlider.RightPosition / 255f - 0.5f);
+            _ycbcrLin.InCb = new Range(cbInputSlider.LeftPosition / 255f - 0.5f, cbInputSlider.RightPosition / 255f - 0.5f);
 
-            _ycbcrlLin.OutY = new Range(yOutputSlider.LeftPosition / 255f, yOutputSlider.RightPosition / 255f);
-            _ycbcrlLin.OutCr = new Range(crOutputSlider.LeftPosition / 255f - 0.5f, crOutputSlider.RightPosition / 255f - 0.5f);
-            _ycbcrlLin.OutCb = new Range(cbOutputSlider.LeftPosition / 255f - 0.5f, cbOutputSlider.RightPosition / 255f - 0.5f);
+            _ycbcrLin.OutY = new Range(yOutputSlider.LeftPosition / 255f, yOutputSlider.RightPosition / 255f);
+            _ycbcrLin.OutCr = new Range(crOutputSlider.LeftPosition / 255f - 0.5f, crOutputSlider.RightPosition / 255f - 0.5f);
+            _ycbcrLin.OutCb = new Range(cbOutputSlider.LeftPosition / 255f - 0.5f, cbOutputSlider.RightPosition / 255f - 0.5f);
 
             // Runs only when not bypassed, after every range has been set.
-            _ycbcrlLin.ApplyInPlace(bitmapData);
+            _ycbcrLin.ApplyInPlace(bitmapData);
         }
 
         // GUI.
