@@ -23,8 +23,7 @@ namespace Bralator.Filters
         {
             // Only the name and state are stored. The bypass check box is not saved, so SetParams
             // cannot restore it.
-            FilterParams p = new FilterParams {FilterName = filterTb.Text, State = FltState};
-            return p;
+            return new FilterParams {FilterName = filterTb.Text, State = FltState};
         }
         /// <summary>
         /// Sets parameters within the corresponding UI element

@@ -14,14 +14,12 @@ namespace Bralator.Filters
         /// </summary>
         public override FilterParams GetParams()
         {
-            var pars = new FilterParams()
+            return new FilterParams()
             {
                 FilterName = filterTb.Text,
                 State = FltState,
                 Params = { bypassChB.IsChecked.ToString() }
             };
-
-            return pars;
         }
         /// <summary>
         /// Reads back what GetParams wrote. The name is applied before parsing, so a value

@@ -83,12 +83,12 @@ namespace Bralator.Filters
             using (var c = new Bitmap(bitmapData.Width, bitmapData.Height, PixelFormat.Format24bppRgb))
                 {
                 // Any format other than 24bpp is treated as 4 bytes per pixel.
-                int pF = bitmapData.PixelFormat == PixelFormat.Format24bppRgb ? 3 : 4;
+                int pixelSize = bitmapData.PixelFormat == PixelFormat.Format24bppRgb ? 3 : 4;
                 int width = bitmapData.Width;
                 int height = bitmapData.Height;
                 // Padding at the end of each source row; e.g. width 101 at 3 bytes is 303 bytes,
                 // so a stride of 304 gives 1.
-                int xOffset = bitmapData.Stride - (bitmapData.Width * pF);
+                int xOffset = bitmapData.Stride - (bitmapData.Width * pixelSize);
                 var src = (byte*)bitmapData.Scan0.ToPointer();
                 BitmapData tempData = c.LockBits(new Rectangle(0, 0, c.Width, c.Height), ImageLockMode.ReadWrite, PixelFormat.Format24bppRgb); 
                 var tempPointer = (byte*)tempData.Scan0.ToPointer();
@@ -100,7 +100,7 @@ namespace Bralator.Filters
                         *(tempPointer + 1) = *(src + 1);
                         *(tempPointer + 2) = *(src + 2);
                         tempPointer += 3;
-                        src += pF;
+                        src += pixelSize;
                         }
                         src += xOffset;
                         tempPointer += tempData.Stride - width * 3;
@@ -121,7 +121,7 @@ namespace Bralator.Filters
                                     *(src + 1) = *(tempPointer + 1);
                                     *(src + 2) = *(tempPointer + 2);
                                     tempPointer += 3;
-                                    src += pF;
+                                    src += pixelSize;
                                     }
                                     src += xOffset;
                                     tempPointer += tempData.Stride - width * 3;

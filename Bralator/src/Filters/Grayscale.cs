@@ -76,54 +76,53 @@ namespace Bralator.Filters
                     var b = *scan0;
                     var g = *(scan0 + 1);
                     var r = *(scan0 + 2);
-                    // This holds the gray value for every mode, not only the maximum.
-                    byte max = 0;
+                    byte gray = 0;
 
                     switch (_grayscaleType)
                     {
                         case GrayscaleType.QuickDirty:
                             // The byte operands are promoted to int, so a sum of up to 765 does
                             // not overflow. For example, (10 + 20 + 31) / 3 = 20.
-                            max = (byte) ((b + g + r)/3);
+                            gray = (byte) ((b + g + r)/3);
                             break;
 
                         case GrayscaleType.Luminance:
                             // The weights sum to 1, so the result stays within 0..255. The cast
                             // truncates rather than rounds.
-                            max = (byte) (.299*r + .587*g + .114*b);
+                            gray = (byte) (.299*r + .587*g + .114*b);
                             break;
 
                         case GrayscaleType.RedChannel:
-                            max = r;
+                            gray = r;
                             break;
 
                         case GrayscaleType.GreenChannel:
-                            max = g;
+                            gray = g;
                             break;
 
                         case GrayscaleType.BlueChannel:
-                            max = b;
+                            gray = b;
                             break;
 
                         case GrayscaleType.Desaturation:
                             // Midpoint of the largest and smallest channel. For example, B = 50, G
                             // = 120, R = 200 gives (200 + 50) / 2 = 125.
-                            max = (byte) ((Math.Max(Math.Max(b, g), r) +
-                                           Math.Min(Math.Min(b, g), r))/2);
+                            gray = (byte) ((Math.Max(Math.Max(b, g), r) +
+                                            Math.Min(Math.Min(b, g), r))/2);
                             break;
 
                         case GrayscaleType.DecompositionMax:
-                            max = Math.Max(Math.Max(b, g), r);
+                            gray = Math.Max(Math.Max(b, g), r);
                             break;
 
                         case GrayscaleType.DecompositionMin:
-                            max = Math.Min(Math.Min(b, g), r);
+                            gray = Math.Min(Math.Min(b, g), r);
                             break;
                     }
 
-                    *scan0 = max;
-                    *(scan0 + 1) = max;
-                    *(scan0 + 2) = max;
+                    *scan0 = gray;
+                    *(scan0 + 1) = gray;
+                    *(scan0 + 2) = gray;
                 }
                 // Skip the row padding so the next row starts at its stride boundary.
                 scan0 += offset;
@@ -173,11 +172,11 @@ namespace Bralator.Filters
                                      Content = "Decomposition Max"
                                  };
             grayTypeCb.Items.Add(decmaxItem);
-            var decmimItem = new ComboBoxItem
+            var decminItem = new ComboBoxItem
                                  {
                                      Content = "Decomposition Min"
                                  };
-            grayTypeCb.Items.Add(decmimItem);
+            grayTypeCb.Items.Add(decminItem);
             var rcItem = new ComboBoxItem
                              {
                                  Content = "Red Channel"

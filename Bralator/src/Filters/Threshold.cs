@@ -110,9 +110,9 @@ namespace Bralator.Filters
                     // If several channel flags are true after loading, the last matching one wins.
                     // If none is true, val stays 0.
                     byte val = 0;
-                    if(red)     val = *(byte*)(p + 2);
-                    if(green)   val = *(byte*)(p + 1);
-                    if(blue)    val = *(byte*)p;
+                    if(red)     val = *(p + 2);
+                    if(green)   val = *(p + 1);
+                    if(blue)    val = *p;
 
                     // Both comparisons are strict, so val == thres always gives black. Example:
                     // thres 127 and val 127 give 0 whether or not invert is set.

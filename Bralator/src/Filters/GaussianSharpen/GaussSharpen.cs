@@ -54,7 +54,7 @@ namespace Bralator.Filters.GaussianSharpen {
             if (bypassChB.IsChecked.GetValueOrDefault() && bypassChB.IsChecked != null) 
                 return;
 
-            ((BaseUsingCopyPartialFilter)_sharpen).ApplyInPlace(bitmapData);
+            _sharpen.ApplyInPlace(bitmapData);
         }
 
         protected override void InitGUI() {

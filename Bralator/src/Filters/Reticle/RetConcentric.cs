@@ -18,14 +18,14 @@ namespace Bralator.Filters.Reticle
         {
             RetFilter = fb;
             RGUI = new RetGUI(fb, ReticleType.Concentric);
-            RGUI.PropertyChanged += new PropertyChangedEventHandler(RetRulerGUIPropertyChanged);
+            RGUI.PropertyChanged += new PropertyChangedEventHandler(RetConcentricGUIPropertyChanged);
         }
 
         /// <summary>
         /// Copies position changes into their text boxes. Any property change, position or not,
         /// tells the filter rack so the chain re-renders.
         /// </summary>
-        void RetRulerGUIPropertyChanged(object sender, PropertyChangedEventArgs e)
+        void RetConcentricGUIPropertyChanged(object sender, PropertyChangedEventArgs e)
         {
             switch (e.PropertyName)
             {

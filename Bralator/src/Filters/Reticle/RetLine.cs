@@ -56,7 +56,7 @@ namespace Bralator.Filters.Reticle
             var dp = RGUI.DrawingPosition;
             var dimension = RGUI.Dimension;
             var fontSize = RGUI.FontSize;
-            var apt = RGUI.Thickness;
+            var thickness = RGUI.Thickness;
 
             bool showUnit = RGUI.unitsChB.IsChecked == true;
             var color = RGUI.DrawingColor;
@@ -72,7 +72,7 @@ namespace Bralator.Filters.Reticle
 
             // Half the line length. Width 640 and dimension 50 give xFactor 6.4 and ends 160 px
             // either side of dp.X.
-            var units = dimension / 2;
+            var halfDimension = dimension / 2;
             var labelPt = Point.Empty;
 
             var text = string.Empty;
@@ -83,24 +83,24 @@ namespace Bralator.Filters.Reticle
             var usedFont = new Font("Tahoma", fontSize);
 
             // Size text....
-            var ascentPixel = usedFont.FontFamily.GetCellAscent(FontStyle.Regular);
-            var descentPixel = usedFont.FontFamily.GetCellDescent(FontStyle.Regular);
-            var ascent = fontSize * ascentPixel / usedFont.FontFamily.GetEmHeight(FontStyle.Regular);
-            var descent = fontSize * descentPixel / usedFont.FontFamily.GetEmHeight(FontStyle.Regular);
+            var ascent = usedFont.FontFamily.GetCellAscent(FontStyle.Regular);
+            var descent = usedFont.FontFamily.GetCellDescent(FontStyle.Regular);
+            var ascentPixel = fontSize * ascent / usedFont.FontFamily.GetEmHeight(FontStyle.Regular);
+            var descentPixel = fontSize * descent / usedFont.FontFamily.GetEmHeight(FontStyle.Regular);
 
             // Text needs some height for writing
-            var fontHeight = ascent + descent;
+            var fontHeight = ascentPixel + descentPixel;
             var added = 2;
 
             #endregion
 
 
-            var PointPerInch = 0d;
+            var length = 0d;
             var fpointPerInch = 0f;
             var spointPerInch = 0f;
 
             var rec = RectangleF.Empty;
-            var pen = new Pen(color, apt);
+            var pen = new Pen(color, thickness);
             var brush = new SolidBrush(color);
 
             var g = Graphics.FromImage(bmp);
@@ -120,14 +120,14 @@ namespace Bralator.Filters.Reticle
                         fontHeight = (int)((fontHeight * fpointPerInch) / 72.0f);
                         fontHeight = fontHeight + (int)(added * yFactor);
                         // dp.Y counts up from the bottom edge.
-                        pointOne = new Point((int)(dp.X - (units * xFactor)), height - dp.Y);
-                        pointTwo = new Point((int)(dp.X + (units * xFactor)), height - dp.Y);
+                        pointOne = new Point((int)(dp.X - (halfDimension * xFactor)), height - dp.Y);
+                        pointTwo = new Point((int)(dp.X + (halfDimension * xFactor)), height - dp.Y);
 
                         // The label value is the line length in pixels times the calibration
                         // ratio. For example, 320 px at ratio 0.25 reads 80.000.
-                        PointPerInch = dimension * xFactor * ratio;
+                        length = dimension * xFactor * ratio;
 
-                        text = PointPerInch.ToString(format, CultureInfo.InvariantCulture) + (showUnit ? " " + unit : string.Empty);
+                        text = length.ToString(format, CultureInfo.InvariantCulture) + (showUnit ? " " + unit : string.Empty);
 
                         // The label goes on the side of the line facing the image centre: above a
                         // line in the lower half, below one in the upper half.
@@ -135,16 +135,16 @@ namespace Bralator.Filters.Reticle
                             dp.Y < height / 2f
                                 ?
 
-                                new Point(pointOne.X, pointOne.Y - fontHeight - apt / 2)
+                                new Point(pointOne.X, pointOne.Y - fontHeight - thickness / 2)
                                 :
-                                new Point(pointOne.X, pointOne.Y + apt / 2);
+                                new Point(pointOne.X, pointOne.Y + thickness / 2);
                         // The label box is as wide as the line, so the centred text sits mid-line.
                         rec = new RectangleF(labelPt.X, labelPt.Y, (int)(dimension * xFactor), fontHeight);
 
-                        // End ticks reach apt + 5 px past each side of the line. They are shifted
+                        // End ticks reach thickness + 5 px past each side of the line. They are shifted
                         // inward by half the pen width to stay within the line's ends.
-                        g.DrawLine(pen, new Point(pointOne.X + apt / 2, pointOne.Y + apt + 5), new Point(pointOne.X + apt / 2, pointOne.Y - apt - 5));
-                        g.DrawLine(pen, new Point(pointTwo.X - apt / 2, pointTwo.Y + apt + 5), new Point(pointTwo.X - apt / 2, pointTwo.Y - apt - 5));
+                        g.DrawLine(pen, new Point(pointOne.X + thickness / 2, pointOne.Y + thickness + 5), new Point(pointOne.X + thickness / 2, pointOne.Y - thickness - 5));
+                        g.DrawLine(pen, new Point(pointTwo.X - thickness / 2, pointTwo.Y + thickness + 5), new Point(pointTwo.X - thickness / 2, pointTwo.Y - thickness - 5));
                         break;
                     case ReticleOrientation.Vertical:
 
@@ -157,27 +157,27 @@ namespace Bralator.Filters.Reticle
                         // These points are in the rotated space set below. After a 90° turn, (x,
                         // y) lands at device (-y, x), so x carries the vertical position and y =
                         // -dp.X puts the line in column dp.X.
-                        pointOne = new Point((int)(height - dp.Y + (units * yFactor)), -dp.X);
-                        pointTwo = new Point((int)(height - dp.Y - (units * yFactor)), -dp.X);
+                        pointOne = new Point((int)(height - dp.Y + (halfDimension * yFactor)), -dp.X);
+                        pointTwo = new Point((int)(height - dp.Y - (halfDimension * yFactor)), -dp.X);
 
-                        PointPerInch = ((dimension * yFactor)) * ratio;
+                        length = ((dimension * yFactor)) * ratio;
 
-                        text = PointPerInch.ToString(format, CultureInfo.InvariantCulture) + (showUnit ? " " + unit : string.Empty);
+                        text = length.ToString(format, CultureInfo.InvariantCulture) + (showUnit ? " " + unit : string.Empty);
 
                         // As in the horizontal case, the label faces the centre: right of a line
                         // in the left half, left of one in the right half.
                         labelPt =
                             width - dp.X > width / 2f
                                 ?
-                                new Point(pointTwo.X, pointTwo.Y - fontHeight - apt / 2)
+                                new Point(pointTwo.X, pointTwo.Y - fontHeight - thickness / 2)
                                 :
-                                new Point(pointTwo.X, pointTwo.Y + apt / 2);
+                                new Point(pointTwo.X, pointTwo.Y + thickness / 2);
 
                         // The rotation must precede all remaining drawing, including the shared
                         // line and label below.
                         g.RotateTransform(90.0f);
-                        g.DrawLine(pen, new Point(pointOne.X - apt / 2, pointOne.Y + 5 + apt), new Point(pointOne.X - apt / 2, pointOne.Y - apt - 5));
-                        g.DrawLine(pen, new Point(pointTwo.X + apt / 2, pointTwo.Y + 5 + apt), new Point(pointTwo.X + apt / 2, pointTwo.Y - apt - 5));
+                        g.DrawLine(pen, new Point(pointOne.X - thickness / 2, pointOne.Y + 5 + thickness), new Point(pointOne.X - thickness / 2, pointOne.Y - thickness - 5));
+                        g.DrawLine(pen, new Point(pointTwo.X + thickness / 2, pointTwo.Y + 5 + thickness), new Point(pointTwo.X + thickness / 2, pointTwo.Y - thickness - 5));
 
                         rec = new RectangleF(labelPt.X, labelPt.Y, (int)((dimension * yFactor)), fontHeight);
                         break;

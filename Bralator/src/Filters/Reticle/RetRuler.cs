@@ -124,12 +124,12 @@ namespace Bralator.Filters.Reticle {
             var drawFont = new Font("Tahoma", fontSize);
 
             //Required for correctly string alignment
-            var ascentPixel = drawFont.FontFamily.GetCellAscent(FontStyle.Regular);
-            var descentPixel = drawFont.FontFamily.GetCellDescent(FontStyle.Regular);
+            var ascent = drawFont.FontFamily.GetCellAscent(FontStyle.Regular);
+            var descent = drawFont.FontFamily.GetCellDescent(FontStyle.Regular);
             // Ascent and descent are converted from design units to the font size so the label box
             // fits one line of text.
-            var ascentSize = fontSize*ascentPixel/drawFont.FontFamily.GetEmHeight(FontStyle.Regular);
-            var descentSize = fontSize*descentPixel/drawFont.FontFamily.GetEmHeight(FontStyle.Regular);
+            var ascentSize = fontSize*ascent/drawFont.FontFamily.GetEmHeight(FontStyle.Regular);
+            var descentSize = fontSize*descent/drawFont.FontFamily.GetEmHeight(FontStyle.Regular);
             var lineSize = ascentSize + descentSize;
             var strOffs = 0;
             var dpi = 0.0f;

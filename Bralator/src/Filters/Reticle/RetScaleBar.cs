@@ -308,10 +308,10 @@ namespace Bralator.Filters.Reticle
 					var borderMarkStringPos = drawingPosition.Y < height / 2f ?
 						new Point(start.X, start.Y - lineSpacePx - 3) : new Point(start.X, start.Y + (thickness * 2) + 3);
 
-					var borderMarkStringRectFool = new Rectangle(borderMarkStringPos, new Size(measuredWidth, lineSpacePx));
+					var borderMarkStringRect = new Rectangle(borderMarkStringPos, new Size(measuredWidth, lineSpacePx));
 					using (var labelBrush = new SolidBrush(drawingColor))
 					{
-						gfx.DrawString(borderMeasureValue + " " + measureUnitString, font, labelBrush, borderMarkStringRectFool, stringFormat);
+						gfx.DrawString(borderMeasureValue + " " + measureUnitString, font, labelBrush, borderMarkStringRect, stringFormat);
 					}
 				}
 				#endregion

@@ -212,25 +212,25 @@ namespace Bralator.Filters.Reticle
             _shapeList = new List<ReticleShape>();
 
             RetLine retLine = new RetLine(this);
-            _shapeList.Add((ReticleShape)retLine);
+            _shapeList.Add(retLine);
 
             RetCrossLine retCrossLine = new RetCrossLine(this);
-            _shapeList.Add((ReticleShape)retCrossLine);
+            _shapeList.Add(retCrossLine);
 
             RetRuler retRuler = new RetRuler(this);
-            _shapeList.Add((ReticleShape)retRuler);
+            _shapeList.Add(retRuler);
 
             RetConcentric retConcentric = new RetConcentric(this);
-            _shapeList.Add((ReticleShape)retConcentric);
+            _shapeList.Add(retConcentric);
 
             RetScaleBar retScaleBar1 = new RetScaleBar(this, ScaleBarType.Type1);
-            _shapeList.Add((ReticleShape)retScaleBar1);
+            _shapeList.Add(retScaleBar1);
 
             RetScaleBar retScaleBar2 = new RetScaleBar(this, ScaleBarType.Type2);
-            _shapeList.Add((ReticleShape)retScaleBar2);
+            _shapeList.Add(retScaleBar2);
 
             RetScaleBar retScaleBar3  = new RetScaleBar(this, ScaleBarType.Type3);
-            _shapeList.Add((ReticleShape)retScaleBar3);
+            _shapeList.Add(retScaleBar3);
             
 
             foreach (ReticleShape retShape in _shapeList)
@@ -335,12 +335,12 @@ namespace Bralator.Filters.Reticle
                         retShape.Unload();
                         // The three scale bars share the RetScaleBar class, so they are told apart
                         // by ScaleType.
-                        RetScaleBar scaleType = retShape as RetScaleBar;
-                        if (scaleType != null)
+                        RetScaleBar scaleBar = retShape as RetScaleBar;
+                        if (scaleBar != null)
                         {
-                            if (scaleType.ScaleType == ScaleBarType.Type1)
+                            if (scaleBar.ScaleType == ScaleBarType.Type1)
                             {
-                                scaleType.Load();
+                                scaleBar.Load();
                                 _retShape = retShape;
                             }
 
@@ -350,12 +350,12 @@ namespace Bralator.Filters.Reticle
                 case ReticleType.ScaleBar2:
                     foreach (ReticleShape retShape in _shapeList)
                     {
-                        RetScaleBar scaleType = retShape as RetScaleBar;
-                        if (scaleType != null)
+                        RetScaleBar scaleBar = retShape as RetScaleBar;
+                        if (scaleBar != null)
                         {
-                            if (scaleType.ScaleType == ScaleBarType.Type2)
+                            if (scaleBar.ScaleType == ScaleBarType.Type2)
                             {
-                                scaleType.Load();
+                                scaleBar.Load();
                                 _retShape = retShape;
                             }
 
@@ -365,12 +365,12 @@ namespace Bralator.Filters.Reticle
                 case ReticleType.ScaleBar3:
                     foreach (ReticleShape retShape in _shapeList)
                     {
-                        RetScaleBar scaleType = retShape as RetScaleBar;
-                        if (scaleType != null)
+                        RetScaleBar scaleBar = retShape as RetScaleBar;
+                        if (scaleBar != null)
                         {
-                            if (scaleType.ScaleType == ScaleBarType.Type3)
+                            if (scaleBar.ScaleType == ScaleBarType.Type3)
                             {
-                                scaleType.Load();
+                                scaleBar.Load();
                                 _retShape = retShape;
                             }
 
