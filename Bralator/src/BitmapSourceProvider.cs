@@ -347,7 +347,7 @@ namespace Bralator
         /// <summary>
         /// Generates a bitmap source from a provided bitmap and puts it in the provided WPF image.
         /// </summary>
-        /// <param name="bmp">bitmap object to get the bitmap souce from</param>
+        /// <param name="bd">bitmap object to get the bitmap souce from</param>
         /// <param name="img">WPF Image object to put the bitmap into</param>
         public void SetBitmapSource(BitmapData bd, Image img)
         {
@@ -396,9 +396,9 @@ namespace Bralator
         /// <summary>
         /// Generates a bitmap source from a provided bitmap and puts it in the provided WPF image.
         /// </summary>
-        /// <param name="bmp">bitmap object to get the bitmap souce from</param>
+        /// <param name="bd">bitmap object to get the bitmap souce from</param>
         /// <param name="img">WPF Image object to put the bitmap into</param>
-        /// <param name="mCon">MediaConfig object to be used for resolution</param>
+        /// <param name="cCon">Cameracon object to be used for resolution</param>
         /// <param name="hist">Histogram object representing the histogram window</param>
         public void SetBitmapSource(BitmapData bd, Image img, Cameracon cCon, Histogram hist)
         {

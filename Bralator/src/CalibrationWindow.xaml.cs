@@ -187,7 +187,7 @@ namespace Bralator
             // The blank item at index 0 stands for "no calibration".
             calNameCmb.Items.Add(string.Empty);
             foreach (Cal c in _calibrations)
-                calNameCmb.Items.Add(c.name.ToString());
+                calNameCmb.Items.Add(c.name);
         }
 
         /// <summary>
@@ -216,17 +216,17 @@ namespace Bralator
             writer.WriteStartElement("Calibrations");
 
             // This stays true until a stored name matches the typed one.
-            bool ind = true;
+            bool isNewName = true;
             string name = calNameCmb.Text;
             foreach (Cal c in _calibrations)
             {
                 writer.WriteStartElement("Calibration");
 
                 writer.WriteStartElement("Name");
-                string nam = c.name;
-                if (name.Trim() == nam.Trim())
-                    ind = false;
-                writer.WriteString(nam);
+                string storedName = c.name;
+                if (name.Trim() == storedName.Trim())
+                    isNewName = false;
+                writer.WriteString(storedName);
                 writer.WriteEndElement();
 
                 writer.WriteStartElement("Source");
@@ -244,7 +244,7 @@ namespace Bralator
                 writer.WriteEndElement();
             }
 
-            if (ind && !del)
+            if (isNewName && !del)
             {
                 writer.WriteStartElement("Calibration");
                 writer.WriteStartElement("Name");

@@ -31,9 +31,9 @@ namespace Bralator
             }
             _mWnd.WSpace.SetMGlassOptions(mgDimSld.Value, mgMagSld.Value);
 
-            Color grid = _mWnd.IOExt.ReadBrush("GridBrush");
-            gridColorPicker.SelectedColor = grid;
-            _mWnd.WSpace.SetGridBrush(grid);
+            Color gridColor = _mWnd.IOExt.ReadBrush("GridBrush");
+            gridColorPicker.SelectedColor = gridColor;
+            _mWnd.WSpace.SetGridBrush(gridColor);
 
             // Hooked only now: while the window is made the other tool windows (MediaNfo) do not
             // exist yet, and the values above are already applied.

@@ -28,7 +28,7 @@ namespace Bralator
         #region Properties
 
         public bool SaveAllImg { get; set; }
-        public List<Imagecon> SnapDict { get; set; }
+        public List<Imagecon> SnapList { get; set; }
         public bool CloseAfter { get; set; }
         #endregion
 
@@ -60,7 +60,7 @@ namespace Bralator
             {
             // Only focused snapshots are saved. Each gets a fresh bitmap because the save branch
             // disposes _bmp.
-            foreach (Imagecon i in SnapDict)
+            foreach (Imagecon i in SnapList)
                 {
                 if (i.IsFocused)
                     {

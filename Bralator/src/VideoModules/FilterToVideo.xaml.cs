@@ -164,9 +164,9 @@ namespace Bralator.VideoModules
 
             FileName = string.Empty;
 
-            string varTmp = _mWnd.IOExt.OutputVideoPath;
-            if(!string.IsNullOrEmpty(varTmp))
-                recFolderTb.Text = varTmp;
+            string outputVideoPath = _mWnd.IOExt.OutputVideoPath;
+            if(!string.IsNullOrEmpty(outputVideoPath))
+                recFolderTb.Text = outputVideoPath;
 
             EnableBtns(false);
         }
@@ -361,17 +361,17 @@ namespace Bralator.VideoModules
                         {
                             // True here means the frame repeats the last written frame, so it is
                             // not written.
-                            bool addToRack = false;
+                            bool repeatedFrame = false;
 
                             if(frameCompChB.IsChecked == true)
-                                addToRack = CompareFrames(frame, ctrPoints);
+                                repeatedFrame = CompareFrames(frame, ctrPoints);
 
                             // After 11 consecutive skipped attempts the frame is written anyway.
                             // This keeps a truly static scene from stalling the loop. The maximum
                             // of frameCompPb (11) matches this count.
-                            if(tryouts > 10) addToRack = false; //try to repeat frame only 10 times
+                            if(tryouts > 10) repeatedFrame = false; //try to repeat frame only 10 times
 
-                            if(!addToRack) //add to filter rack
+                            if(!repeatedFrame) //add to filter rack
                             {
                                 tryouts = 0;
                                 frameCompPb.Value = 0;
@@ -478,7 +478,7 @@ namespace Bralator.VideoModules
 
             int col = 0;
             int row = 0;
-            bool fMatch = true;
+            bool allSame = true;
             byte first = 0; byte pix = 0;
             int idx = 0;
 
@@ -488,7 +488,7 @@ namespace Bralator.VideoModules
                 {
                     pix = bmp.GetPixel(col, row).R;
                     if(idx == 0) first = pix;
-                    else if(first != pix) fMatch = false;
+                    else if(first != pix) allSame = false;
 
                     if(array[idx] != pix)
                         return false;
@@ -499,7 +499,7 @@ namespace Bralator.VideoModules
                 col = 0;
                 row += rowStep;
             }
-            if(fMatch) return false;
+            if(allSame) return false;
 
             return true;
         }
