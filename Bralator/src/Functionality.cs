@@ -13,16 +13,16 @@ namespace Bralator
         /// </summary>
         public unsafe static Bitmap Average(List<Bitmap> bitmaps, ProgressBar pb)
         {
-            return Stack(bitmaps, pb, delegate(byte*[] rows, int width, int height, int x, int y, byte* dst)
+            return Stack(bitmaps, pb, delegate(byte*[] ptrs, int width, int height, int x, int y, byte* dst)
             {
                 for (int c = 0; c < 4; ++c)
                 {
                     int sum = 0;
-                    for (int k = 0; k < rows.Length; ++k)
+                    for (int k = 0; k < ptrs.Length; ++k)
                     {
-                        sum += rows[k][c];
+                        sum += ptrs[k][c];
                     }
-                    dst[c] = (byte)(sum / rows.Length);
+                    dst[c] = (byte)(sum / ptrs.Length);
                 }
             });
         }
@@ -34,22 +34,22 @@ namespace Bralator
         public unsafe static Bitmap WAVG(List<Bitmap> bitmaps, int radius, ProgressBar pb)
         {
             double[] weights = new double[bitmaps == null ? 0 : bitmaps.Count];
-            return Stack(bitmaps, pb, delegate(byte*[] rows, int width, int height, int x, int y, byte* dst)
+            return Stack(bitmaps, pb, delegate(byte*[] ptrs, int width, int height, int x, int y, byte* dst)
             {
                 double total = 0;
-                for (int k = 0; k < rows.Length; ++k)
+                for (int k = 0; k < ptrs.Length; ++k)
                 {
-                    weights[k] = GetNormalizedPixelGradient(rows[k], width, height, x, y, radius);
+                    weights[k] = GetNormalizedPixelGradient(ptrs[k], width, height, x, y, radius);
                     total += weights[k];
                 }
                 for (int c = 0; c < 4; ++c)
                 {
                     double sum = 0;
-                    for (int k = 0; k < rows.Length; ++k)
+                    for (int k = 0; k < ptrs.Length; ++k)
                     {
-                        sum += total > 0 ? weights[k] * rows[k][c] : rows[k][c];
+                        sum += total > 0 ? weights[k] * ptrs[k][c] : ptrs[k][c];
                     }
-                    dst[c] = (byte)Math.Round(sum / (total > 0 ? total : rows.Length));
+                    dst[c] = (byte)Math.Round(sum / (total > 0 ? total : ptrs.Length));
                 }
             });
         }
@@ -60,14 +60,14 @@ namespace Bralator
         public unsafe static Bitmap Median(List<Bitmap> bitmaps, ProgressBar pb)
         {
             byte[] values = new byte[bitmaps == null ? 0 : bitmaps.Count];
-            return Stack(bitmaps, pb, delegate(byte*[] rows, int width, int height, int x, int y, byte* dst)
+            return Stack(bitmaps, pb, delegate(byte*[] ptrs, int width, int height, int x, int y, byte* dst)
             {
-                int n = rows.Length;
+                int n = ptrs.Length;
                 for (int c = 0; c < 4; ++c)
                 {
                     for (int k = 0; k < n; ++k)
                     {
-                        values[k] = rows[k][c];
+                        values[k] = ptrs[k][c];
                     }
                     Array.Sort(values);
                     dst[c] = (byte)((values[(n - 1) / 2] + values[n / 2]) / 2);
@@ -138,7 +138,6 @@ namespace Bralator
         /// </summary>
         private unsafe static double GetNormalizedPixelGradient(byte* ptr, int width, int height, int x, int y, int radius)
         {
-            double res = 0;
             byte centerColor = 0;
             byte[] dx = new byte[radius];
             byte[] dx1 = new byte[radius];
@@ -191,8 +190,7 @@ namespace Bralator
                 totalx += (Math.Abs(centerColor - dx[i]) + Math.Abs(centerColor - dx1[i]));
                 totaly += (Math.Abs(centerColor - dy[i]) + Math.Abs(centerColor - dy1[i]));
             }
-            res = Math.Sqrt(totalx * totalx + totaly * totaly);
-            return res;
+            return Math.Sqrt(totalx * totalx + totaly * totaly);
         }
 
         private unsafe static byte GetDirtyGrayValue(byte* ptr)
@@ -201,7 +199,7 @@ namespace Bralator
             return (byte)((ptr[0] + ptr[1] + ptr[2]) / 3);
         }
 
-        private unsafe static void SetRedPoint(byte* ptr)
+        private unsafe static void SetWhitePoint(byte* ptr)
         {
             ptr[0] = 255;
             ptr[1] = 255;

@@ -305,8 +305,7 @@ namespace Bralator
                         {
                             // Ids arrive in file order, which is the child order of the plotter
                             // when the workspace was saved.
-                            var id = int.Parse(reader.ReadString());
-                            _mediaOrder.Add(id);
+                            _mediaOrder.Add(int.Parse(reader.ReadString()));
                         }
                     }
                     reader.Close();
@@ -571,7 +570,7 @@ namespace Bralator
                             if (vpVis)
                             {
                                 int count = 0;
-                                bool ta = false;
+                                bool removed = false;
                                 // Waits for the stream to report a frame size. Each pass sleeps
                                 // 100 ms, and the question is asked once count passes 100. That is
                                 // after about 101 × 100 ms, roughly 10 s, which matches the text
@@ -588,7 +587,7 @@ namespace Bralator
                                         MWnd.MediaCtrl.CurrentMedia = camera;
                                         MWnd.MediaCtrl.RemoveMedia(null);
                                         camera.Unload();
-                                        ta = true;
+                                        removed = true;
                                         break;
                                     }
                                     HelperClass.DoEvents();
@@ -597,7 +596,7 @@ namespace Bralator
                                 }
                                 // A removed camera comes off the count of the first pass, and the
                                 // rest of the file is still read.
-                                if (ta)
+                                if (removed)
                                 {
                                     camera = null;
                                     if (--_wspMediaToLoad == _wspMediaLoaded) OnAllMediaLoaded();
@@ -793,8 +792,7 @@ namespace Bralator
                             // The text is set first and the selection then follows the matching
                             // item. IndexOf gives -1 for a name that is not in the list, which
                             // leaves no item selected.
-                            var index = MWnd.CalWnd.calNameCmb.Items.IndexOf(inw);
-                            MWnd.CalWnd.calNameCmb.SelectedIndex = index;
+                            MWnd.CalWnd.calNameCmb.SelectedIndex = MWnd.CalWnd.calNameCmb.Items.IndexOf(inw);
                         }
                         if (ireader.Name == "calsource") MWnd.CalWnd.calSourceTb.Text = ireader.ReadString();
                         if (ireader.Name == "caldest") MWnd.CalWnd.calDestTb.Text =  ireader.ReadString();
@@ -929,9 +927,8 @@ namespace Bralator
                         tw.WriteStartElement("media");
                             // Images
                             tw.WriteStartElement("images");
-                                foreach (Imagecon ip in mw.MediaCtrl.ImageCollection)
+                                foreach (Imagecon i in mw.MediaCtrl.ImageCollection)
                                 {
-                                    Imagecon i = ip;
                                     tw.WriteStartElement("image");
                                     tw.WriteStartElement("imgfilename");
                                     tw.WriteString(i.MediaName);
@@ -1041,9 +1038,8 @@ namespace Bralator
                             tw.WriteEndElement();
                             // Ipcameras
                             tw.WriteStartElement("ipcams");
-                                foreach (Cameracon ipp in mw.MediaCtrl.CameraCollection)
+                                foreach (Cameracon i in mw.MediaCtrl.CameraCollection)
                                 {
-                                    Cameracon i = ipp;
                                     tw.WriteStartElement("ipcam");
                                     tw.WriteStartElement("ipcamfilename");
                                     tw.WriteString(i.MediaName);
@@ -1183,13 +1179,10 @@ namespace Bralator
                             written.AddRange(mw.MediaCtrl.CameraCollection);
                             foreach (var ipe in mw.WSpace.MainPlotter.Children)
                             {
-                                var fwe = ipe as System.Windows.FrameworkElement;
-                                var vp = fwe as ViewPanel;
+                                var vp = ipe as ViewPanel;
                                 if (vp == null)continue;
-                                var c = vp as ViewPanel;
-                                var m = c.MediaCon;
                                 tw.WriteStartElement("mediaid");
-                                tw.WriteString((written.IndexOf(m) + 1).ToString());
+                                tw.WriteString((written.IndexOf(vp.MediaCon) + 1).ToString());
                                 tw.WriteEndElement();
                             }
                         tw.WriteEndElement();
@@ -1312,10 +1305,9 @@ namespace Bralator
                         {
                             inw = reader.ReadString();
                             temp.Y = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
-                            var p0 = temp;
                             // Point is a value type, so the collection keeps the value as it is
                             // now. Later writes to temp for the end point don't change it.
-                            clst.Add(p0);
+                            clst.Add(temp);
                         }
                         if (reader.Name == "lineendx")
                         {
@@ -1326,8 +1318,7 @@ namespace Bralator
                         {
                             inw = reader.ReadString();
                             temp.Y = double.Parse(inw, System.Globalization.CultureInfo.InvariantCulture);
-                            var p1 = temp;
-                            clst.Add(p1);
+                            clst.Add(temp);
                         }
                         if (reader.Name == "linename") name = reader.ReadString();
                         if (reader.Name == "linealpha")
@@ -1485,8 +1476,7 @@ namespace Bralator
                         dlg.FileName = "New Overlay";
                         dlg.Filter = "Overlay (.vmol) | *.vmol";
                         dlg.AddExtension = true;
-                    bool? result = dlg.ShowDialog();
-                    if (result != true) return;
+                    if (dlg.ShowDialog() != true) return;
 
                     XmlTextWriter tw = new XmlTextWriter(dlg.FileName, Encoding.UTF8);
                     tw.Formatting = Formatting.Indented;
@@ -1710,8 +1700,7 @@ namespace Bralator
                     dlg.DefaultExt = string.Empty;
                     dlg.AddExtension = true;
 
-                    bool? result = dlg.ShowDialog();
-                    if (result != true) return;
+                    if (dlg.ShowDialog() != true) return;
 
                     // Lower-cased so that .JPG and .Jpg take the same branch as .jpg. An extension
                     // that is not listed passes through the switch without writing anything.
@@ -2623,7 +2612,7 @@ namespace Bralator
                     // Connection, which is how WriteConnections writes it. The locals are reset
                     // after each record so values don't leak into the next one.
                     string n = string.Empty, a = string.Empty, t = string.Empty;
-                    bool del = false;
+                    bool complete = false;
                    
                     while (reader.Read())
                     {
@@ -2634,9 +2623,9 @@ namespace Bralator
                         if (reader.Name == "StreamType")
                         {
                             t = reader.ReadString();
-                            del = true;
+                            complete = true;
                         }
-                        if (!del) continue;
+                        if (!complete) continue;
 
                         var c = new Connection();
                         c.Name = n;
@@ -2648,7 +2637,7 @@ namespace Bralator
                         n = string.Empty;
                         a = string.Empty;
                         t = string.Empty;
-                        del = false;
+                        complete = false;
                     }
                 }
                 catch (Exception)
@@ -2775,10 +2764,9 @@ namespace Bralator
                         if (reader.ReadString() == string.Empty) continue;
                         if (reader.Name == "WindowState")
                         {
-                            var i = reader.ReadString();
                             // Returns at the first WindowState element. Any other value, or no
                             // element at all, gives Normal.
-                            switch (i)
+                            switch (reader.ReadString())
                             {
                                 case "1":
                                     return WindowState.Minimized;
