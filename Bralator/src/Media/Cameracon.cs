@@ -709,14 +709,12 @@ namespace Bralator.Media
             VPlayer = new VideoSourcePlayer();
             if (CamType == CameraType.MJPEG)
             {
-                MJPEGStream ms = new MJPEGStream(url);
-                VPlayer.VideoSource = ms;
+                VPlayer.VideoSource = new MJPEGStream(url);
                 Thumbnail.statusLbl.Content = "Waiting for MJPEG stream...";
             }
             else
             {
-                JPEGStream js = new JPEGStream(url);
-                VPlayer.VideoSource = js;
+                VPlayer.VideoSource = new JPEGStream(url);
                 Thumbnail.statusLbl.Content = "Waiting for JPEG stream...";
             }
             _bitmapProvider = new BitmapSourceProvider(MWnd);
@@ -931,7 +929,7 @@ namespace Bralator.Media
                                     _snapAux=0;
                                     _snapping = false;
                                     _snapTimer.Stop();
-                                    if ((bool)(SnapOpt.stackImages.IsChecked == true))
+                                    if (SnapOpt.stackImages.IsChecked == true)
                                     {
                                         DoStack();
                                     }
@@ -1121,9 +1119,9 @@ namespace Bralator.Media
                 // Ratio shown as recording interval to frame period, both in ms. For example, at
                 // 25 fps the period is 40 ms; with a 100 ms interval the gcd is 20, so the label
                 // shows "5:2". The integer division truncates: 30 fps gives 33 ms.
-                int real = 1000 / fps;
-                int gcd = HelperClass.GreatestCommonDivisor(real, recInt);
-                RecOpt.recRatioLbl.Content = string.Format("{0}:{1}", recInt / gcd, real / gcd);
+                int framePeriod = 1000 / fps;
+                int gcd = HelperClass.GreatestCommonDivisor(framePeriod, recInt);
+                RecOpt.recRatioLbl.Content = string.Format("{0}:{1}", recInt / gcd, framePeriod / gcd);
                 _recInterval = recInt;
             }
             else

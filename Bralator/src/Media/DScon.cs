@@ -102,10 +102,9 @@ namespace Bralator.Media
                 // Seeking is ignored unless the player is running.
                 if (_fileVideoSource == null || VPlayer == null || !VPlayer.IsRunning)
                     return;
-                var val = value;
                 try
                 {
-                    _fileVideoSource.Position = val.Ticks;
+                    _fileVideoSource.Position = value.Ticks;
                 }
                 catch (Exception ex)
                 {
@@ -364,8 +363,8 @@ namespace Bralator.Media
         private void StartBwRunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             if (IsFocused) return;
-            ((DispatcherObject) MWnd.WSpace.MainPlotter).Dispatcher.Invoke(DispatcherPriority.Background,
-                                                                           new SendOrPostCallback(delegate { }), null);
+            MWnd.WSpace.MainPlotter.Dispatcher.Invoke(DispatcherPriority.Background,
+                                                      new SendOrPostCallback(delegate { }), null);
         }
 
         private void StartBwDoWork(object sender, DoWorkEventArgs e)
@@ -544,8 +543,8 @@ namespace Bralator.Media
             // negative and loading fails. A slice that isn't a number throws from Double.Parse.
             int i = media.MediaInfo_Text.LastIndexOf("fps", StringComparison.Ordinal) - 7;
             if (i < 0) return false;
-            string sstr = media.MediaInfo_Text.Substring(i, 7).Trim();
-            FrameRate = Double.Parse(sstr, CultureInfo.InvariantCulture);
+            string strFrameRate = media.MediaInfo_Text.Substring(i, 7).Trim();
+            FrameRate = Double.Parse(strFrameRate, CultureInfo.InvariantCulture);
 
             VPanel = new ViewPanel();
 
@@ -976,25 +975,25 @@ namespace Bralator.Media
 
                         var contrastCorrection = new AForge.Imaging.Filters.ContrastCorrection(20);       //contrast filter for sharpening
                         var sharpen = new AForge.Imaging.Filters.Sharpen();                                     //sharpen filter for "Weighted Average"
-                        foreach (Imagecon tnail in MWnd.MediaCtrl.ImageCollection)
+                        foreach (Imagecon item in MWnd.MediaCtrl.ImageCollection)
                         {
                             // Checked and indeterminate boxes are both included; only unchecked
                             // items are skipped.
-                            if (tnail.Thumbnail.MediaConTB.inStackChB.IsChecked != false)
+                            if (item.Thumbnail.MediaConTB.inStackChB.IsChecked != false)
                             {
                                 if (SnapOpt.wavgRb.IsChecked == true)                                              //apply for "Weighted Average" 
                                 {
                                     MWnd.mainPbTb.Text = "Sharpening...";
                                     // For Weighted Average each image is sharpened and then
                                     // contrast-corrected before combining.
-                                    images.Add(contrastCorrection.Apply(sharpen.Apply(HelperClass.BytesToBitmap(tnail.ByteImage))));
+                                    images.Add(contrastCorrection.Apply(sharpen.Apply(HelperClass.BytesToBitmap(item.ByteImage))));
                                     // The step is 100 divided by the whole collection count,
                                     // unchecked items included.
                                     MWnd.mainPb.Value += 100.0 / MWnd.MediaCtrl.ImageCollection.Count;
                                     HelperClass.DoEvents();
                                 }
                                 else
-                                    images.Add(HelperClass.BytesToBitmap(tnail.ByteImage));
+                                    images.Add(HelperClass.BytesToBitmap(item.ByteImage));
                             }
                         }
 
@@ -1098,19 +1097,19 @@ namespace Bralator.Media
             // Items are collected first because removing from a collection while enumerating it
             // throws.
             var destroy = new List<Imagecon>();
-            foreach (Imagecon filter in MWnd.MediaCtrl.ImageCollection)
+            foreach (Imagecon item in MWnd.MediaCtrl.ImageCollection)
             {
                 // Only boxes that are checked (true) are removed. An indeterminate box is stacked
                 // but stays here.
-                if (filter.Thumbnail.MediaConTB.inStackChB.IsChecked == true)
-                    destroy.Add(filter);
+                if (item.Thumbnail.MediaConTB.inStackChB.IsChecked == true)
+                    destroy.Add(item);
             }
-            foreach (Imagecon fl in destroy)
+            foreach (Imagecon item in destroy)
             {
-                MWnd.MediaCtrl.ImageCollection.Remove(fl);
-                MWnd.imageSP.Children.Remove(fl.Thumbnail);
-                MWnd.MediaCtrl.MediaCollection.Remove(fl);
-                fl.Dispose();
+                MWnd.MediaCtrl.ImageCollection.Remove(item);
+                MWnd.imageSP.Children.Remove(item.Thumbnail);
+                MWnd.MediaCtrl.MediaCollection.Remove(item);
+                item.Dispose();
             }
             destroy.Clear();
             destroy = null;

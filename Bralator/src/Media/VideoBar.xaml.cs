@@ -20,7 +20,7 @@ namespace Bralator.Media {
         /// </summary>
         private bool _scrub;
         private DispatcherTimer _playTimer;
-        private DispatcherTimer _sliderTime;
+        private DispatcherTimer _sliderTimer;
         private PlayTime _playTime;
 
         /// <summary>
@@ -71,10 +71,10 @@ namespace Bralator.Media {
                 _playTimer.Interval = new TimeSpan(0, 0, 0, 0, 100);
             }
 
-            if (_sliderTime == null) {
-                _sliderTime = new DispatcherTimer();
-                _sliderTime.Tick += SliderTimeTick;
-                _sliderTime.Interval = new TimeSpan(0, 0, 0, 0, 40);
+            if (_sliderTimer == null) {
+                _sliderTimer = new DispatcherTimer();
+                _sliderTimer.Tick += SliderTimeTick;
+                _sliderTimer.Interval = new TimeSpan(0, 0, 0, 0, 40);
             }
 
             // The floating play-time window starts hidden and is owned by the main window.
@@ -87,25 +87,24 @@ namespace Bralator.Media {
         /// Does nothing after Dispose, because Dispose sets both timers to null.
         /// </summary>
         public void StartTimers() {
-            if (_sliderTime == null || _playTimer == null)
+            if (_sliderTimer == null || _playTimer == null)
                 return;
 
-            _sliderTime.Start();
+            _sliderTimer.Start();
             _playTimer.Start();
         }
 
 
         public void StopTimers() {
-            if (_sliderTime == null || _playTimer == null)
+            if (_sliderTimer == null || _playTimer == null)
                 return;
 
-            _sliderTime.Stop();
+            _sliderTimer.Stop();
             _playTimer.Stop();
         }
 
         private void PlayTimeTick(object sender, EventArgs e) {
-            var time = _mediacon.Position;
-            DisplayPlayTime(time);
+            DisplayPlayTime(_mediacon.Position);
         }
 
         /// <summary>
@@ -207,14 +206,14 @@ namespace Bralator.Media {
         /// <param name="e">Event arguments.</param>
         private void VideoPrevBtnClick(object sender, RoutedEventArgs e) {
             if (_mediacon.MedType == MediaType.MFVideo) {
-                // Named frameRate but holds one frame's duration in whole milliseconds. For
-                // example, 25 fps gives 40 and 29.97 fps gives 33.
-                var frameRate = (int) Math.Round(1000/_mediacon.FrameRate);
+                // Holds one frame's duration in whole milliseconds. For example, 25 fps gives 40
+                // and 29.97 fps gives 33.
+                var frameDuration = (int) Math.Round(1000/_mediacon.FrameRate);
 
                 Cursor = Cursors.Wait;
                 // Pausing first makes the seek land on a still frame instead of playing on.
                 _mediacon.Pause();
-                _mediacon.Position = _mediacon.Position.Add(new TimeSpan(0, 0, 0, 0, -frameRate));
+                _mediacon.Position = _mediacon.Position.Add(new TimeSpan(0, 0, 0, 0, -frameDuration));
             }
             else {
                 // Any non-MFVideo source is cast to DScon. Another type would throw
@@ -234,10 +233,10 @@ namespace Bralator.Media {
             Cursor = Cursors.Wait;
 
             if (_mediacon.MedType == MediaType.MFVideo) {
-                var frameRate = (int) Math.Round(1000/_mediacon.FrameRate);
+                var frameDuration = (int) Math.Round(1000/_mediacon.FrameRate);
 
                 _mediacon.Pause();
-                _mediacon.Position = _mediacon.Position.Add(new TimeSpan(0, 0, 0, 0, frameRate));
+                _mediacon.Position = _mediacon.Position.Add(new TimeSpan(0, 0, 0, 0, frameDuration));
             }
             else {
                 _mediacon.WaitStop = false;
@@ -366,9 +365,9 @@ namespace Bralator.Media {
                 return;
 
             if (_mediacon.MedType == MediaType.MFVideo) {
-                var bmp = ((Videocon) _mediacon).GetFrame();
+                var frame = ((Videocon) _mediacon).GetFrame();
 
-                _mediacon.MWnd.MediaCtrl.OnImageAdd(imgName + (_mediacon.MWnd.MediaCtrl.ImageCollection.Count + 1), bmp, false, null);
+                _mediacon.MWnd.MediaCtrl.OnImageAdd(imgName + (_mediacon.MWnd.MediaCtrl.ImageCollection.Count + 1), frame, false, null);
             }
             else {
                 _mediacon.TakeSnapshots();
@@ -399,10 +398,10 @@ namespace Bralator.Media {
                 _playTimer.Tick -= PlayTimeTick;
                 _playTimer = null;
             }
-            if (_sliderTime != null) {
-                _sliderTime.Stop();
-                _sliderTime.Tick -= SliderTimeTick;
-                _sliderTime = null;
+            if (_sliderTimer != null) {
+                _sliderTimer.Stop();
+                _sliderTimer.Tick -= SliderTimeTick;
+                _sliderTimer = null;
             }
 
             if (_playTime != null) {

@@ -154,12 +154,10 @@ namespace Bralator.Media
             renderTargetBitmap.Render(drawingVisual);
 
             // Convert
-            var src = renderTargetBitmap;
-
             using (MemoryStream stream = new MemoryStream())
             {
                 BitmapEncoder enc = new BmpBitmapEncoder();
-                enc.Frames.Add(BitmapFrame.Create(src));
+                enc.Frames.Add(BitmapFrame.Create(renderTargetBitmap));
                 enc.Save(stream);
 
                 // GDI+ needs a bitmap's stream for its whole life, so a copy that owns its pixels
@@ -381,8 +379,7 @@ namespace Bralator.Media
         public bool Create(string fn)
         {
             var mediaFile = new MediaFile(fn);
-            string bod = mediaFile.MediaInfo_Text.Replace("  ", "");
-            InfoString = bod;
+            InfoString = mediaFile.MediaInfo_Text.Replace("  ", "");
             // The frame rate is read from the seven characters just before the last "fps" in the
             // raw text, not the space-stripped copy. For example "29.970 fps" yields "29.970 ",
             // trimmed to "29.970". No "fps", or one within the first seven characters, gives a
@@ -567,17 +564,17 @@ namespace Bralator.Media
                         stream.Position = 0;
 
                         // get the data
-                        byte[] pingu = new byte[stream.Length];
-                        stream.Read(pingu, 0, (int)stream.Length);
+                        byte[] binaryFrame = new byte[stream.Length];
+                        stream.Read(binaryFrame, 0, (int)stream.Length);
 
                         // compare with last
                         if (frames > 0)
                         {
                             // A PNG with the same byte length as the previous one is taken as the
                             // same frame, because the seek has not taken effect yet.
-                            bool tf = pingu.Length == _imgSlide[frames - 1].Length;
+                            bool same = binaryFrame.Length == _imgSlide[frames - 1].Length;
 
-                            if (tf && duration>1000)
+                            if (same && duration>1000)
                             {
                                 // Undoing the step retries the same position. Clips of 1000 ms or
                                 // less skip the retry and keep the repeated frame.
@@ -587,7 +584,7 @@ namespace Bralator.Media
                             }
                         }
 
-                        _imgSlide.Add(pingu);
+                        _imgSlide.Add(binaryFrame);
 
                         // The strip holds at most ten frames.
                         if (_imgSlide.Count > 9) break;
@@ -647,12 +644,12 @@ namespace Bralator.Media
                 stream.Position = 0;
 
                 // get the data
-                byte[] pingu = new byte[stream.Length];
-                stream.Read(pingu, 0, (int)stream.Length);
+                byte[] binaryFrame = new byte[stream.Length];
+                stream.Read(binaryFrame, 0, (int)stream.Length);
 
                 stream.Close();
 
-                return pingu;
+                return binaryFrame;
             }
 
         }
