@@ -1360,15 +1360,15 @@ namespace Bralator
 
         public bool ClearMedia()
         {
-            var equal = true;
+            var removed = true;
             MediaCtrl.OnSnapsDelete(false);
             // Only the IP camera removal decides the result. The image and video removal results
             // are not used.
-            equal = MediaCtrl.OnIPCamerasDelete();
+            removed = MediaCtrl.OnIPCamerasDelete();
             MediaCtrl.OnVideosDelete();
             // Media numbering restarts from 0 after everything is removed.
             MediaCtrl.MediaID = 0;
-            return equal;
+            return removed;
         }
 
         /// <summary>

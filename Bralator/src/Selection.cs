@@ -148,31 +148,20 @@ namespace Bralator
 
         private void SetRect()
         {
-            double w;
-            double h;
-
-            double x;
-            double y;
-
             // Min and Max keep Width and Height non-negative whichever way the drag goes. Example:
             // start (5, 2) and pointer (1, 8) give X 1, Y 8, Width 4, Height 6.
             double left = Math.Min(_lnLeft.StartPoint.X, _lnRight.StartPoint.X);
-            x = left;
 
             double right = Math.Max(_lnLeft.StartPoint.X, _lnRight.StartPoint.X);
 
             double top = Math.Max(_lnTop.StartPoint.Y, _lnBottom.StartPoint.Y);
-            y = top;
 
             double bottom = Math.Min(_lnTop.StartPoint.Y, _lnBottom.StartPoint.Y);
 
-            w = (right - left);
-            h = (top - bottom);
-
-            _rect.Width = w;
-            _rect.Height = h;
-            _rect.X = x;
-            _rect.Y = y;
+            _rect.Width = right - left;
+            _rect.Height = top - bottom;
+            _rect.X = left;
+            _rect.Y = top;
         }
 
         public void Load()

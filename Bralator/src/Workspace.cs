@@ -261,17 +261,17 @@ namespace Bralator
 
         #region ZoomControl, PlotterActive, Navigation
         //This method locks the zoom function
-        public void ZoomLock(bool locked)
+        public void ZoomLock(bool allowed)
         {
             // The argument is assigned directly to AllowZooming, so true permits mouse zoom and
             // false blocks it. PanLock does the same for panning.
-            MainPlotter.MouseNavigation.AllowZooming = locked;
+            MainPlotter.MouseNavigation.AllowZooming = allowed;
         }
 
         //This method locks the pan function
-        public void PanLock(bool locked)
+        public void PanLock(bool allowed)
         {
-            MainPlotter.MouseNavigation.AllowPanning = locked;
+            MainPlotter.MouseNavigation.AllowPanning = allowed;
         }
         #endregion
 
@@ -338,13 +338,13 @@ namespace Bralator
         public void ZoomToFactor(Double val)
         {
             DataRect dr = GetWorkspaceRect();
-            Double x = dr.Width;
-            Double y = dr.Height;
+            Double width = dr.Width;
+            Double height = dr.Height;
 
-            if (x <= 0 || y <= 0)
+            if (width <= 0 || height <= 0)
                 return;
 
-            Double model2Screen = y / MainPlotter.ActualHeight;
+            Double model2Screen = height / MainPlotter.ActualHeight;
             // Visible is cleared first and then set twice with the same rect, matching the
             // workaround used in ZoomToFill.
             MainPlotter.Visible = DataRect.Empty;
@@ -353,8 +353,7 @@ namespace Bralator
             // calibration ratio, rounded to 4 decimals. For example, a workspace 1000 units high
             // in a 500 px plotter, at 100% with Ratio 1, gives 2 * 100 / 1 / 100 = 2.
             Double factor = Math.Round((model2Screen * val / MWnd.CalWnd.Ratio / 100.0), 4);
-            DataRect newRect = DataRect.Empty;
-            newRect = dr.ZoomInToCenter(factor);
+            DataRect newRect = dr.ZoomInToCenter(factor);
             MainPlotter.Visible = newRect;
             MainPlotter.Visible = newRect;//done two times for a bug in Research.DDD
 
@@ -419,8 +418,7 @@ namespace Bralator
                 // Same percentage as UpdateZoomControl: ActualHeight / (Height / Ratio) * 100
                 // equals ActualHeight / Height * 100 * Ratio. For example, 600 px over 300 units
                 // with Ratio 1 gives 200.
-                Double h = (MainPlotter.ActualHeight / MainPlotter.Visible.Height) * 100 * MWnd.CalWnd.Ratio;
-                ZoomCtrl.zoomSld.Value = h;
+                ZoomCtrl.zoomSld.Value = (MainPlotter.ActualHeight / MainPlotter.Visible.Height) * 100 * MWnd.CalWnd.Ratio;
             }
             if (e.PropertyName == "FitToView")
             {
@@ -974,8 +972,6 @@ namespace Bralator
                     med.VPanel.Position.X * MWnd.CalWnd.Ratio, med.VPanel.Position.Y * MWnd.CalWnd.Ratio,
                     med.PixelWidth * MWnd.CalWnd.Ratio, med.PixelHeight * MWnd.CalWnd.Ratio));
                 med.VPanel.SetPosition(new Point(med.VPanel.Position.X * MWnd.CalWnd.Ratio, med.VPanel.Position.Y * MWnd.CalWnd.Ratio), MWnd.CalWnd.Ratio);
-
-                FilterRack fr = med.FltRack;
             }
             // Zoom is fitted after the media bounds are rescaled and before the overlays, because
             // GetWorkspaceRect reads the new media sizes.
@@ -1185,12 +1181,10 @@ namespace Bralator
             //Delete all previews from plotter component
             foreach (IPlotterElement ele in MainPlotter.Children)
             {
-                FrameworkElement ele0 = ele as FrameworkElement;
-                ViewPanel vp = ele0 as ViewPanel;
+                ViewPanel vp = ele as ViewPanel;
                 if (vp != null)
                 {
-                    ViewPanel vp1 = vp;
-                    remList.Add(vp1);
+                    remList.Add(vp);
                 }
             }
             foreach (ViewPanel vp in remList)
