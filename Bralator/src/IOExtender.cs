@@ -694,7 +694,7 @@ namespace Bralator
                             }
                             catch (Exception)
                             {
-                                camera.RecOpt.extCb.SelectedIndex = 0;
+                                camera.RecOpt.codecCb.SelectedIndex = 0;
                             }
                         }
                         if (ireader.Name == "iprotimestamp")
@@ -1586,7 +1586,7 @@ namespace Bralator
                                 tw.WriteStartElement("anglered");
                                 tw.WriteString(((SolidColorBrush)a.NormalColor).Color.R.ToString());
                                 tw.WriteEndElement();
-                                tw.WriteStartElement("linegreen");
+                                tw.WriteStartElement("anglegreen");
                                 tw.WriteString(((SolidColorBrush)a.NormalColor).Color.G.ToString());
                                 tw.WriteEndElement();
                                 tw.WriteStartElement("angleblue");
