@@ -1185,7 +1185,7 @@ namespace Bralator.Media
                 //Every parameter is calculated, on bad parameters codec will throw an exception
                 _videoFileWriter.Open(_recFilePath, PixelWidth, PixelHeight, fps,
                     HelperClass.GetCodec((RecOpt.codecCb.SelectedValue as ComboBoxItem).Content.ToString()),
-                    bitrate > 100000 ? 100000 : bitrate * 1000);
+                    (bitrate > 100000 ? 100000 : bitrate) * 1000);
                 MWnd.ALog.WriteInfo("Recording started...");
             }
             catch (IOException e)
